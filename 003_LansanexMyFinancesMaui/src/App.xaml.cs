@@ -1,0 +1,33 @@
+namespace Lansanex.MyFinances.Maui
+{
+    public partial class App : global::Microsoft.Maui.Controls.Application
+    {
+        /// <summary>
+        /// Foreground and background changes for the window are forwarded to this sync manager,
+        /// which the app receives through its constructor.
+        /// </summary>
+        private readonly global::Lansanex.MyFinances.Maui.Services.ISyncManager _syncManager;
+
+        public App(global::Lansanex.MyFinances.Maui.Services.ISyncManager syncManager)
+        {
+            InitializeComponent();
+            _syncManager = syncManager;
+        }
+
+        protected override global::Microsoft.Maui.Controls.Window CreateWindow(global::Microsoft.Maui.IActivationState? activationState)
+        {
+            var win = new global::Microsoft.Maui.Controls.Window(new global::Lansanex.MyFinances.Maui.MainPage())
+            {
+                Title = "My Finances"
+            };
+            // Created, Resumed and Activated all signal the foreground, so OnAppForeground can run
+            // several times for one return and must tolerate repeated calls. Only Stopped signals
+            // the background.
+            win.Created += (_, _) => _syncManager.OnAppForeground();
+            win.Resumed += (_, _) => _syncManager.OnAppForeground();
+            win.Activated += (_, _) => _syncManager.OnAppForeground();
+            win.Stopped += (_, _) => _syncManager.OnAppBackground();
+            return win;
+        }
+    }
+}

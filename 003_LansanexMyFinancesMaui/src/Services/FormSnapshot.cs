@@ -1,0 +1,13 @@
+namespace Lansanex.MyFinances.Maui.Services;
+
+/// <summary>
+/// Builds a comparable string of form values, e.g. (1.5m, null, "a") gives "1.5||a"; invariant
+/// culture keeps it stable.
+/// </summary>
+public static class FormSnapshot
+{
+    public static string Of(params object?[] values) =>
+        string.Join("|", values.Select(v => v is System.IFormattable f
+            ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture)
+            : v?.ToString() ?? ""));
+}

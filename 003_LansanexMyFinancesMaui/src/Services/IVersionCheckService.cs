@@ -1,0 +1,15 @@
+namespace Lansanex.MyFinances.Maui.Services;
+
+/// <summary>
+/// Compares the running app version with the newest published Windows version.
+/// </summary>
+public interface IVersionCheckService
+{
+    string CurrentVersion { get; }
+    string? LatestWindowsVersion { get; }
+    bool UpdateAvailable { get; }
+
+    event EventHandler? Changed;
+
+    Task CheckAsync(CancellationToken ct = default);
+}
