@@ -13,7 +13,7 @@ public sealed record InstallmentPlanDto(
     DateTime PurchaseDate,
     Guid CardAccountId,
     Guid? PayeeId,
-    string Notes,
+    string? Notes,
     Guid TenantId,
     DateTime UpdatedAt,
     bool IsDeleted,

@@ -8,7 +8,7 @@ public sealed record TransactionDto(
     Guid Id,
     DateTime Date,
     string Description,
-    string Notes,
+    string? Notes,
     Guid? PayeeId,
     Guid? InstallmentPlanId,
     int? InstallmentNumber,

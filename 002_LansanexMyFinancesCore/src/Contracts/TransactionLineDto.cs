@@ -14,7 +14,7 @@ public sealed record TransactionLineDto(
     decimal Amount,
     EntryType EntryType,
     Guid? CategoryId,
-    string Notes,
+    string? Notes,
     decimal? SettledAmount,
     Guid TenantId,
     DateTime UpdatedAt,

@@ -19,7 +19,7 @@ public interface IAttachmentStore
     /// <summary>
     /// The caller owns the returned stream and must dispose it.
     /// </summary>
-    Stream OpenRead(Guid tenantId, Guid fileId);
+    Stream? OpenRead(Guid tenantId, Guid fileId);
 
     void Delete(Guid tenantId, Guid fileId);
 }

@@ -12,5 +12,8 @@ public enum InstallmentScope
     ThisAndFuture,
 
     /// <summary>All instances, from instance zero.</summary>
-    All
+    All,
+
+    /// <summary>None: the edit stays on this one and nothing is copied.</summary>
+    None
 }

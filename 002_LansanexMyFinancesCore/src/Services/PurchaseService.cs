@@ -207,7 +207,7 @@ public class PurchaseService
         if (cycleIds.Count > 0)
         {
             var cycles = await _unitOfWork.BillingCycles.FindAsync(c => cycleIds.Contains(c.Id));
-            if (cycles.Any(c => c.Status is BillingCycleStatus.Closed or BillingCycleStatus.Validated))
+            if (cycles.Any(c => c.Status is BillingCycleStatus.Closed or BillingCycleStatus.Paid))
             {
                 return PaymentDateSync.SkippedLockedCycle;
             }

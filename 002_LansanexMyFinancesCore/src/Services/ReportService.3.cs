@@ -27,16 +27,16 @@ public class ReportService
 
     /// <summary>
     /// Returns the set of account ids the given user may use as a report filter:
-    /// all of their own accounts for <see cref="ReportAccountScope.Own"/>, or their own
+    /// all of their own accounts for <see cref="ReportAccountScope.Mine"/>, or their own
     /// accounts plus the ones they hold explicit, balance-visible permission on for
-    /// <see cref="ReportAccountScope.All"/>.
+    /// <see cref="ReportAccountScope.AllAccessible"/>.
     /// </summary>
     public async Task<HashSet<Guid>> GetReportAccountIdsAsync(Guid userId, ReportAccountScope scope)
     {
         var accounts = (await _uow.Accounts.GetAllAsync()).ToList();
         var owned = accounts.Where(a => a.OwnerId == userId).Select(a => a.Id);
 
-        if (scope == ReportAccountScope.Own)
+        if (scope == ReportAccountScope.Mine)
             return owned.ToHashSet();
 
         var withAccess = (await _uow.AccountPermissions.FindAsync(p => p.UserId == userId))
@@ -78,7 +78,7 @@ public class ReportService
         // Las categorías compensadoras netean débitos contra créditos por mes y categoría:
         // un neto positivo cuenta como gasto, uno negativo como ingreso y un neto cero sólo marca el mes.
         foreach (var group in debits.Where(a => compensated.Contains(a.CategoryKey)).Select(a => (a.Date, a.CategoryKey, a.Amount))
-            .Concat(credits.Where(a => compensated.Contains(a.CategoryKey)).Select(a => (a.Date, a.CategoryKey, -a.Amount)))
+            .Concat(credits.Where(a => compensated.Contains(a.CategoryKey)).Select(a => (a.Date, a.CategoryKey, Amount: -a.Amount)))
             .GroupBy(x => (x.Date.Year, x.Date.Month, x.CategoryKey)))
         {
             var net = group.Sum(x => x.Amount);
