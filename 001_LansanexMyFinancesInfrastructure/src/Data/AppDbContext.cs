@@ -130,6 +130,7 @@ public class AppDbContext : DbContext
     {
         var changed = Stamp();
         var result = base.SaveChanges(acceptAllChangesOnSuccess);
+        ForgetDeleted();
         Notify(changed);
         return result;
     }
@@ -138,6 +139,7 @@ public class AppDbContext : DbContext
     {
         var changed = Stamp();
         var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        ForgetDeleted();
         Notify(changed);
         return result;
     }
@@ -169,6 +171,16 @@ public class AppDbContext : DbContext
             }
         }
         return changed;
+    }
+
+    /// <summary>
+    /// Soft-deleted rows are out of every query, so once saved they are let go: services fill a
+    /// parent's Items or Files with its live children, which would otherwise sever a tracked deleted one.
+    /// </summary>
+    private void ForgetDeleted()
+    {
+        foreach (var entry in ChangeTracker.Entries<TenantEntity>().Where(e => e.Entity.IsDeleted).ToList())
+            entry.State = EntityState.Detached;
     }
 
     private void Notify(List<Guid> changed)
