@@ -15,14 +15,14 @@ public sealed class ApiClient {
     }
 
     /// <summary>Calls that don't depend on an authenticated session (creating a session).</summary>
-    public Task<HttpResponseMessage> PostAnonymousAsync(string path, object body, CancellationToken ct)
+    public Task<HttpResponseMessage> PostAnonymousAsync(string path, object body, CancellationToken ct = default)
         => _http.PostAsJsonAsync(path, body, ct);
 
     public Task<HttpResponseMessage> GetAnonymousAsync(string path, CancellationToken ct = default)
         => _http.GetAsync(path, ct);
 
     /// <summary>Authenticated call with an explicit token.</summary>
-    public async Task<HttpResponseMessage> PostAuthenticatedAsync(string path, object body, string accessToken, CancellationToken ct) {
+    public async Task<HttpResponseMessage> PostAuthenticatedAsync(string path, object body, string accessToken, CancellationToken ct = default) {
         // A fresh request per call, since the bearer header is set on the message and not on the
         // shared client's default headers.
         var request = new HttpRequestMessage(HttpMethod.Post, path) {
@@ -44,7 +44,7 @@ public sealed class ApiClient {
     }
 
     /// <summary>Authenticated PATCH.</summary>
-    public async Task<HttpResponseMessage> PatchAuthenticatedAsync(string path, object body, string accessToken, CancellationToken ct) {
+    public async Task<HttpResponseMessage> PatchAuthenticatedAsync(string path, object body, string accessToken, CancellationToken ct = default) {
         var request = new HttpRequestMessage(HttpMethod.Patch, path) {
             Content = JsonContent.Create(body),
         };
@@ -53,7 +53,7 @@ public sealed class ApiClient {
     }
 
     /// <summary>Authenticated DELETE (no body).</summary>
-    public async Task<HttpResponseMessage> DeleteAuthenticatedAsync(string path, string accessToken, CancellationToken ct) {
+    public async Task<HttpResponseMessage> DeleteAuthenticatedAsync(string path, string accessToken, CancellationToken ct = default) {
         // No content is attached, so the server receives a DELETE with an empty body.
         var request = new HttpRequestMessage(HttpMethod.Delete, path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

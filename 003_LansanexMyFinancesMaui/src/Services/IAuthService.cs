@@ -44,6 +44,6 @@ public interface IAuthService
     /// <summary>
     /// The flag reports success; the string carries a message when it fails.
     /// </summary>
-    Task<(bool, string?)> UpdateDisplayNameAsync(string displayName, CancellationToken ct = default);
-    Task<(bool, string?)> ChangePasswordAsync(string currentPassword, string newPassword, CancellationToken ct = default);
+    Task<(bool Success, string? Error)> UpdateDisplayNameAsync(string displayName, CancellationToken ct = default);
+    Task<(bool Success, string? Error)> ChangePasswordAsync(string currentPassword, string newPassword, CancellationToken ct = default);
 }

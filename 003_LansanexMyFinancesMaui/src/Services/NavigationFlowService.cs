@@ -131,9 +131,9 @@ public sealed class NavigationFlowService : IDisposable
                 NavigateBack(target);
             }
         });
-        // Null means the stack sits at a gate or the root. NotHandled lets the platform send the
+        // Null means the stack sits at a gate or the root. MoveToBackground lets the platform send the
         // app to the background.
-        return target is null ? BackOutcome.NotHandled : BackOutcome.Handled;
+        return target is null ? BackOutcome.MoveToBackground : BackOutcome.Handled;
     }
 
     /// <summary>

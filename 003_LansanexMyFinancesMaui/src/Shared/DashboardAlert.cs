@@ -1,4 +1,5 @@
 using MudBlazor;
+using Color = MudBlazor.Color;
 
 namespace Lansanex.MyFinances.Maui.Shared;
 

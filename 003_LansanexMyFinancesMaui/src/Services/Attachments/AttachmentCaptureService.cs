@@ -65,7 +65,7 @@ public sealed class AttachmentCaptureService
     public async Task<Attachment> SaveAsync(
         PreparedAttachment prepared,
         Guid? purchaseId,
-        string? notes,
+        string? notes = null,
         CancellationToken ct = default)
     {
         var userId = await RequireUserIdAsync(ct);
