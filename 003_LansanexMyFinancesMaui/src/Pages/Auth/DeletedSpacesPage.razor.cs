@@ -5,6 +5,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Pages.Auth;
 
@@ -134,9 +136,9 @@ public class DeletedSpacesPage : ComponentBase
             row.AddAttribute(14, "ChildContent", RenderSpaceDetails(space));
             row.CloseComponent();
 
-            // Only owners see the button, and only while days remain. At 0 or below, the details
+            // Only admins see the button, and only while days remain. At 0 or below, the details
             // show the expired notice instead.
-            if (space.Role == TenantRole.Owner && space.DaysRemaining > 0)
+            if (space.Role == TenantRole.Admin && space.DaysRemaining > 0)
             {
                 row.OpenComponent<MudButton>(15);
                 row.AddComponentParameter(16, "Variant", Variant.Outlined);
