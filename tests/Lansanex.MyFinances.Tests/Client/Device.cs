@@ -29,7 +29,7 @@ public sealed class Device : IDisposable
     private readonly SqliteConnection _db = new("DataSource=:memory:");
     private readonly ServiceProvider _services;
 
-    private Device(ApiHost api)
+    public Device(ApiHost api)
     {
         foreach (var key in new[] { "sync.lastSyncAt", "sync.lastPushAt", "sync.lastSkipped" }) AppPreferences.Remove(key);
         _db.Open();
