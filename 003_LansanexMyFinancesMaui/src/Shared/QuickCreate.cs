@@ -25,13 +25,14 @@ public static class QuickCreate
         FullWidth = true,
     };
 
-    public static async Task<Payee?> PayeeAsync(IDialogService dialogs, string initialName,
-        PayeeType initialType = PayeeType.Comercio)
+    public static async Task<Payee?> PayeeAsync(IDialogService dialogs, string? search,
+        PayeeType? defaultType = null, PayeeType? forcedType = null)
     {
         var parameters = new DialogParameters<QuickPayeeDialog>
         {
-            { x => x.InitialName, initialName },
-            { x => x.InitialType, initialType },
+            { x => x.InitialName, search },
+            { x => x.InitialType, forcedType ?? defaultType ?? PayeeType.Business },
+            { x => x.LockType, forcedType is not null },
         };
         var dialog = await dialogs.ShowAsync<QuickPayeeDialog>("Nuevo comercio / persona", parameters, Options);
         var result = await dialog.Result;

@@ -36,7 +36,7 @@ public sealed class PayeeEditModel
         };
     }
 
-    public void AddAlias() => Aliases.Add(new PayeeAlias { AliasType = AliasType.Alias, Name = string.Empty });
+    public void AddAlias() => Aliases.Add(new PayeeAlias { AliasType = AliasType.Other, Name = string.Empty });
 
     /// <summary>Captura del formulario, para detectar cambios sin guardar.</summary>
     public string Snapshot() => FormSnapshot.Of(

@@ -13,6 +13,8 @@ public partial class PayeeFields
     /// Read only once, in OnInitialized; later changes do not reopen or close the extras.
     /// </summary>
     [Parameter] public bool ExpandExtras { get; set; }= false;
+    /// <summary>The type select is disabled (a caller that needs a fixed type).</summary>
+    [Parameter] public bool LockType { get; set; }
 
     bool _showExtras;
 

@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Pages.Payees;
 
@@ -23,7 +25,11 @@ public class QuickPayeeDialog : ComponentBase
 
     /// <summary>Tipo preseleccionado (el predeterminado del contexto).</summary>
     [Parameter]
-    public PayeeType InitialType { get; set; } = PayeeType.Generic;
+    public PayeeType InitialType { get; set; } = PayeeType.Other;
+
+    /// <summary>El tipo queda fijo en <see cref="InitialType"/> (no se puede cambiar).</summary>
+    [Parameter]
+    public bool LockType { get; set; }
 
     /// <summary>Si se pasa, el diálogo edita ese comercio / persona.</summary>
     [Parameter]
@@ -42,7 +48,7 @@ public class QuickPayeeDialog : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Sequence numbers must stay literal constants so the diff can match frames between
-        // renders. 41 is used for the actions slot, and 34 and 46 are unused.
+        // renders. 41 is used for the actions slot, 34 for LockType, and 46 is unused.
         builder.OpenComponent<MudDialog>(0);
         builder.AddAttribute(1, "DialogContent", (RenderFragment)BuildDialogContent);
         builder.AddAttribute(41, "DialogActions", (RenderFragment)BuildDialogActions);
@@ -65,6 +71,7 @@ public class QuickPayeeDialog : ComponentBase
         // closed when creating one.
         body.AddComponentParameter(7, "CollapseExtras", true);
         body.AddComponentParameter(8, "ExpandExtras", EditingPayee != null);
+        body.AddComponentParameter(34, "LockType", LockType);
         body.CloseComponent();
 
         if (!string.IsNullOrEmpty(_error))

@@ -1,6 +1,5 @@
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
-using Lansanex.MyFinances.Maui.Components.Dialogs;
 using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Maui.Shared;
 using Microsoft.AspNetCore.Components;
@@ -67,7 +66,7 @@ public class CategoryList : ComponentBase
         _all
             .Where(c => c.ParentCategoryId is null
                      && !c.IsSystem
-                     && c.Group != CategoryGroup.Ingreso
+                     && c.Group != CategoryGroup.Income
                      && IsSubtreeVisible(c))
             .OrderBy(c => c.Name);
 
@@ -75,7 +74,7 @@ public class CategoryList : ComponentBase
         _all
             .Where(c => c.ParentCategoryId is null
                      && !c.IsSystem
-                     && c.Group == CategoryGroup.Ingreso
+                     && c.Group == CategoryGroup.Income
                      && IsSubtreeVisible(c))
             .OrderBy(c => c.Name);
 
