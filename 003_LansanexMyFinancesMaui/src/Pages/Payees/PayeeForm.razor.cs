@@ -3,6 +3,8 @@ using Lansanex.MyFinances.Core.Interfaces;
 using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Maui.Shared;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
