@@ -1,6 +1,5 @@
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
-using Lansanex.MyFinances.Maui.Components.Dialogs;
 using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Maui.Shared;
 using Microsoft.AspNetCore.Components;
@@ -8,6 +7,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Pages.Settings;
 
@@ -67,7 +68,7 @@ public class CategoryList : ComponentBase
         _all
             .Where(c => c.ParentCategoryId is null
                      && !c.IsSystem
-                     && c.Group != CategoryGroup.Ingreso
+                     && c.Group != CategoryGroup.Income
                      && IsSubtreeVisible(c))
             .OrderBy(c => c.Name);
 
@@ -75,7 +76,7 @@ public class CategoryList : ComponentBase
         _all
             .Where(c => c.ParentCategoryId is null
                      && !c.IsSystem
-                     && c.Group == CategoryGroup.Ingreso
+                     && c.Group == CategoryGroup.Income
                      && IsSubtreeVisible(c))
             .OrderBy(c => c.Name);
 
