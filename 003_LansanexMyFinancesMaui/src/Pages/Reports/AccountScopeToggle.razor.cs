@@ -6,7 +6,7 @@ namespace Lansanex.MyFinances.Maui.Pages.Reports;
 
 /// <summary>
 /// Binds the report account scope in ReportsPeriodState to a two-sided toggle: the right side means
-/// All, the left means MyAccounts.
+/// AllAccessible, the left means Mine.
 /// </summary>
 public class AccountScopeToggle : ComponentBase
 {
@@ -19,7 +19,7 @@ public class AccountScopeToggle : ComponentBase
         __builder.AddAttribute(1, "LeftText", "Mis cuentas");
         __builder.AddAttribute(2, "RightText", "Todas");
         __builder.AddAttribute(3, "AriaLabel", "Cambiar alcance de cuentas");
-        __builder.AddAttribute(4, "Right", PeriodState.AccountScope == ReportAccountScope.All);
+        __builder.AddAttribute(4, "Right", PeriodState.AccountScope == ReportAccountScope.AllAccessible);
         __builder.AddAttribute(5, "RightChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, OnScopeChanged));
         __builder.CloseComponent();
     }
@@ -28,6 +28,6 @@ public class AccountScopeToggle : ComponentBase
     {
         // Writes straight to the shared state, so other report parts reading AccountScope see the
         // change.
-        PeriodState.AccountScope = all ? ReportAccountScope.All : ReportAccountScope.MyAccounts;
+        PeriodState.AccountScope = all ? ReportAccountScope.AllAccessible : ReportAccountScope.Mine;
     }
 }
