@@ -236,8 +236,9 @@ public class MonthlySummary : ComponentBase, IDisposable
         // "next" button.
         _isCurrentMonth = _anchor >= currentMonthStart;
 
+        var tenant = await UnitOfWork.Tenants.GetByIdAsync(AuthService.TenantId ?? Guid.Empty);
         var currencies = await UnitOfWork.Currencies.GetAllAsync();
-        var defaultCurrency = currencies.ToList().FirstOrDefault(c => c.IsDefault);
+        var defaultCurrency = currencies.ToList().FirstOrDefault(c => c.Id == tenant?.DefaultCurrencyId);
         _currencySymbol = defaultCurrency?.Symbol ?? "$";
         _currencyDecimalPlaces = defaultCurrency?.DecimalPlaces ?? 2;
 

@@ -179,8 +179,9 @@ public class NetWorthEvolution : ComponentBase, IDisposable
         var windowEnd = currentMonthStart.AddMonths(1);
         var windowStart = windowEnd.AddMonths(-_windowMonths);
 
+        var tenant = await UnitOfWork.Tenants.GetByIdAsync(AuthService.TenantId ?? Guid.Empty);
         var defaultCurrency = (await UnitOfWork.Currencies.GetAllAsync()).ToList()
-            .FirstOrDefault(c => c.IsDefault);
+            .FirstOrDefault(c => c.Id == tenant?.DefaultCurrencyId);
         _currencySymbol = defaultCurrency?.Symbol ?? "$";
         _currencyDecimalPlaces = defaultCurrency?.DecimalPlaces ?? 2;
         // Guid.Empty is passed when there is no default currency; the conversion then depends on
