@@ -1,5 +1,4 @@
 using Lansanex.MyFinances.Core.Entities;
-using Lansanex.MyFinances.Core.Enums;
 using Microsoft.AspNetCore.Components;
 using System.Globalization;
 
@@ -19,7 +18,7 @@ namespace Lansanex.MyFinances.Maui.Pages.Transactions
             var activeAccounts = (await UnitOfWork.Accounts.FindAsync(a => a.IsActive)).ToList();
             var userId = AuthService.UserId ?? Guid.Empty;
             HashSet<Guid>? permisos = userId != Guid.Empty
-                ? (await UnitOfWork.AccountPermissions.FindAsync(p => p.UserId == userId && p.Level >= PermissionLevel.Manage))
+                ? (await UnitOfWork.AccountPermissions.FindAsync(p => p.UserId == userId && p.Level >= AccountAccessLevel.Contributor))
                     .Select(p => p.AccountId).ToHashSet()
                 : null;
             _accounts = permisos != null && permisos.Count > 0

@@ -1,14 +1,5 @@
-using Lansanex.MyFinances.Application.DTOs;
-using Lansanex.MyFinances.Application.Services.InstallmentPlans;
-using Lansanex.MyFinances.Application.Services.Transactions;
-using Lansanex.MyFinances.Application.Services.Templates;
 using Lansanex.MyFinances.Core.Entities;
-using Lansanex.MyFinances.Maui.Services.Navigation;
-using Lansanex.MyFinances.Core.Billing;
-using Lansanex.MyFinances.Core.Common;
-using Lansanex.MyFinances.Core.Enums;
-using Lansanex.MyFinances.Maui.Components.Shared;
-using Lansanex.MyFinances.Maui.Resources.Localization;
+using Lansanex.MyFinances.Maui.Services;
 using Microsoft.AspNetCore.Components;
 
 namespace Lansanex.MyFinances.Maui.Pages.Transactions;
@@ -17,6 +8,16 @@ namespace Lansanex.MyFinances.Maui.Pages.Transactions;
 [Route("/transactions/{Id:guid}/edit")]
 public partial class TransactionForm : ComponentBase
 {
+    [Parameter] public Guid? Id { get; set; }
+
+    /// <summary>income, expense o transfer.</summary>
+    [SupplyParameterFromQuery(Name = "mode")] public string? Mode { get; set; }
+    [SupplyParameterFromQuery(Name = "accountId")] public Guid? PreselectedAccountId { get; set; }
+    /// <summary>yyyy-MM-dd.</summary>
+    [SupplyParameterFromQuery(Name = "date")] public string? PreselectedDate { get; set; }
+
+    private enum FormMode { Income, Expense, Transfer }
+
     // ---------------- form fields ----------------
 
     private bool _isEdit;
@@ -55,4 +56,40 @@ public partial class TransactionForm : ComponentBase
     private Guid? _transferCategoryId;
     private Payee _selectedPayee;
     private decimal? _splitAmountOverride;
+
+    private Account? AccountById(Guid? id) => id is null ? null : _accounts.FirstOrDefault(a => a.Id == id.Value);
+
+    // Una cuenta que solo transfiere con su padre solo puede tener al padre como destino.
+    private bool TargetAllowedForOrigin(Account target)
+    {
+        var origin = AccountById(_accountId);
+        if (origin is null) return true;
+        if (origin.TransfersOnlyWithParent && origin.ParentAccountId is Guid parent) return target.Id == parent;
+        if (target.TransfersOnlyWithParent && target.ParentAccountId is Guid targetParent) return origin.Id == targetParent;
+        return true;
+    }
+
+    private bool NeedsTargetAmount =>
+        _mode == FormMode.Transfer && _targetCurrencyId is not null && _targetCurrencyId != _currencyId;
+
+    private decimal EffectiveAmount => _splitEnabled ? _splits.Sum(s => s.Amount) : _amount;
+
+    private bool SplitValid =>
+        _splits.Count > 0 && _splits.All(s => s.CategoryId is not null && s.Amount > 0)
+        && (_splitAmountOverride is null || _splits.Sum(s => s.Amount) == _splitAmountOverride.Value);
+
+    private bool Locked => _lockedCycle != null;
+
+    private string Snapshot() => FormSnapshot.Of(_mode, _date, _accountId, _currencyId, _amount, _targetAccountId,
+        _targetCurrencyId, _targetAmount, _categoryId, _description, _notes, _selectedPayee?.Id, _splitEnabled,
+        string.Join(";", _splits.Select(s => $"{s.CategoryId}:{s.Amount}")));
+
+    private async Task<ForeignPaymentView> BuildForeignPaymentAsync(Transaction tx, List<TransactionLine> lines)
+    {
+        var line = lines.FirstOrDefault(l => l.EntryType == EntryType.Debit) ?? lines.FirstOrDefault();
+        var account = line is null ? null : await UnitOfWork.Accounts.GetByIdAsync(line.AccountId);
+        var currency = line is null ? null : await UnitOfWork.Currencies.GetByIdAsync(line.CurrencyId);
+        var amount = line is null ? "" : currency is null ? line.Amount.ToString("N2") : $"{currency.Symbol} {line.Amount.ToCurrencyString(currency)}";
+        return new ForeignPaymentView(tx.Description, tx.Date, account?.Name ?? "", amount);
+    }
 }
