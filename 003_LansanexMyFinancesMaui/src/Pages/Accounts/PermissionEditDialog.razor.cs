@@ -35,7 +35,7 @@ public class PermissionEditDialog : ComponentBase
     [Parameter]
     public string DisplayName { get; set; } = string.Empty;
 
-    private AccountAccessLevel _level = AccountAccessLevel.Viewer;
+    private AccountAccessLevel _level = AccountAccessLevel.ReadOnly;
     private TransactionVisibility _transactions = TransactionVisibility.All;
     private TenantUserDto? _selectedUser;
     private bool _canSeeBalance;
@@ -115,7 +115,7 @@ public class PermissionEditDialog : ComponentBase
 
         // Visibility and balance can only be chosen below Editor; SaveAsync forces them for Editor
         // and above.
-        if (_level is AccountAccessLevel.Viewer or AccountAccessLevel.Transferer or AccountAccessLevel.Collaborator)
+        if (_level is AccountAccessLevel.ReadOnly or AccountAccessLevel.TransferIn or AccountAccessLevel.Contributor)
         {
             builder.OpenComponent<MudSelect<TransactionVisibility>>(31);
             builder.AddAttribute(32, "Label", "Ver transacciones");
@@ -181,7 +181,7 @@ public class PermissionEditDialog : ComponentBase
     /// </summary>
     protected override void OnParametersSet()
     {
-        // With no ExistingPermission the defaults stay: Viewer, all transactions, no balance, no
+        // With no ExistingPermission the defaults stay: ReadOnly, all transactions, no balance, no
         // alias.
         if (ExistingPermission != null)
         {
@@ -240,9 +240,9 @@ public class PermissionEditDialog : ComponentBase
 
     private static string GetLevelLabel(AccountAccessLevel level) => level switch
     {
-        AccountAccessLevel.Viewer => "Solo lectura",
-        AccountAccessLevel.Transferer => "Puede transferir",
-        AccountAccessLevel.Collaborator => "Colaborador",
+        AccountAccessLevel.ReadOnly => "Solo lectura",
+        AccountAccessLevel.TransferIn => "Puede transferir",
+        AccountAccessLevel.Contributor => "Colaborador",
         AccountAccessLevel.Editor => "Editor",
         AccountAccessLevel.Owner => "Propietario",
         _ => level.ToString()

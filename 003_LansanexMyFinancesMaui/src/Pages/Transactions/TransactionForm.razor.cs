@@ -31,7 +31,7 @@ public partial class TransactionForm : ComponentBase
     private Guid? _accountId;
     private Guid? _targetAccountId;
     private Guid? _categoryId;
-    private string _description;
+    private string _description = string.Empty;
     private string _notes;
     private Guid? _currencyId;
     private Guid? _targetCurrencyId;
