@@ -61,7 +61,7 @@ public static class QuickCreate
     /// lista completa de categorías. Devuelve
     /// el id de la categoría creada, o null si el usuario cancela.
     /// </summary>
-    public static async Task<Guid?> CategoryAsync(IDialogService dialogs, List<Category> allCategories, string initialName)
+    public static async Task<Guid?> CategoryAsync(IDialogService dialogs, List<Category> allCategories, string? initialName)
     {
         // EditingCategory and InitialParentId are passed as null explicitly so the form opens as a
         // new top-level category, not an edit.
