@@ -157,7 +157,7 @@ public partial class PurchaseList : IDisposable
             .ToList();
         var linkedTxIds = linkedTxs.Select(t => t.Id).ToHashSet();
         var linkedLines = (await UnitOfWork.TransactionLines
-                .FindAsync(l => linkedTxIds.Contains(l.TransactionId) && l.EntryType == EntryType.Expense))
+                .FindAsync(l => linkedTxIds.Contains(l.TransactionId) && l.EntryType == EntryType.Debit))
             .ToList();
 
         // A line's settled amount takes precedence over its nominal amount. A transaction with no

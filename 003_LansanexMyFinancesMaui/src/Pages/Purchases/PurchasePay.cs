@@ -797,7 +797,7 @@ public class PurchasePay : ComponentBase
                 var purchaseCurrency = _currencies.First(c => c.Id == _purchase!.CurrencyId!.Value);
                 await InstallmentService.CreateAsync(
                     card, _purchase!.DisplayDescription(_payeeName), _amount, purchaseCurrency,
-                    _installmentCount, _firstInstallmentDate!.Value,
+                    _installmentCount, _firstInstallmentDate!.Value, categoryId: null,
                     payeeId: _purchase.PayeeId, purchaseId: Id, purchaseDate: _purchase.Date);
             }
             else
