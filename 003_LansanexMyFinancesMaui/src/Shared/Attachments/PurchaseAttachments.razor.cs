@@ -472,6 +472,8 @@ public class PurchaseAttachments : ComponentBase
             // notify the parent.
             await _editor.AddAsync(prepared);
             await OnChanged.InvokeAsync();
+            // Saved at once (not Deferred), the new entry has no preview until it is loaded.
+            await LoadThumbnailsAsync();
         }
         catch (Exception ex)
         {
