@@ -972,7 +972,7 @@ public class PurchaseForm : ComponentBase
         var payee = await QuickCreate.PayeeAsync(
             DialogService,
             search: _selectedPayee is null ? _payeeSearch : null,
-            defaultType: PayeeType.Purchase);
+            defaultType: PayeeType.Business);
         if (payee is null) return;
 
         // Add it to the loaded list (keeping the favorites-first order).
@@ -1074,21 +1074,21 @@ public class PurchaseForm : ComponentBase
 
             if (roots.Count > 0)
             {
-                items.Add(new(null, "Egresos", 0, false, IsHeader: true));
+                items.Add(new(null, "Egresos", 0, false, true));
                 foreach (var root in roots)
                     AppendCategorySubtree(root, 0, items);
             }
 
             if (incomeRoots.Count > 0)
             {
-                items.Add(new(null, "Ingresos", 0, false, IsHeader: true));
+                items.Add(new(null, "Ingresos", 0, false, true));
                 foreach (var root in incomeRoots)
                     AppendCategorySubtree(root, 0, items);
             }
 
             if (systemRoots.Count > 0)
             {
-                items.Add(new(null, "Sistema", 0, false, IsHeader: true));
+                items.Add(new(null, "Sistema", 0, false, true));
                 foreach (var root in systemRoots)
                     AppendCategorySubtree(root, 0, items);
             }
@@ -1158,8 +1158,7 @@ public class PurchaseForm : ComponentBase
     private void AppendAccountSubtree(Account acc, int depth, List<SelectOption<Guid?>> items, List<Account> pool, string instName, string instIcon, string instBg, string instFg)
     {
         var hasChildren = pool.Any(a => a.ParentAccountId == acc.Id);
-        items.Add(new(acc.Id, acc.Name, depth, hasChildren, InstitutionName: instName,
-            InstitutionIcon: instIcon, InstitutionColor: instBg, InstitutionForeColor: instFg));
+        items.Add(new(acc.Id, acc.Name, depth, hasChildren, false, instName, false, instIcon, instBg, instFg));
         foreach (var child in pool
             .Where(a => a.ParentAccountId == acc.Id)
             .OrderBy(a => a.Name))
@@ -1328,14 +1327,14 @@ public class PurchaseForm : ComponentBase
                     await InstallmentService.CreateAsync(
                         account,
                         description: purchaseDesc,
-                        total: total,
+                        totalAmount: total,
                         currency: currency,
-                        installmentCount: _installmentCount,
-                        firstDate: _firstInstallmentDate!.Value,
+                        numberOfInstallments: _installmentCount,
+                        firstInstallmentDate: _firstInstallmentDate!.Value,
                         categoryId: purchaseCategoryId,
                         payeeId: _selectedPayee?.Id,
                         notes: _notes,
-                        purchaseItemSplits: splits,
+                        categorySplits: splits,
                         purchaseId: savedPurchaseId,
                         purchaseDate: _date!.Value);
                 }
@@ -1414,13 +1413,13 @@ public class PurchaseForm : ComponentBase
     {
         switch (result)
         {
-            case PaymentDateSync.Updated:
+            case PaymentDateSync.Moved:
                 Snackbar.Add("La fecha de los pagos también se actualizó.", Severity.Info);
                 break;
-            case PaymentDateSync.SkippedMismatch:
+            case PaymentDateSync.SkippedDiverging:
                 Snackbar.Add("Los pagos tenían otra fecha o son cuotas: no se modificaron.", Severity.Info);
                 break;
-            case PaymentDateSync.SkippedClosedSettled:
+            case PaymentDateSync.SkippedLockedCycle:
                 Snackbar.Add("Un pago está en un resumen cerrado o pagado: la fecha de los pagos no se modificó.",
                     Severity.Warning);
                 break;
