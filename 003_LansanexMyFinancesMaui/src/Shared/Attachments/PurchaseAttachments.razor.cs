@@ -5,6 +5,8 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Shared.Attachments;
 
@@ -470,6 +472,8 @@ public class PurchaseAttachments : ComponentBase
             // notify the parent.
             await _editor.AddAsync(prepared);
             await OnChanged.InvokeAsync();
+            // Saved at once (not Deferred), the new entry has no preview until it is loaded.
+            await LoadThumbnailsAsync();
         }
         catch (Exception ex)
         {
