@@ -38,14 +38,16 @@ public class BillingCycleService
     public static DateTime? CalculatePaymentDate(Account card, DateTime closingDate)
     {
         if (card.PaymentScheduleType is null) return null;
+        // The fixed-day and weekday schedules fall in the month after the closing.
+        var next = closingDate.AddMonths(1);
         return card.PaymentScheduleType switch
         {
             PaymentScheduleType.FixedDay when card.PaymentFixedDay.HasValue
-                => new DateTime(closingDate.Year, closingDate.Month, Math.Min(card.PaymentFixedDay.Value, DateTime.DaysInMonth(closingDate.Year, closingDate.Month))),
+                => new DateTime(next.Year, next.Month, Math.Min(card.PaymentFixedDay.Value, DateTime.DaysInMonth(next.Year, next.Month))),
             PaymentScheduleType.NthWeekday when card.PaymentOrdinal.HasValue && card.PaymentWeekday.HasValue
-                => GetNthWeekdayOfMonth(closingDate.Year, closingDate.Month, card.PaymentOrdinal.Value, card.PaymentWeekday.Value),
+                => GetNthWeekdayOfMonth(next.Year, next.Month, card.PaymentOrdinal.Value, card.PaymentWeekday.Value),
             PaymentScheduleType.LastWeekday when card.PaymentWeekday.HasValue
-                => GetLastWeekdayOfMonth(closingDate.Year, closingDate.Month, card.PaymentWeekday.Value),
+                => GetLastWeekdayOfMonth(next.Year, next.Month, card.PaymentWeekday.Value),
             PaymentScheduleType.DaysFromClosing when card.PaymentDaysOffset.HasValue
                 => closingDate.AddDays(card.PaymentDaysOffset.Value),
             PaymentScheduleType.BusinessDaysFromClosing when card.PaymentDaysOffset.HasValue

@@ -41,6 +41,10 @@ public class BillingCycleTests
         card.ClosingScheduleType = ClosingScheduleType.FixedDay;
         card.ClosingFixedDay = 31;
         Assert.Equal(new DateTime(2026, 2, 28), BillingCycleService.CalculateClosingDate(card, 2026, 2));
+        // A fixed payment day falls in the month after the closing, never before it.
+        card.PaymentScheduleType = PaymentScheduleType.FixedDay;
+        card.PaymentFixedDay = 8;
+        Assert.Equal(new DateTime(2027, 1, 8), BillingCycleService.CalculatePaymentDate(card, new DateTime(2026, 12, 25)));
     }
 
     [Fact]
