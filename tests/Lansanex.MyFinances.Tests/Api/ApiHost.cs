@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Lansanex.MyFinances.Core.Contracts;
 using Lansanex.MyFinances.Core.Entities;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -61,10 +60,6 @@ public sealed class ApiHost : IDisposable
 
     public static PayeeDto Payee(Guid id, AuthResponse session, string name, DateTime updatedAt, bool deleted = false) =>
         new(id, name, PayeeType.Business, null, null, null, true, false, session.TenantId!.Value, updatedAt, deleted, deleted ? updatedAt : null);
-
-    /// <summary>The claims of an access token, read without checking it (as the client does).</summary>
-    public static JsonElement Claims(string token) =>
-        JsonDocument.Parse(System.Buffers.Text.Base64Url.DecodeFromChars(token.Split('.')[1])).RootElement;
 
     public void Dispose()
     {

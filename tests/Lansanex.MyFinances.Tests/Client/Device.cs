@@ -63,6 +63,7 @@ public sealed class Device : IDisposable
     public AuthService Auth => _services.GetRequiredService<AuthService>();
     public SyncManager Sync => _services.GetRequiredService<SyncManager>();
     public AttachmentUploadQueue Uploads => _services.GetRequiredService<AttachmentUploadQueue>();
+    public AttachmentFileCache Files => _services.GetRequiredService<AttachmentFileCache>();
     public Guid TenantId => Auth.TenantId!.Value;
 
     /// <summary>Runs work on a fresh AppDbContext, as one scope of the app would.</summary>

@@ -29,7 +29,7 @@ public sealed class DeviceServicesTests
     }
 
     [Fact]
-    public async Task The_upload_queue_marks_a_file_uploaded_only_when_the_server_answers_204()
+    public async Task The_upload_queue_marks_a_file_uploaded_only_when_the_server_answers_204_and_it_downloads_again()
     {
         using var api = new ApiHost();
         using var device = await Device.SignedIn(api);
@@ -53,6 +53,11 @@ public sealed class DeviceServicesTests
         var uploaded = await device.Db(db => db.AttachmentFiles.ToDictionaryAsync(f => f.Id, f => f.UploadedAt));
         Assert.NotNull(uploaded[known.Id]);
         Assert.Null(uploaded[unknown.Id]);
+
+        // Once uploaded, a device without the content downloads it.
+        System.IO.File.Delete(AttachmentFileCache.ContentPath(device.TenantId, known.Id));
+        known.UploadedAt = uploaded[known.Id];
+        Assert.Equal(content, await System.IO.File.ReadAllBytesAsync((await device.Files.GetContentPathAsync(known))!));
     }
 
     [Fact]

@@ -76,7 +76,7 @@ public sealed class SpacesTests
     }
 
     [Fact]
-    public async Task A_new_display_name_is_the_one_the_session_carries()
+    public async Task A_new_display_name_is_the_one_the_session_carries_and_a_new_password_the_one_to_log_in_with()
     {
         using var api = new ApiHost();
         using var ana = await Device.SignedIn(api);
@@ -84,6 +84,10 @@ public sealed class SpacesTests
         Assert.Equal((true, null), await ana.Auth.UpdateDisplayNameAsync("Ana María"));
 
         Assert.Equal("Ana María", ana.Auth.DisplayName);
+        Assert.False((await ana.Auth.ChangePasswordAsync("otra", "nueva1234")).Success);
+        Assert.Equal((true, null), await ana.Auth.ChangePasswordAsync(AnaPassword, "nueva1234"));
+        Assert.False((await ana.Auth.LoginAsync(ApiHost.Ana, AnaPassword)).Success);
+        Assert.True((await ana.Auth.LoginAsync(ApiHost.Ana, "nueva1234")).Success);
     }
 
     [Fact]

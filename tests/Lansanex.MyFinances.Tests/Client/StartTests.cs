@@ -1,6 +1,7 @@
 using System.Reflection;
 using Lansanex.MyFinances.Host.Stub;
 using Lansanex.MyFinances.Maui;
+using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Tests.Api;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,6 +43,17 @@ public sealed class StartTests : IDisposable
         Assert.Null(device.Auth.UserId);
         Assert.False(await device.Auth.HasStoredSessionAsync());
         Assert.False(await device.Auth.RefreshTokenAsync());
+    }
+
+    [Fact]
+    public async Task Forgot_password_posted_as_the_page_does_mails_only_a_known_address()
+    {
+        var api = new ApiClient(_api.Client);
+        foreach (var email in new[] { Ana, "nadie@example.com" })
+            await api.PostAnonymousAsync("api/auth/forgot-password", new { Email = email });
+
+        var mail = Assert.Single(Directory.GetFiles(Path.Combine(_api.Folder, "mail")));
+        Assert.Contains($"To: {Ana}", File.ReadAllText(mail));
     }
 
     [Fact]

@@ -10,13 +10,14 @@ public class AccountAndTransactionTests
     private static readonly Guid Transfer = Lansanex.MyFinances.Core.Constants.SeedIds.CategoryTransferencia;
 
     [Fact]
-    public async Task Account_list_archive_reactivate_and_balance_from_opening_income_and_expense()
+    public async Task Account_list_archive_reactivate_and_balance_from_opening_income_and_expense_in_its_own_currencies()
     {
         using var b = new Books();
         var bank = await b.AccountAsync("Banco", Ars, 1000m);
         await b.IncomeAsync(bank, Day, 500m);
         await b.ExpenseAsync(bank, Day, 200m);
         Assert.Equal(1300m, await b.BalanceAsync(bank));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => b.ExpenseAsync(bank, Day, 5m, currency: Usd)); // a currency the account doesn't hold
 
         await b.Accounts.ArchiveAsync(bank.Id);
         Assert.DoesNotContain(await b.Accounts.GetActiveAccountsAsync(), a => a.Id == bank.Id);
