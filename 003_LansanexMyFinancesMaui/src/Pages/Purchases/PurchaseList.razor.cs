@@ -4,6 +4,7 @@ using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
 using Lansanex.MyFinances.Core.Services;
 using Lansanex.MyFinances.Maui.Services;
+using Lansanex.MyFinances.Maui.Shared;
 using IDialogService = MudBlazor.IDialogService;
 
 namespace Lansanex.MyFinances.Maui.Pages.Purchases;
@@ -45,25 +46,14 @@ public partial class PurchaseList : IDisposable
     [SupplyParameterFromQuery(Name = "status")]
     public string? StatusParam { get; set; }
 
-    private sealed record PeriodPreset(string Id, string Label);
+    private static readonly IReadOnlyList<(string Id, string Label)> PeriodPresets = PeriodPresetPicker.ListPresets;
 
-    private static readonly PeriodPreset[] PeriodPresets =
-    [
-        new("monthCurrent", "Este mes"),
-        new("monthPrev", "Mes anterior"),
-        new("rolling1", "Último mes"),
-        new("rolling3", "Últimos 3 meses"),
-        new("yearCurrent", "Este año"),
-        new("all", "Todo")
-    ];
-
-    private static readonly IReadOnlyList<(string Id, string Label)> PresetOptions =
-        PeriodPresets.Select(p => (p.Id, p.Label)).ToList();
+    private static readonly IReadOnlyList<(string Id, string Label)> PresetOptions = PeriodPresets;
 
     private static readonly CultureInfo EsAr = new("es-AR");
 
     private static bool PresetUsesFutureToggle(string? presetId)
-        => presetId == "rolling1" || presetId == "rolling3";
+        => PeriodPresetPicker.UsesFutureToggle(presetId);
 
     private sealed record PurchaseItem
     {
@@ -248,40 +238,7 @@ public partial class PurchaseList : IDisposable
         // While this flag is set, the date-change handlers store the value without marking a
         // manual edit or clearing the active preset.
         _settingByPreset = true;
-        var today = DateTime.Today;
-        switch (presetId)
-        {
-            case "monthCurrent":
-                _filterFrom = new DateTime(today.Year, today.Month, 1);
-                // The first of the month plus one month minus one day is the month's last day.
-                // Example: 1 Mar becomes 31 Mar.
-                _filterTo = _filterFrom.Value.AddMonths(1).AddDays(-1);
-                break;
-            case "monthPrev":
-                var prev = new DateTime(today.Year, today.Month, 1).AddMonths(-1);
-                _filterFrom = prev;
-                _filterTo = prev.AddMonths(1).AddDays(-1);
-                break;
-            case "rolling1":
-                // AddMonths clamps to the month's last day, so on 31 March this starts on 28 or 29
-                // February.
-                _filterFrom = today.AddMonths(-1);
-                // With future purchases included, the range has no upper bound.
-                _filterTo = _includeFuture ? null : today;
-                break;
-            case "rolling3":
-                _filterFrom = today.AddMonths(-3);
-                _filterTo = _includeFuture ? null : today;
-                break;
-            case "yearCurrent":
-                _filterFrom = new DateTime(today.Year, 1, 1);
-                _filterTo = new DateTime(today.Year, 12, 31);
-                break;
-            case "all":
-                _filterFrom = null;
-                _filterTo = null;
-                break;
-        }
+        (_filterFrom, _filterTo) = PeriodPresetPicker.ListRange(presetId, _includeFuture);
 
         _activePreset = presetId;
         _lastPreset = presetId;
