@@ -2,11 +2,13 @@ using IElement = AngleSharp.Dom.IElement;
 using Bunit;
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
+using Lansanex.MyFinances.Maui.Pages.Accounts;
 using Lansanex.MyFinances.Maui.Pages.Institutions;
 using Lansanex.MyFinances.Maui.Pages.Payees;
 using Lansanex.MyFinances.Maui.Pages.Settings;
 using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Tests.Core;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
@@ -24,6 +26,10 @@ public class CatalogTests
         ctx.Services.AddMudServices();
         ctx.Services.AddSingleton<IUnitOfWork>(b.Uow);
         ctx.Services.AddSingleton<CategoryListViewState>();
+        ctx.Services.AddSingleton<AccountListViewState>();
+        ctx.Services.AddSingleton<InstitutionListViewState>();
+        ctx.Services.AddSingleton<PayeeListViewState>();
+        ctx.Services.AddSingleton(b.Accounts);
         ctx.Services.AddSingleton<IAuthService>(p => new AuthService(new ApiClient(new HttpClient()), p.GetRequiredService<IServiceScopeFactory>()));
         ctx.Services.AddScoped<NavigationFlowService>();
         return ctx;
@@ -110,6 +116,87 @@ public class CatalogTests
 
         await ActAsync("Mascotas", "button[title=Reactivar]", null);
         Assert.True(pets.IsActive);
+    }
+
+    /// <summary>Clicks the filter chip whose text starts with <paramref name="label"/>.</summary>
+    private static void Chip(IRenderedComponent<IComponent> cut, string label) =>
+        cut.FindAll(".mud-chip").First(c => c.TextContent.Trim().StartsWith(label)).Click();
+
+    /// <summary>Archives the list row holding <paramref name="name"/> through its button and the confirmation.</summary>
+    private static async Task ArchiveAsync(IRenderedComponent<IComponent> cut, IRenderedComponent<MudDialogProvider> dialogs, string name)
+    {
+        var done = cut.FindAll(".mud-list-item").Single(r => r.TextContent.Contains(name)).QuerySelector("button[title=Archivar]")!.ClickAsync(new());
+        dialogs.WaitForElement(".mud-dialog");
+        await dialogs.FindAll("button").Last(x => x.TextContent.Trim() == "Archivar").ClickAsync(new());
+        await done.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task AccountList_shows_all_with_no_chip_narrows_by_each_chosen_set_and_both_favourite_values_pass_all()
+    {
+        using var b = new Books();
+        await b.AccountAsync("Caja", Books.Ars);
+        await b.AccountAsync("Dólares", Books.Usd);
+        var visa = await b.AccountAsync("Visa", Books.Ars, type: AccountType.CreditCard);
+        visa.IsFavorite = true;
+        await b.Uow.SaveChangesAsync();
+        await using var ctx = Screens(b);
+        IRenderedComponent<IComponent> cut = ctx.Render<AccountList>();
+        string[] Names() => cut.FindAll("td:first-child").Select(td => td.TextContent.Trim()).ToArray();
+
+        cut.WaitForAssertion(() => Assert.Equal(["Caja", "Dólares", "Visa"], Names()));
+        Chip(cut, "ARS (2)");
+        Assert.Equal(["Caja", "Visa"], Names());
+        Chip(cut, "Favoritas (1)");
+        Assert.Equal(["Visa"], Names());
+        Chip(cut, "No favoritas (2)");
+        Assert.Equal(["Caja", "Visa"], Names());
+    }
+
+    [Fact]
+    public async Task InstitutionList_narrows_to_the_chosen_types_and_archives_after_confirming()
+    {
+        using var b = new Books();
+        await new InstitutionEditModel { Name = "Galicia", Type = InstitutionType.Bank }.CreateAsync(b.Uow);
+        await new InstitutionEditModel { Name = "Ualá", Type = InstitutionType.VirtualWallet }.CreateAsync(b.Uow);
+        var nacion = await new InstitutionEditModel { Name = "Nación", Type = InstitutionType.Bank }.CreateAsync(b.Uow);
+        await using var ctx = Screens(b);
+        var dialogs = ctx.Render<MudDialogProvider>();
+        IRenderedComponent<IComponent> cut = ctx.Render<InstitutionList>();
+        string[] Names() => cut.FindAll(".mud-list-item p").Select(p => p.TextContent.Trim()).Where(t => t != "").ToArray();
+
+        Assert.Equal(["Galicia", "Nación", "Ualá"], Names());
+        Chip(cut, "Banco (2)");
+        Assert.Equal(["Galicia", "Nación"], Names());
+        await ArchiveAsync(cut, dialogs, "Nación");
+        Assert.False(nacion.IsActive);
+        Assert.Equal(["Galicia"], Names());
+        Assert.Contains(cut.FindAll(".mud-chip"), c => c.TextContent.Trim() == "Mostrar archivadas (1)");
+    }
+
+    [Fact]
+    public async Task PayeeList_narrows_to_the_chosen_types_and_favourites_and_archives_after_confirming()
+    {
+        using var b = new Books();
+        await b.PayeeAsync("Kiosco");
+        var juan = new Payee { DisplayName = "Juan", Type = PayeeType.Person, IsFavorite = true };
+        await b.Uow.Payees.AddAsync(juan);
+        await b.Uow.Payees.AddAsync(new Payee { DisplayName = "Ana", Type = PayeeType.Person });
+        await b.Uow.SaveChangesAsync();
+        await using var ctx = Screens(b);
+        var dialogs = ctx.Render<MudDialogProvider>();
+        IRenderedComponent<IComponent> cut = ctx.Render<PayeeList>();
+        string[] Names() => cut.FindAll(".mud-list-item p").Select(p => p.TextContent.Trim()).Where(t => t != "").ToArray();
+
+        Assert.Equal(["Juan", "Ana", "Kiosco"], Names());
+        Chip(cut, "Persona (2)");
+        Assert.Equal(["Juan", "Ana"], Names());
+        Chip(cut, "Solo favoritos (1)");
+        Assert.Equal(["Juan"], Names());
+        await ArchiveAsync(cut, dialogs, "Juan");
+        Assert.False(juan.IsActive);
+        Assert.Empty(Names());
+        Assert.Contains(cut.FindAll(".mud-chip"), c => c.TextContent.Trim() == "Mostrar archivados (1)");
     }
 
     [Fact]
