@@ -39,6 +39,6 @@ public class TransactionListTests
 
         cut.WaitForAssertion(() => Assert.Equal(["Control", "Alimento", "Vacuna"], Rows()));
         cut.FindAll(".mud-chip").Single(c => c.TextContent.Trim() == "Futuras").Click();
-        Assert.Equal(["Alimento", "Vacuna"], Rows());
+        cut.WaitForAssertion(() => Assert.Equal(["Alimento", "Vacuna"], Rows()));
     }
 }
