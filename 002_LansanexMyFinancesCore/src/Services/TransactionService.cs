@@ -139,7 +139,7 @@ public class TransactionService
         var targets = (await _unitOfWork.Transactions.FindAsync(
                 t => t.InstallmentPlanId == planId && t.Id != source.Id))
             .Where(t => scope == InstallmentScope.All
-                        || (t.InstallmentNumber ?? 0) > (source.InstallmentNumber ?? 0))
+                        || scope == InstallmentScope.ThisAndFuture && (t.InstallmentNumber ?? 0) > (source.InstallmentNumber ?? 0))
             .ToList();
 
         int changed = 0;

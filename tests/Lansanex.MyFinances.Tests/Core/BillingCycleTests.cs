@@ -198,6 +198,8 @@ public class BillingCycleTests
         await b.Transactions.UpdateWithLinesAsync(installments[1].Id, installments[1].Date, installments[1].Description, null, null,
             [Line(card, 10m, EntryType.Debit, food.Id), Line(card, 20m, EntryType.Debit, home.Id)]);
         Assert.Equal(0, await b.Transactions.ApplyCategoriesToInstallmentsAsync(installments[1].Id, InstallmentScope.None));
+        Assert.Equal(0, await b.Transactions.ApplyCategoriesToInstallmentsAsync(installments[1].Id, InstallmentScope.ThisOnly));
+        Assert.Equal(food.Id, Assert.Single(await b.Uow.TransactionLines.FindAsync(l => l.TransactionId == installments[2].Id)).CategoryId);
         Assert.Equal(1, await b.Transactions.ApplyCategoriesToInstallmentsAsync(installments[1].Id, InstallmentScope.ThisAndFuture));
 
         var split = (await b.Uow.TransactionLines.FindAsync(l => l.TransactionId == installments[2].Id)).ToDictionary(l => l.CategoryId!.Value, l => l.Amount);
