@@ -234,7 +234,7 @@ public class PurchasePay : ComponentBase
                 // below follows the purchase currency's decimals.
                 form.AddAttribute(84, "Format", "N" + PaymentCurrencyDecimalPlaces.ToString());
                 form.AddAttribute(85, "Min", CurrencyFormatting.MinAmount(PaymentCurrencyDecimalPlaces));
-                form.AddAttribute(86, "HelpText", IsEdit ? null : "Por defecto: lo que falta pagar. Podés ajustar para pago parcial.");
+                form.AddAttribute(86, "HelperText", IsEdit ? null : "Por defecto: lo que falta pagar. Podés ajustar para pago parcial.");
                 form.CloseComponent();
 
                 if (NeedsExchangeRate)
@@ -243,7 +243,7 @@ public class PurchasePay : ComponentBase
                     form.AddAttribute(88, "Label", $"Equivalente en {PurchaseCurrencySymbol}");
                     form.AddAttribute(89, "Format", "N" + PurchaseCurrencyDecimalPlaces.ToString());
                     form.AddAttribute(90, "Min", CurrencyFormatting.MinAmount(PurchaseCurrencyDecimalPlaces));
-                    form.AddAttribute(91, "HelpText", "Convertido segun el tipo de cambio cargado. Podés ajustarlo.");
+                    form.AddAttribute(91, "HelperText", "Convertido segun el tipo de cambio cargado. Podés ajustarlo.");
                     form.AddAttribute(92, "Value", _purchaseCurrencyAmount);
                     form.AddAttribute(93, "ValueChanged", EventCallback.Factory.Create<decimal>(this, v => _purchaseCurrencyAmount = v));
                     form.CloseComponent();
@@ -364,7 +364,7 @@ public class PurchasePay : ComponentBase
                             // bound.
                             form.AddAttribute(155, "Max", 48);
                             form.AddAttribute(156, "Required", true);
-                            form.AddAttribute(157, "HelpText", "Para cantidades distintas a 1, 3, 6 o 12");
+                            form.AddAttribute(157, "HelperText", "Para cantidades distintas a 1, 3, 6 o 12");
                             form.AddAttribute(158, "Value", _installmentCount);
                             form.AddAttribute(159, "ValueChanged", EventCallback.Factory.Create<int>(this, v => _installmentCount = v));
                             form.CloseComponent();
