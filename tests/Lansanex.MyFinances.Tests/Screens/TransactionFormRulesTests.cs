@@ -1,7 +1,14 @@
 using System.Collections;
 using System.Reflection;
+using Bunit;
 using Lansanex.MyFinances.Core.Entities;
+using Lansanex.MyFinances.Core.Interfaces;
 using Lansanex.MyFinances.Maui.Pages.Transactions;
+using Lansanex.MyFinances.Maui.Services;
+using Lansanex.MyFinances.Tests.Core;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using MudBlazor.Services;
 
 namespace Lansanex.MyFinances.Tests.Screens;
 
@@ -91,5 +98,29 @@ public class TransactionFormRulesTests
         Set(form, "_accountId", other.Id);
         Assert.False((bool)allowed.Invoke(form, [child])!);
         Assert.True((bool)allowed.Invoke(form, [parent])!);
+    }
+
+    [Fact]
+    public async Task Deleting_an_expense_from_its_edit_page_takes_it_out_of_the_balance()
+    {
+        using var b = new Books();
+        var bank = await b.AccountAsync("Banco", Books.Ars, 2000m);
+        var tx = await b.ExpenseAsync(bank, new DateTime(2025, 3, 1), 300m);
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddSingleton<IUnitOfWork>(b.Uow);
+        ctx.Services.AddSingleton(b.Transactions);
+        ctx.Services.AddSingleton<IAuthService>(p => new AuthService(new ApiClient(new HttpClient()), p.GetRequiredService<IServiceScopeFactory>()));
+        ctx.Services.AddScoped<NavigationFlowService>();
+        var dialogs = ctx.Render<MudDialogProvider>();
+        ctx.Render<MudPopoverProvider>();
+        var cut = ctx.Render<TransactionForm>(p => p.Add(x => x.Id, tx.Id));
+
+        var done = cut.WaitForElement("button.mud-button-outlined-error").ClickAsync(new());
+        dialogs.WaitForElement(".mud-dialog");
+        await dialogs.FindAll("button").Last(x => x.TextContent.Trim() == "Borrar").ClickAsync(new());
+        await done.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(2000m, await b.BalanceAsync(bank));
     }
 }

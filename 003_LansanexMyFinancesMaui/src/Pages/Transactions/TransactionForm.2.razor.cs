@@ -230,6 +230,19 @@ public partial class TransactionForm
         catch (Exception ex) { _error = ex.Message; }
     }
 
+    private async Task DeleteAsync()
+    {
+        var ok = await DialogService.ShowMessageBoxAsync("Borrar movimiento", "¿Borrar este movimiento?", "Borrar", null, "Cancelar");
+        if (ok != true) return;
+        try
+        {
+            await TransactionService.DeleteAsync(Id!.Value);
+            _changes?.Dispose();
+            Flow.Done();
+        }
+        catch (Exception ex) { _error = ex.Message; }
+    }
+
     // Pregunta a cuáles cuotas hermanas aplicar un cambio de categoría.
     private async Task<InstallmentScope?> AskInstallmentScopeAsync()
     {

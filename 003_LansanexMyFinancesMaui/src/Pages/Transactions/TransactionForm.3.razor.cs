@@ -1,4 +1,5 @@
 using Lansanex.MyFinances.Core.Entities;
+using Lansanex.MyFinances.Core.Services;
 using Microsoft.AspNetCore.Components;
 using System.Globalization;
 
@@ -148,6 +149,8 @@ namespace Lansanex.MyFinances.Maui.Pages.Transactions
                 _date = tx.Date;
                 _description = tx.Description;
                 _notes = tx.Notes;
+                _deletable = tx.PurchaseId is null && tx.InstallmentPlanId is null
+                             && !(tx.BillingCycleId.HasValue && tx.Description == BillingCycleService.PaymentDescription);
                 _selectedPayee = tx.PayeeId.HasValue ? _payees.FirstOrDefault(p => p.Id == tx.PayeeId) : null;
 
                 if (tx.InstallmentPlanId.HasValue)

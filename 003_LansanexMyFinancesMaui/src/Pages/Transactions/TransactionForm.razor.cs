@@ -56,6 +56,11 @@ public partial class TransactionForm : ComponentBase
     private Guid? _transferCategoryId;
     private Payee _selectedPayee;
     private decimal? _splitAmountOverride;
+    /// <summary>
+    /// False for the rows another screen owns and deletes: a purchase's payment or installment and
+    /// a card statement payment (a paycheck's deposit opens its paycheck instead).
+    /// </summary>
+    private bool _deletable;
 
     private Account? AccountById(Guid? id) => id is null ? null : _accounts.FirstOrDefault(a => a.Id == id.Value);
 
