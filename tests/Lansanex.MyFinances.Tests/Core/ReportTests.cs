@@ -132,7 +132,7 @@ public class ReportTests
     public async Task Net_worth_runs_month_by_month_from_opening_balances_in_the_target_currency()
     {
         using var b = new Books();
-        await RateAsync(b, Usd, Ars, 1000m, new DateTime(2025, 1, 1));
+        await new ExchangeRateService(b.Uow, b.Db).SetRateAsync(Usd, Ars, 1000m);
         var bank = await b.AccountAsync("Banco", Ars, 1000m, openedOn: new DateTime(2026, 1, 5));
         var dollars = await b.AccountAsync("Dolares", Usd, 10m, openedOn: Mar.AddDays(2));
         var (card, _) = await b.CardAsync(Mar.AddDays(14));
