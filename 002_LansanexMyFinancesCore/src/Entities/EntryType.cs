@@ -1,13 +1,13 @@
 namespace Lansanex.MyFinances.Core.Entities;
 
 /// <summary>
-/// The names follow account-side bookkeeping, where a debit adds money to the account.
+/// The names follow account-side bookkeeping, where a credit adds money to the account.
 /// </summary>
 public enum EntryType
 {
-    /// <summary>Money flowing into an account (income, transfer in).</summary>
+    /// <summary>Money flowing out of an account (expense, transfer out).</summary>
     Debit,
 
-    /// <summary>Money flowing out of an account (expense, transfer out).</summary>
+    /// <summary>Money flowing into an account (income, transfer in).</summary>
     Credit
 }

@@ -44,9 +44,9 @@ public class InstallmentService
 
         // The rounding remainder goes to the first instalment, e.g. 100 over 3 with 2 decimals
         // gives a regular amount of 33.33 and a first of 33.34.
-        var regularAmount = Math.Round(totalAmount / numberOfInstallments, currency.DecimalPlaces);
-        // Rounding the regular amount up can leave the first instalment smaller, e.g. 10 over 6
-        // with 0 decimals gives 2, 2, 2, 2, 2 and a first of 0.
+        var regularAmount = Math.Round(totalAmount / numberOfInstallments, currency.DecimalPlaces, MidpointRounding.ToZero);
+        // The regular amount is rounded down, so the first instalment is never the smaller one,
+        // e.g. 10 over 6 with 0 decimals gives a first of 5 and 1, 1, 1, 1, 1.
         var firstAmount = totalAmount - (regularAmount * (numberOfInstallments - 1));
 
         var plan = new InstallmentPlan
@@ -159,8 +159,8 @@ public class InstallmentService
         }
 
         var planId = tx.InstallmentPlanId.Value;
-        // Soft-deleted instalments are included here, so All and ThisAndFuture may mark them
-        // deleted again.
+        // The global filter leaves soft-deleted instalments out, so All and ThisAndFuture don't
+        // mark them deleted again.
         var allInPlan = (await _unitOfWork.Transactions.FindAsync(t => t.InstallmentPlanId == planId))
             .OrderBy(t => t.InstallmentNumber ?? t.Date.DayOfYear)
             .ToList();

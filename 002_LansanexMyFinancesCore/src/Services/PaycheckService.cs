@@ -236,7 +236,7 @@ public class PaycheckService
     public async Task<Guid?> GetDefaultDepositCategoryIdAsync()
     {
         // Receipts are filtered in the query but sorted and limited in memory. Deleted receipts
-        // are not excluded here.
+        // are left out by the global filter.
         var recentReceipts = (await _unitOfWork.PaycheckReceipts.FindAsync(r => r.TransactionId != null))
             .OrderByDescending(r => r.Date).Take(5).ToList();
         foreach (var recent in recentReceipts)
@@ -291,8 +291,8 @@ public class PaycheckService
         if (receipt == null)
             return null;
 
-        // Children are loaded without an IsDeleted filter. After an update, this list includes
-        // both the soft-deleted old rows and their replacements.
+        // Children are loaded through the global IsDeleted filter. After an update, this list holds
+        // only the replacements, not the soft-deleted old rows.
         receipt.Items = (await _unitOfWork.PaycheckItems.FindAsync(i => i.PaycheckReceiptId == id)).ToList();
         receipt.Allocations = (await _unitOfWork.PaycheckAllocations.FindAsync(a => a.PaycheckReceiptId == id)).ToList();
         return receipt;
@@ -310,7 +310,7 @@ public class PaycheckService
         else
             source = await _unitOfWork.PaycheckReceipts.GetAllAsync();
         // When payeeId is null, every receipt is loaded and sorted in memory. Deleted receipts are
-        // not excluded.
+        // left out by the global filter.
         return source.OrderByDescending(r => r.Date).Take(count).ToList();
     }
 
@@ -325,8 +325,8 @@ public class PaycheckService
 
         var now = DateTime.UtcNow;
 
-        // Unlike UpdateAsync, this finds children without the IsDeleted filter, so children
-        // already soft-deleted get their DeletedAt moved to now.
+        // Like UpdateAsync, this finds children through the IsDeleted filter, so children
+        // already soft-deleted keep their DeletedAt.
         var items = await _unitOfWork.PaycheckItems.FindAsync(i => i.PaycheckReceiptId == id);
         foreach (var item in items)
         {
@@ -404,8 +404,8 @@ public class PaycheckService
 
         // Lineas de todos los candidatos en UNA sola query IN (en vez de N queries).
         var ids = candidates.Select(t => t.Id).ToHashSet();
-        // Lines are loaded without an IsDeleted filter, so deleted lines also count in the credit
-        // and transfer check.
+        // Lines are loaded through the global IsDeleted filter, so deleted lines don't count in the
+        // credit and transfer check.
         var linesAll = await _unitOfWork.TransactionLines.FindAsync(l => ids.Contains(l.TransactionId));
         var linesByTx = linesAll.GroupBy(l => l.TransactionId)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<TransactionLine>)g.ToList());

@@ -337,9 +337,9 @@ public class ReportService
             monthDelta[key] = monthDelta.GetValueOrDefault(key) + delta;
         }
 
-        // Running balance: sum of all deltas strictly before the window starts, plus each in-window month's own
+        // Running balance: sum of all deltas strictly before the window's first month, plus each in-window month's own
         // delta as we walk it.
-        var running = monthDelta.Where(kv => new DateTime(kv.Key.Year, kv.Key.Month, 1) < windowStart).Sum(kv => kv.Value);
+        var running = monthDelta.Where(kv => new DateTime(kv.Key.Year, kv.Key.Month, 1) < new DateTime(windowStart.Year, windowStart.Month, 1)).Sum(kv => kv.Value);
 
         var months = new List<MonthlyNetWorth>();
         // The cursor starts at the first day of windowStart's month, so a mid-month start still

@@ -22,7 +22,7 @@ public class TransactionService
     public async Task<IEnumerable<Transaction>> GetByAccountAsync(Guid accountId)
     {
         var lines = await _unitOfWork.TransactionLines.FindAsync(l => l.AccountId == accountId);
-        // The ids come from every line of the account, with no IsDeleted filter on the lines.
+        // The ids come from every line of the account that the global IsDeleted filter leaves.
         var txIds = lines.Select(l => l.TransactionId).Distinct().ToHashSet();
 
         var all = await _unitOfWork.Transactions.GetAllAsync();

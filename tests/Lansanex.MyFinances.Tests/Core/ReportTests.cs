@@ -140,8 +140,10 @@ public class ReportTests
         await b.MoveAsync(Feb.AddDays(4), "Cambio", Line(bank, 1000m, EntryType.Debit, SeedIds.CategoryTransferencia), Line(dollars, 1m, EntryType.Credit, SeedIds.CategoryTransferencia, Usd));
         await b.ExpenseAsync(card, Mar.AddDays(5), 200m);
 
-        var result = await b.Reports.GetNetWorthByMonthAsync(Feb, Apr.AddMonths(1), Ars,
-            await b.Reports.GetReportAccountIdsAsync(b.UserId, ReportAccountScope.Mine));
+        var mine = await b.Reports.GetReportAccountIdsAsync(b.UserId, ReportAccountScope.Mine);
+        var result = await b.Reports.GetNetWorthByMonthAsync(Feb, Apr.AddMonths(1), Ars, mine);
         Assert.Equal([(2, 1500m), (3, 11300m), (4, 11300m)], result.Months.Select(m => (m.Month, m.Balance)));
+        // A window starting mid-month counts its first month's movements once.
+        Assert.Equal(result.Months, (await b.Reports.GetNetWorthByMonthAsync(Feb.AddDays(14), Apr.AddMonths(1), Ars, mine)).Months);
     }
 }

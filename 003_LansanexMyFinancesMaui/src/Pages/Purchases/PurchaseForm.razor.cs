@@ -614,7 +614,7 @@ public class PurchaseForm : ComponentBase
                     // This is the per-installment amount shown, rounded to the purchase currency's
                     // decimal places. For example, 100.00 over 3 gives 33.33 each. Any remainder
                     // left by rounding does not appear in the preview.
-                    var instAmt = Math.Round(ItemsTotal / _installmentCount, PurchaseCurrencyDecimalPlaces);
+                    var instAmt = Math.Round(ItemsTotal / _installmentCount, PurchaseCurrencyDecimalPlaces, MidpointRounding.ToZero);
                     b.OpenComponent<MudAlert>(37);
                     b.AddComponentParameter(38, "Severity", Severity.Info);
                     b.AddComponentParameter(39, "Dense", true);

@@ -383,7 +383,7 @@ public class PurchasePay : ComponentBase
                                     // This is a preview only. Rounding each installment can make
                                     // the sum differ from the total, for example 100 / 3 = 33.33
                                     // and 3 × 33.33 = 99.99.
-                                    var instAmt = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces);
+                                    var instAmt = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces, MidpointRounding.ToZero);
                                     form.OpenComponent<MudAlert>(165);
                                     form.AddAttribute(166, "Severity", Severity.Info);
                                     form.AddAttribute(167, "Dense", true);
