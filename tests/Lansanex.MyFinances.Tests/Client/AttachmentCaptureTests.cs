@@ -1,13 +1,17 @@
+using Bunit;
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Services;
 using Lansanex.MyFinances.Infrastructure.Data;
 using Lansanex.MyFinances.Maui.Services.Attachments;
+using Lansanex.MyFinances.Maui.Shared.Attachments;
 using Lansanex.MyFinances.Tests.Api;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
 using SkiaSharp;
 
 namespace Lansanex.MyFinances.Tests.Client;
 
-/// <summary>Issue 9: AttachmentCaptureService and PurchaseAttachmentsEditor as PurchaseAttachments calls them.</summary>
+/// <summary>Issues 9 and 25: AttachmentCaptureService and PurchaseAttachmentsEditor as PurchaseAttachments calls them.</summary>
 [Collection(nameof(Device))]
 public sealed class AttachmentCaptureTests
 {
@@ -57,6 +61,49 @@ public sealed class AttachmentCaptureTests
             var again = await capture.PrepareAsync([new("ticket.png", Photo(3000, 1500))]);
             Assert.Equal(purchase.Id, again.Duplicate?.PurchaseId);
             Assert.True(File.Exists(AttachmentFileCache.ContentPath(device.TenantId, photo.Id)));
+        });
+    }
+
+    [Fact]
+    public async Task A_save_that_failed_on_the_second_new_attachment_stores_each_once_when_saved_again()
+    {
+        using var api = new ApiHost();
+        using var device = await Device.SignedIn(api);
+        await Capture(device, async (attachments, capture, uow) =>
+        {
+            var editor = new PurchaseAttachmentsEditor(attachments, capture, null!) { Deferred = true };
+            await editor.AddAsync(await editor.PrepareAsync([new("a.pdf", "%PDF a"u8.ToArray())]));
+            var second = await editor.PrepareAsync([new("b.pdf", "%PDF b"u8.ToArray())]);
+            await editor.AddAsync(second);
+            var purchase = await new PurchaseService(uow).CreateAsync(new() { Date = DateTime.Today, TotalAmount = 1m, Items = [new() { Description = "x", Amount = 1m }] });
+
+            // A folder where the second file's copy is written makes that write fail, as a full disk would.
+            var blocked = Directory.CreateDirectory(AttachmentFileCache.ContentPath(device.TenantId, second.Files[0].Id) + ".tmp");
+            await Assert.ThrowsAnyAsync<UnauthorizedAccessException>(() => editor.SaveAsync(purchase.Id));
+            blocked.Delete();
+            await editor.SaveAsync(purchase.Id);
+            Assert.Equal(["a.pdf", "b.pdf"], (await attachments.GetForPurchaseAsync(purchase.Id)).Select(a => a.Files.Single().FileName).Order());
+        });
+    }
+
+    [Fact]
+    public async Task Purchase_attachments_loaded_after_the_first_render_get_their_thumbnails()
+    {
+        using var api = new ApiHost();
+        using var device = await Device.SignedIn(api);
+        await Capture(device, async (attachments, capture, uow) =>
+        {
+            var purchase = await new PurchaseService(uow).CreateAsync(new() { Date = DateTime.Today, TotalAmount = 1m, Items = [new() { Description = "x", Amount = 1m }] });
+            await capture.SaveAsync(await capture.PrepareAsync([new("ticket.jpg", Photo(400, 300))]), purchase.Id);
+            await using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.Services.AddMudServices();
+            ctx.Services.AddSingleton(attachments).AddSingleton(capture).AddSingleton(device.Files).AddSingleton<AttachmentSourcePicker>();
+
+            // The purchase arrives after the first render, as when its load ends later.
+            var cut = ctx.Render<PurchaseAttachments>(p => p.Add(x => x.Deferred, true));
+            cut.Render(p => p.Add(x => x.PurchaseId, purchase.Id));
+            cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".att-thumb img")));
         });
     }
 

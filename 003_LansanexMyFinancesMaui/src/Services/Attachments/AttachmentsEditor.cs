@@ -110,6 +110,8 @@ public sealed class AttachmentsEditor
     public string Signature =>
         string.Join(';', _new.Select(n => n.Id)
             .Concat(_toLink.Select(a => a.Id).Where(id => !_initialLinks.Contains(id)))
+            // An initial link no longer pending was taken out in Create mode: that is a change.
+            .Concat(_initialLinks.Where(id => Deferred && _toLink.All(a => a.Id != id)))
             .Concat(_toUnlink)
             .Concat(_toDelete)
             .Concat(_filesToRemove));
@@ -316,30 +318,43 @@ public sealed class AttachmentsEditor
         if (Owner is not { } owner)
             throw new InvalidOperationException("Falta el dueno de los comprobantes.");
 
-        foreach (var fileId in _filesToRemove)
+        // Each step leaves its pending list as soon as it succeeds; if a step throws, only what
+        // is not done yet stays pending, Signature still marks the screen as unsaved, and saving
+        // again does not repeat what was already stored.
+        foreach (var fileId in _filesToRemove.ToList())
+        {
             await _attachments.RemoveFileAsync(fileId);
+            _filesToRemove.Remove(fileId);
+        }
 
-        foreach (var id in _toDelete)
+        foreach (var id in _toDelete.ToList())
+        {
             await _attachments.DeleteAsync(id);
+            _toDelete.Remove(id);
+        }
 
-        foreach (var id in _toUnlink)
+        foreach (var id in _toUnlink.ToList())
+        {
             await _attachments.UnlinkAsync(id);
+            _toUnlink.Remove(id);
+        }
 
-        foreach (var attachment in _toLink)
+        foreach (var attachment in _toLink.ToList())
+        {
             await _attachments.LinkAsync(attachment.Id, owner);
+            _toLink.Remove(attachment);
+        }
 
         // New receipts are saved last, after removals, deletions, unlinks and links, so each step
         // acts on records that already exist before anything is added.
-        foreach (var (_, prepared) in _new)
-            await _capture.SaveAsync(prepared, owner);
+        foreach (var pending in _new.ToList())
+        {
+            await _capture.SaveAsync(pending.Prepared, owner);
+            _new.Remove(pending);
+        }
 
-        // The pending lists are cleared only after every save step has finished; if a step throws,
-        // they all stay pending and Signature still marks the screen as unsaved.
-        _filesToRemove.Clear();
-        _toDelete.Clear();
-        _toUnlink.Clear();
-        _toLink.Clear();
-        _new.Clear();
+        // Initial links are saved now, so none of them counts as removed in Signature any more.
+        _initialLinks.Clear();
     }
 
     /// <summary>

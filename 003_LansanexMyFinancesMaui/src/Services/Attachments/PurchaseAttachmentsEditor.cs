@@ -228,34 +228,34 @@ public sealed class PurchaseAttachmentsEditor
     /// </summary>
     public async Task SaveAsync(Guid purchaseId)
     {
-        // File removals run first, then deletes, unlinks, links and new attachments. The sets are
-        // only cleared after every step succeeds, so an exception leaves all pending work in
-        // place.
-        foreach (var fileId in _filesToRemove)
+        // File removals run first, then deletes, unlinks, links and new attachments. Each step
+        // leaves its set as soon as it succeeds, so an exception leaves only the work not done yet
+        // in place, and saving again does not repeat what was already stored.
+        foreach (var fileId in _filesToRemove.ToList())
         {
             await _attachments.RemoveFileAsync(fileId);
+            _filesToRemove.Remove(fileId);
         }
-        foreach (var toDelete in _toDelete)
+        foreach (var toDelete in _toDelete.ToList())
         {
             await _attachments.DeleteAsync(toDelete);
+            _toDelete.Remove(toDelete);
         }
-        foreach (var unlink in _toUnlink)
+        foreach (var unlink in _toUnlink.ToList())
         {
             await _attachments.UnlinkAsync(unlink);
+            _toUnlink.Remove(unlink);
         }
-        foreach (var link in _toLink)
+        foreach (var link in _toLink.ToList())
         {
             await _attachments.LinkAsync(link.Id, purchaseId);
+            _toLink.Remove(link);
         }
-        foreach (var prepared in _new)
+        foreach (var prepared in _new.ToList())
         {
             await _capture.SaveAsync(prepared.File, purchaseId);
+            _new.Remove(prepared);
         }
-        _filesToRemove.Clear();
-        _toDelete.Clear();
-        _toUnlink.Clear();
-        _toLink.Clear();
-        _new.Clear();
     }
 
     /// <summary>Bytes de un archivo de la grilla, los de origen o desde la cache local.</summary>
