@@ -40,6 +40,8 @@ public class AttachmentsSection : ComponentBase
     private Guid _viewerKey = Guid.NewGuid();
     private Guid? _loadedOwnerId;
     private bool _loaded;
+    // Set when a load finishes; the render that follows loads that load's thumbnails.
+    private bool _thumbnailsPending;
 
     /// <summary>
     /// Reads the editor, so it is only valid after OnInitialized has run.
@@ -197,14 +199,18 @@ public class AttachmentsSection : ComponentBase
                 Open(0);
             }
         }
+
+        _thumbnailsPending = true;
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (firstRender)
+        if (_thumbnailsPending)
         {
-            // Thumbnails load after the first render, and each one reports back through
+            // Thumbnails load after the render that follows a finished load, also when the owner
+            // changed or the load ended after the first render, and each one reports back through
             // InvokeAsync to repaint from the renderer's context.
+            _thumbnailsPending = false;
             await LoadThumbnailsAsync();
         }
     }

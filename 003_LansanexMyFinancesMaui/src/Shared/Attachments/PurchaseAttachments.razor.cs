@@ -248,6 +248,8 @@ public class PurchaseAttachments : ComponentBase
 
     private bool _loaded;
     private Guid? _loadedPurchaseId;
+    // Set when a load finishes; the render that follows loads that load's thumbnails.
+    private bool _thumbnailsPending;
 
     protected override async Task OnParametersSetAsync()
     {
@@ -263,14 +265,16 @@ public class PurchaseAttachments : ComponentBase
         _loaded = true;
         _loadedPurchaseId = PurchaseId;
         await _editor.LoadAsync(PurchaseId);
+        _thumbnailsPending = true;
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Thumbnails load only after the first render, so the section shows before any preview
-        // work starts.
-        if (firstRender)
+        // Thumbnails load only after the render that follows a finished load, so the section shows
+        // before any preview work starts, and a load that ends after the first render gets them too.
+        if (_thumbnailsPending)
         {
+            _thumbnailsPending = false;
             await LoadThumbnailsAsync();
         }
     }
