@@ -25,10 +25,10 @@ public class MonthYearPickerDialog : ComponentBase
     private int _displayYear;
     private bool _showYearGrid;
     /// <summary>
-    /// Computed once when the type is first used. Every month after this one is disabled, but the
-    /// current month itself stays selectable.
+    /// Computed on each read, so a month boundary passed while the app runs is seen. Every month
+    /// after this one is disabled, but the current month itself stays selectable.
     /// </summary>
-    private static readonly DateTime CurrentMonthStart = new(DateTime.Today.Year, DateTime.Today.Month, 1);
+    private static DateTime CurrentMonthStart => new(DateTime.Today.Year, DateTime.Today.Month, 1);
     /// <summary>
     /// Rango de anos mostrado en el selector: 12 anos terminando en el actual, para que
     /// el boton de ano siga funcionando como navegacion temporal (no un catalogo fijo).

@@ -28,6 +28,8 @@ public class MonthlySummary : ComponentBase, IDisposable
     private int _currencyDecimalPlaces = 2;
 
     private DateTime _anchor;
+    // Bumped by each load, so a load overtaken by a newer one drops its result.
+    private int _loadVersion;
     private bool _isCurrentMonth;
     private int _accountsWithoutRate;
 
@@ -228,6 +230,7 @@ public class MonthlySummary : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
 
         var today = DateTime.Today;
@@ -256,6 +259,9 @@ public class MonthlySummary : ComponentBase, IDisposable
 
         var months = await ReportService.GetIncomeExpenseByMonthAsync(
             prevMonthStart, nextMonthStart, defaultCurrencyId, reportAccountIds);
+        // A newer load (another month or scope) started while this one awaited: its figures and
+        // the loading flag are left to it.
+        if (version != _loadVersion) return;
 
         // Accounts without an exchange rate to the default currency are left out of the totals.
         // Their count is only shown as a warning.

@@ -27,6 +27,8 @@ public class NetWorthEvolution : ComponentBase, IDisposable
     private static readonly int[] WindowPresets = [6, 12, 24];
     private bool _loading = true;
     private int _windowMonths = 12;
+    // Bumped by each load, so a load overtaken by a newer one drops its result.
+    private int _loadVersion;
     private string _currencySymbol = "$";
     private int _currencyDecimalPlaces = 2;
     private int _accountsWithoutRate;
@@ -169,6 +171,7 @@ public class NetWorthEvolution : ComponentBase, IDisposable
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         // The spinner only appears if the component renders during one of the awaits below.
         _loading = true;
         var today = DateTime.Today;
@@ -192,6 +195,9 @@ public class NetWorthEvolution : ComponentBase, IDisposable
         var userId = AuthService.UserId ?? Guid.Empty;
         var accountIds = await ReportService.GetReportAccountIdsAsync(userId, PeriodState.AccountScope);
         var result = await ReportService.GetNetWorthByMonthAsync(windowStart, windowEnd, targetCurrencyId, accountIds);
+        // A newer load (another window or scope) started while this one awaited: the fields and
+        // the loading flag are left to it.
+        if (version != _loadVersion) return;
 
         _accountsWithoutRate = result.AccountsWithoutRate;
         // The last month in the window is the current month, so its balance is shown as the

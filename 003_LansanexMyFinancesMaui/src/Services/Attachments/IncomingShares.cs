@@ -23,8 +23,8 @@ public static class IncomingShares
     private const string FolderName = "shared-incoming";
     private const string PartialSuffix = ".partial";
 
-    /// <summary>Length of the two-digit order prefix and its separator.</summary>
-    private const int OrderPrefixLength = 3;
+    /// <summary>Length of the three-digit order prefix and its separator.</summary>
+    private const int OrderPrefixLength = 4;
 
     /// <summary>
     /// Bumps each time a finished batch lands. The *number* of pending shares is not
@@ -80,7 +80,7 @@ public static class IncomingShares
             name = "archivo";
         }
 
-        return Path.Combine(batchDirectory, $"{index:D2}_{name}");
+        return Path.Combine(batchDirectory, $"{index:D3}_{name}");
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public static class IncomingShares
         }
 
         // Ordinal order over the timestamped names gives oldest first. Files inside a batch sort
-        // by their two-digit index prefix, so "00_a.pdf" comes before "01_a.pdf".
+        // by their three-digit index prefix, so "000_a.pdf" comes before "001_a.pdf".
         return Directory.GetDirectories(RootDirectory)
             .Where(d => !d.EndsWith(PartialSuffix, StringComparison.Ordinal))
             .Order(StringComparer.Ordinal)
