@@ -547,9 +547,10 @@ public class PaycheckForm : ComponentBase
                                 line.CloseComponent();
                             }
 
-                            // A single destination shows no amount field, since it is filled from
-                            // the net when saving.
-                            if (_allocations.Count > 1)
+                            // A single destination in the receipt currency shows no amount field,
+                            // since it is filled from the net when saving; one in another currency
+                            // needs its own amount.
+                            if (_allocations.Count > 1 || alloc.CurrencyId.HasValue && alloc.CurrencyId != _currencyId)
                             {
                                 line.OpenComponent<MudItem>(308);
                                 line.AddComponentParameter(309, "Style", "flex:1");
@@ -564,12 +565,15 @@ public class PaycheckForm : ComponentBase
                                 }));
                                 line.CloseComponent();
 
-                                line.OpenComponent<MudIconButton>(317);
-                                line.AddComponentParameter(318, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
-                                line.AddComponentParameter(319, "Size", MudBlazor.Size.Small);
-                                line.AddComponentParameter(320, "Color", MudBlazor.Color.Error);
-                                line.AddComponentParameter(321, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveAllocation(alloc)));
-                                line.CloseComponent();
+                                if (_allocations.Count > 1)
+                                {
+                                    line.OpenComponent<MudIconButton>(317);
+                                    line.AddComponentParameter(318, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                                    line.AddComponentParameter(319, "Size", MudBlazor.Size.Small);
+                                    line.AddComponentParameter(320, "Color", MudBlazor.Color.Error);
+                                    line.AddComponentParameter(321, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveAllocation(alloc)));
+                                    line.CloseComponent();
+                                }
                             }
                         }));
                         form.CloseComponent();
@@ -885,9 +889,12 @@ public class PaycheckForm : ComponentBase
         string.Join(";", _allocations.Where(a => a.AccountId is not null || a.Amount != 0)
             .Select(a => FormSnapshot.Of(a.AccountId, a.CurrencyId, a.Amount, a.SettledAmount))));
 
-    private void OnReceiptCurrencyChanged(Guid? currencyId)
+    private async Task OnReceiptCurrencyChanged(Guid? currencyId)
     {
         _currencyId = currencyId;
+        // Each destination's equivalent is recomputed against the new receipt currency.
+        foreach (var alloc in _allocations)
+            await RecalcAllocationSettledAsync(alloc);
         StateHasChanged();
     }
 

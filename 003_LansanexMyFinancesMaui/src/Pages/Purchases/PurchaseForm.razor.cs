@@ -468,10 +468,10 @@ public class PurchaseForm : ComponentBase
     {
         b.OpenComponent<MudNumericField<decimal>>(0);
         b.AddComponentParameter(1, "Value", row.Amount);
-        b.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<decimal>(this, v =>
+        b.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<decimal>(this, async v =>
         {
             row.Amount = v;
-            StateHasChanged();
+            await RecalculateAccountPaymentAmountAsync();
         }));
         b.AddComponentParameter(3, "Label", "Monto");
         b.AddComponentParameter(4, "Format", PurchaseAmountFormat);
@@ -819,6 +819,7 @@ public class PurchaseForm : ComponentBase
     {
         _items.Remove(row);
         if (_items.Count == 0) _items.Add(new PurchaseItemRow());
+        _ = RecalculateAccountPaymentAmountAsync();
     }
 
     /// <summary>
@@ -840,8 +841,8 @@ public class PurchaseForm : ComponentBase
     /// <summary>
     /// Switching the payment method resets the first-installment date to the purchase date and
     /// clears the manual override. It also preselects the first account of the matching kind.
-    /// Cash/debit picks any account that is not a credit card, without the transfers-only filter
-    /// the select applies.
+    /// Cash/debit picks an account that is not a credit card, with the transfers-only filter the
+    /// select applies.
     /// </summary>
     private void SetPayment(PaymentMethod m)
     {
@@ -852,7 +853,7 @@ public class PurchaseForm : ComponentBase
         var firstAccount = m switch
         {
             PaymentMethod.CreditCard => _accounts.FirstOrDefault(a => a.Type == AccountType.CreditCard)?.Id,
-            PaymentMethod.CashDebit => _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard)?.Id,
+            PaymentMethod.CashDebit => _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard && !a.TransfersOnlyWithParent)?.Id,
             _ => null
         };
         // The task is discarded, so the account's currencies load after this handler returns. The
@@ -873,7 +874,8 @@ public class PurchaseForm : ComponentBase
     /// <summary>
     /// Loads the currencies the chosen account can operate in and picks the payment currency. The
     /// purchase currency is used if the account supports it, otherwise the account's primary
-    /// currency, otherwise its first currency. A null account clears the list, which leaves the
+    /// currency, otherwise its first currency. Until the purchase currency is picked by hand, both
+    /// follow the account's primary currency. A null account clears the list, which leaves the
     /// payment currency null.
     /// </summary>
     private async Task OnPaymentAccountChanged(Guid? accountId)
@@ -888,7 +890,7 @@ public class PurchaseForm : ComponentBase
                               ?? _paymentAccountCurrencies.FirstOrDefault();
 
         // The payment currency is chosen against the purchase currency as it was before the
-        // mirroring step below.
+        // mirroring step below, which moves both together.
         _paymentCurrencyId = _currencyId.HasValue &&
                              _paymentAccountCurrencies.Any(ac => ac.CurrencyId == _currencyId.Value)
             ? _currencyId
@@ -896,7 +898,7 @@ public class PurchaseForm : ComponentBase
 
         // Mirror the purchase currency to the account only until the user picks it manually
         if (!_currencyOverridden && defaultCurrency is not null)
-            _currencyId = defaultCurrency.CurrencyId;
+            _currencyId = _paymentCurrencyId = defaultCurrency.CurrencyId;
 
         // This runs last, so the converted amount reflects the final pair of currencies.
         await RecalculateAccountPaymentAmountAsync();
