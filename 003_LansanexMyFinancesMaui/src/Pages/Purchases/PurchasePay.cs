@@ -485,7 +485,7 @@ public class PurchasePay : ComponentBase
         }
 
         // Por defecto: cobra el saldo pendiente de la compra.
-        var defaultAcc = _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard);
+        var defaultAcc = _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard && !a.TransfersOnlyWithParent);
         _paymentAccountId = defaultAcc?.Id;
         _paymentAccountCurrencies = defaultAcc is null
             ? [] : (await UnitOfWork.AccountCurrencies.FindAsync(ac => ac.AccountId == defaultAcc.Id)).ToList();
@@ -600,7 +600,7 @@ public class PurchasePay : ComponentBase
         // none. Save then stops at the account check.
         var targetId = m == PaymentMethod.CreditCard
             ? _accounts.FirstOrDefault(a => a.Type == AccountType.CreditCard)?.Id
-            : _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard)?.Id;
+            : _accounts.FirstOrDefault(a => a.Type != AccountType.CreditCard && !a.TransfersOnlyWithParent)?.Id;
         _ = OnPaymentAccountChanged(targetId);
     }
 
