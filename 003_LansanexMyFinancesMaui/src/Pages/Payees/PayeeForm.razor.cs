@@ -261,12 +261,22 @@ public class PayeeForm : ComponentBase
     }
 
     /// <summary>
-    /// Handler for "Crear nuevo": it skips validation and the name check because SaveAsync already
-    /// ran both before the warning appeared.
+    /// Handler for "Crear nuevo": the fields stay editable under the warning, so validation runs
+    /// again, and the name check lets through only the archived contact the warning named.
     /// </summary>
     private async Task ProceedAndSaveAsync()
     {
+        var shown = _archivedMatch;
         _archivedMatch = null;
+        _error = _model.Validate() ?? string.Empty;
+        if (_error.Length > 0) return;
+
+        var archived = await _model.FindSameNameAsync(UnitOfWork);
+        if (archived is not null && !archived.IsActive && archived.Id != shown?.Id)
+        {
+            _archivedMatch = archived;
+            return;
+        }
         await DoSaveAsync();
     }
 
