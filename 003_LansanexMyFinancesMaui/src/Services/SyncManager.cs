@@ -311,6 +311,8 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
             var skipped = await ApplyServerChangesAsync(db, body.Changes, tenantId, forcedIds, keepLocal, ct);
             if (skipped.Count > 0)
                 AppPreferences.Set(LastSkippedKey, $"{DateTime.Now:dd/MM/yyyy HH:mm} {string.Join("; ", skipped)}");
+            else
+                AppPreferences.Remove(LastSkippedKey);
 
             // The pull cursor is the server's clock, but the push cursor is the device's clock
             // minus the margin. They are stored apart because the two clocks need not agree.
@@ -426,6 +428,11 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
     /// </summary>
     public async Task ResetLocalDataAsync(CancellationToken ct = default)
     {
+        // Con el lock tomado ningun ciclo corre a la vez: uno en curso termina antes de borrar, y uno
+        // nuevo se descarta; el sync del final ya trae todo, sin cursores.
+        await _syncLock.WaitAsync(ct);
+        try
+        {
         using (var scope = _scopes.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -474,6 +481,8 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
         _lastSyncAt = null;
         _lastPushAt = null;
         SetState(SyncState.NeverSynced);
+        }
+        finally { _syncLock.Release(); }
 
         // Con _lastSyncAt en null el proximo sync trae todo desde el servidor.
         await TriggerSyncAsync(ct);
@@ -826,8 +835,13 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
             if (tenantChanged)
             {
                 // The reset triggers a sync itself when it finishes. Triggering here as well would
-                // race the deletes.
-                _ = ResetLocalDataAsync(); // El propio método dispara el TriggerSyncAsync al terminar
+                // race the deletes. A failed reset triggers none: its error is recorded as a sync's.
+                _ = ResetLocalDataAsync() // El propio método dispara el TriggerSyncAsync al terminar
+                    .ContinueWith(t =>
+                    {
+                        RecordError(Describe(t.Exception!.InnerException!));
+                        SetState(SyncState.NetworkError);
+                    }, TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {
@@ -836,9 +850,9 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
         }
         else
         {
-            // Logout: se olvidan el tenant y los cursores de sync.
-            _lastKnownTenantId = null;
-            // Logout forgets only the cursors and the tenant. Local rows stay, and the next login
+            // Logout: se olvidan los cursores de sync. El tenant se recuerda, asi un login a otro tenant
+            // borra la data local (ver arriba).
+            // Logout forgets only the cursors. Local rows stay, and the next login to the same tenant
             // sends everything again because the cursor is null.
             AppPreferences.Remove(LastSyncAtKey);
             AppPreferences.Remove(LastPushAtKey);

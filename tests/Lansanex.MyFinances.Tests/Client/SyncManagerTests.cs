@@ -91,4 +91,38 @@ public sealed class SyncManagerTests : IDisposable
         Assert.True(await device.Db(db => db.Categories.AnyAsync(c => c.TenantId == device.TenantId && !c.IsSystem)));
         Assert.True(await device.Db(db => db.Currencies.AnyAsync(c => c.Id == SeedIds.CurrencyArs)), "system rows stay");
     }
+
+    [Fact]
+    public async Task A_login_to_another_space_after_a_logout_wipes_the_rows_of_the_one_before()
+    {
+        using var device = await Device.SignedIn(_api);
+        var payee = Guid.NewGuid();
+        await device.Save(new Payee { Id = payee, DisplayName = "Kiosco" });
+        Assert.True(await device.Sync.FlushPendingChangesAsync());
+        await device.Auth.LogoutAsync();
+        var synced = new TaskCompletionSource();
+        device.Sync.StateChanged += (_, state) => { if (state == SyncState.Synced) synced.TrySetResult(); };
+
+        await device.Auth.ApplyAuthResponseAsync(await _api.NewSpace("Trabajo"));
+        await synced.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Null(await NameOf(device, payee));
+    }
+
+    [Fact]
+    public async Task A_reset_asked_for_during_a_cycle_waits_for_it_and_then_pulls_everything_again()
+    {
+        using var device = await Device.SignedIn(_api);
+        Assert.True(await device.Sync.FlushPendingChangesAsync());
+        var session = await _api.Call<AuthResponse>(HttpMethod.Post, "api/auth/switch-tenant", await OtherDevice(), new SwitchTenantRequest(device.TenantId));
+        // The server refuses this access token, so the cycle it starts refreshes it mid-way (the second notice): the reset comes then.
+        var (notices, reset) = (0, new TaskCompletionSource<Task>());
+        device.Auth.AuthStateChanged += (_, _) => { if (++notices == 2) reset.SetResult(device.Sync.ResetLocalDataAsync()); };
+
+        await device.Auth.ApplyAuthResponseAsync(session with { AccessToken = session.AccessToken + "x" });
+        await await reset.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(await device.Sync.FlushPendingChangesAsync());
+
+        Assert.True(await device.Db(db => db.Categories.AnyAsync(c => !c.IsSystem)), "the space's rows came back");
+    }
 }
