@@ -142,11 +142,18 @@ public sealed class AuthService : IAuthService, ITenantContext
                 var body = await response.Content.ReadFromJsonAsync<AuthResponse>(ct);
                 // An empty body returns false without logging out, leaving stored tokens in place.
                 if (body is null) return false;
+                // A logout (or a new session) while the request was in flight wins: the answer is dropped.
+                if (await Task.Run(() => AppSecureStorage.GetAsync(RefreshTokenKey)) != refreshToken) return false;
                 await PersistAsync(body);
                 NotifyAuthChanged();
                 return true;
             }
             catch (HttpRequestException)
+            {
+                return false;
+            }
+            // The HttpClient timeout is a network error too; a cancellation asked for with ct still propagates.
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
             {
                 return false;
             }

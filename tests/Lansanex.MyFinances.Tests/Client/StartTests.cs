@@ -46,6 +46,17 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refresh_that_times_out_fails_and_keeps_the_session()
+    {
+        using var device = await Device.SignedIn(_api);
+        var auth = new AuthService(new ApiClient(new HttpClient(new Unanswered())
+            { BaseAddress = _api.Client.BaseAddress, Timeout = TimeSpan.FromMilliseconds(200) }), null!);
+
+        Assert.False(await auth.RefreshTokenAsync());
+        Assert.True(await auth.HasStoredSessionAsync());
+    }
+
+    [Fact]
     public async Task Forgot_password_posted_as_the_page_does_mails_only_a_known_address()
     {
         var api = new ApiClient(_api.Client);
@@ -81,6 +92,16 @@ public sealed class StartTests : IDisposable
 
         Assert.NotEmpty(injected);
         Assert.All(injected, type => Assert.NotNull(scope.ServiceProvider.GetService(type)));
+    }
+
+    /// <summary>A server that never answers.</summary>
+    private sealed class Unanswered : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new OperationCanceledException(ct);
+        }
     }
 
     private sealed class Navigation : NavigationManager
