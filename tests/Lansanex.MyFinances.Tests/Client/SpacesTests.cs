@@ -1,8 +1,13 @@
+using System.Net;
 using System.Net.Http.Json;
+using Bunit;
 using Lansanex.MyFinances.Core.Contracts;
 using Lansanex.MyFinances.Core.Entities;
+using Lansanex.MyFinances.Maui.Pages.Auth;
 using Lansanex.MyFinances.Maui.Services;
 using Lansanex.MyFinances.Tests.Api;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
 using static Lansanex.MyFinances.Tests.Api.ApiHost;
 
 namespace Lansanex.MyFinances.Tests.Client;
@@ -108,5 +113,30 @@ public sealed class SpacesTests
         Assert.Equal("La invitación no existe o ya no es válida.", joined.Error);
         Assert.Null(bruno.Auth.TenantId);
         Assert.Equal(TenantInvitationStatus.Revoked, Assert.Single(await anaSpaces.GetInvitationsAsync(ana.TenantId)).Status);
+    }
+
+    [Fact]
+    public async Task NoSpacePage_keeps_its_options_when_the_invitation_lookup_fails()
+    {
+        // A stored session whose access token is due, so the lookup refreshes first; the API address answers with a web page.
+        await AppSecureStorage.SetAsync("auth.accessToken", "vencido");
+        await AppSecureStorage.SetAsync("auth.refreshToken", "r");
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddSingleton<IAuthService>(new AuthService(new ApiClient(new HttpClient(new WebPage())
+            { BaseAddress = new Uri("http://127.0.0.1/") }), null!));
+
+        var page = ctx.Render<NoSpacePage>();
+
+        var crashed = ctx.Renderer.UnhandledException;
+        Assert.NotSame(crashed, await Task.WhenAny(crashed, Task.Delay(TimeSpan.FromSeconds(2))));
+        Assert.Contains("Cerrar sesion", page.Markup);
+    }
+
+    private sealed class WebPage : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("<html>Portal</html>") });
     }
 }

@@ -145,7 +145,7 @@ public class DeletedSpacesPage : ComponentBase
                 row.AddComponentParameter(17, "Color", Color.Primary);
                 row.AddComponentParameter(18, "Size", Size.Small);
                 // Only the row being reactivated is disabled. Buttons for other spaces stay
-                // clickable during the request.
+                // clickable during the request, but ReactivateAsync ignores their clicks until it ends.
                 row.AddComponentParameter(19, "Disabled", _reactivatingId == space.TenantId);
                 row.AddComponentParameter(20, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ReactivateAsync(space)));
                 row.AddComponentParameter(21, "Style", "flex-shrink:0;");
@@ -231,7 +231,8 @@ public class DeletedSpacesPage : ComponentBase
     {
         // Marking the row before the await and forcing a render disables its button and shows the
         // spinner while the request runs, so a second click on the same space cannot start another
-        // reactivation.
+        // reactivation. A click on another space while one is in flight does nothing.
+        if (_reactivatingId.HasValue) return;
         _reactivatingId = space.TenantId;
         StateHasChanged();
 

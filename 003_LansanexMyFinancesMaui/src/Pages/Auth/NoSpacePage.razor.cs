@@ -347,10 +347,14 @@ public class NoSpacePage : ComponentBase
         if (AuthService.TenantId.HasValue) { Nav.NavigateTo("/", replace: true); return; }
         // If this call throws, the list keeps its initial empty value and only the create, join
         // and sign-out options are shown.
-        var invData = await AuthService.GetMyInvitationsAsync();
-        // The result is copied into a mutable list because failed acceptances remove entries from
-        // it later. An empty result renders no invitation cards at all.
-        _pendingInvitations = invData.ToList();
+        try
+        {
+            var invData = await AuthService.GetMyInvitationsAsync();
+            // The result is copied into a mutable list because failed acceptances remove entries from
+            // it later. An empty result renders no invitation cards at all.
+            _pendingInvitations = invData.ToList();
+        }
+        catch { }
     }
 
     private async Task AcceptInvitationAsync(PendingInvitationDto inv)
