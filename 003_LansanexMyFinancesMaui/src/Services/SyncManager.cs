@@ -433,54 +433,54 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
         await _syncLock.WaitAsync(ct);
         try
         {
-        using (var scope = _scopes.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-
-            // Orden hoja -> raiz para no violar los FKs Restrict (AppDbContext usa Restrict en todas las relaciones).
-            await db.TransactionLines.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.Transactions.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.PaycheckAllocations.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.PaycheckItems.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.PaycheckReceipts.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.AttachmentFiles.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.Attachments.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.PurchaseItems.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.Purchases.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.InstallmentPlans.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.BillingCycles.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.PayeeAliases.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.Payees.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.AccountPermissions.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.AccountIdentifiers.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.AccountCurrencies.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-            await db.FixedTermDeposits.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-
-            // Las raices se referencian entre si: se desactivan los FKs de SQLite mientras se borran.
-            await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF", ct);
-            try
+            using (var scope = _scopes.CreateScope())
             {
-                await db.Accounts.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-                await db.ExchangeRates.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
-                // System currencies, institutions and categories are kept because they are not
-                // part of any tenant's data.
-                await db.Currencies.IgnoreQueryFilters().Where(c => !c.IsSystem).ExecuteDeleteAsync(ct);
-                await db.Institutions.IgnoreQueryFilters().Where(i => !i.IsSystem).ExecuteDeleteAsync(ct);
-                await db.Categories.IgnoreQueryFilters().Where(c => !c.IsSystem).ExecuteDeleteAsync(ct);
-            }
-            finally
-            {
-                await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = ON", ct);
-            }
-        }
+                var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
 
-        // The cursors are cleared only after the deletes. If a delete throws, the old cursors stay
-        // and no full pull starts over partial data.
-        AppPreferences.Remove(LastSyncAtKey);
-        AppPreferences.Remove(LastPushAtKey);
-        _lastSyncAt = null;
-        _lastPushAt = null;
-        SetState(SyncState.NeverSynced);
+                // Orden hoja -> raiz para no violar los FKs Restrict (AppDbContext usa Restrict en todas las relaciones).
+                await db.TransactionLines.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.Transactions.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.PaycheckAllocations.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.PaycheckItems.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.PaycheckReceipts.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.AttachmentFiles.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.Attachments.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.PurchaseItems.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.Purchases.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.InstallmentPlans.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.BillingCycles.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.PayeeAliases.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.Payees.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.AccountPermissions.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.AccountIdentifiers.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.AccountCurrencies.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                await db.FixedTermDeposits.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+
+                // Las raices se referencian entre si: se desactivan los FKs de SQLite mientras se borran.
+                await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF", ct);
+                try
+                {
+                    await db.Accounts.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                    await db.ExchangeRates.IgnoreQueryFilters().ExecuteDeleteAsync(ct);
+                    // System currencies, institutions and categories are kept because they are not
+                    // part of any tenant's data.
+                    await db.Currencies.IgnoreQueryFilters().Where(c => !c.IsSystem).ExecuteDeleteAsync(ct);
+                    await db.Institutions.IgnoreQueryFilters().Where(i => !i.IsSystem).ExecuteDeleteAsync(ct);
+                    await db.Categories.IgnoreQueryFilters().Where(c => !c.IsSystem).ExecuteDeleteAsync(ct);
+                }
+                finally
+                {
+                    await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = ON", ct);
+                }
+            }
+
+            // The cursors are cleared only after the deletes. If a delete throws, the old cursors stay
+            // and no full pull starts over partial data.
+            AppPreferences.Remove(LastSyncAtKey);
+            AppPreferences.Remove(LastPushAtKey);
+            _lastSyncAt = null;
+            _lastPushAt = null;
+            SetState(SyncState.NeverSynced);
         }
         finally { _syncLock.Release(); }
 
