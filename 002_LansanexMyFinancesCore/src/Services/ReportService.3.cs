@@ -339,12 +339,13 @@ public class ReportService
 
         // Running balance: sum of all deltas strictly before the window's first month, plus each in-window month's own
         // delta as we walk it.
-        var running = monthDelta.Where(kv => new DateTime(kv.Key.Year, kv.Key.Month, 1) < new DateTime(windowStart.Year, windowStart.Month, 1)).Sum(kv => kv.Value);
+        var firstMonth = new DateTime(windowStart.Year, windowStart.Month, 1);
+        var running = monthDelta.Where(kv => new DateTime(kv.Key.Year, kv.Key.Month, 1) < firstMonth).Sum(kv => kv.Value);
 
         var months = new List<MonthlyNetWorth>();
         // The cursor starts at the first day of windowStart's month, so a mid-month start still
         // emits that whole month. Months with no delta repeat the previous running value.
-        for (var cursor = new DateTime(windowStart.Year, windowStart.Month, 1); cursor < windowEndExclusive; cursor = cursor.AddMonths(1))
+        for (var cursor = firstMonth; cursor < windowEndExclusive; cursor = cursor.AddMonths(1))
         {
             running += monthDelta.GetValueOrDefault((cursor.Year, cursor.Month), 0m);
             months.Add(new MonthlyNetWorth(cursor.Year, cursor.Month, running));
