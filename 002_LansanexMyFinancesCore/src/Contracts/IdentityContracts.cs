@@ -10,9 +10,9 @@ public sealed record RefreshRequest(string RefreshToken);
 /// <summary>
 /// Asks to make the given tenant the active one for the session.
 /// </summary>
-public sealed record SwitchTenantRequest(System.Guid TenantId);
+public sealed record SwitchTenantRequest(Guid TenantId);
 
 /// <summary>
 /// One tenant the user belongs to, with the role they hold in that tenant.
 /// </summary>
-public sealed record MembershipInfo(System.Guid TenantId, string TenantName, TenantRole Role);
+public sealed record MembershipInfo(Guid TenantId, string TenantName, TenantRole Role);

@@ -43,7 +43,7 @@ public static class TagList
 
     public static IReadOnlyList<string> Collect(IEnumerable<string?> tagFields)
     {
-        var comparer = System.StringComparer.Create(CultureInfo.InvariantCulture, TagOptions);
+        var comparer = StringComparer.Create(CultureInfo.InvariantCulture, TagOptions);
         // Output is sorted ignoring case and accents, after keeping each tag's first spelling.
         return tagFields
             .SelectMany(Parse)
