@@ -201,7 +201,7 @@ public class AttachmentService
         }
 
         // From 1 to 10 files per attachment; an empty list is rejected above.
-        if (files.Count > 10)
+        if (files.Count > AttachmentRules.MaxFilesPerAttachment)
         {
             throw new InvalidOperationException(
                 "Un comprobante admite hasta 10 archivos.");
@@ -216,7 +216,7 @@ public class AttachmentService
             }
 
             // 10 MB means 10 × 1024 × 1024 = 10,485,760 bytes; exactly that size passes.
-            if (f.SizeBytes > 10L * 1024 * 1024)
+            if (f.SizeBytes > AttachmentRules.MaxFileBytes)
             {
                 throw new InvalidOperationException(
                     $"\"{f.FileName}\" supera los 10 MB.");

@@ -116,7 +116,7 @@ public class ReportService
     /// cycle-less payment is not recognised.
     /// </summary>
     private static bool IsCardStatementPayment(Transaction t)
-        => t.BillingCycleId is not null && t.Description == "Pago de resumen";
+        => t.BillingCycleId is not null && t.Description == BillingCycleService.PaymentDescription;
 
     private async Task<CategoryExpenseResult> GetByCategoryAsync(
         DateTime from, DateTime toExclusive, Guid targetCurrencyId,
