@@ -266,8 +266,7 @@ public class PaycheckService
         {
             var lines = await _unitOfWork.TransactionLines.FindAsync(
                 l => l.TransactionId == txId && !l.IsDeleted && l.CategoryId != null);
-            var existing = lines.Select(l => (Guid?)l.CategoryId).FirstOrDefault();
-            return existing;
+            return lines.Select(l => l.CategoryId).FirstOrDefault();
         }
         return null;
     }

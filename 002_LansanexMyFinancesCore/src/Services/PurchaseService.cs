@@ -66,7 +66,7 @@ public class PurchaseService
     {
         // When excludePurchaseId is null, the comparison is true for every purchase, so nothing is
         // excluded.
-        var purchases = (await _unitOfWork.Purchases.FindAsync(p => p.PayeeId == payeeId && p.Id != excludePurchaseId));
+        var purchases = await _unitOfWork.Purchases.FindAsync(p => p.PayeeId == payeeId && p.Id != excludePurchaseId);
         var ordered = ListingOrder.OrderForListing(purchases, p => p.Date, p => p.CreatedAt).ToList();
 
         if (ordered.Count == 0)

@@ -167,9 +167,9 @@ public class ReportService
 
     private async Task<HashSet<Guid>> GetCompensatedCategoryIdsAsync()
     {
-        var ids = (await _uow.Categories.FindAsync(c => c.CompensatesInReports))
-            .Select(c => c.Id);
-        return ids.ToHashSet();
+        return (await _uow.Categories.FindAsync(c => c.CompensatesInReports))
+            .Select(c => c.Id)
+            .ToHashSet();
     }
 
     private async Task<(List<CategoryAttribution> Attributions, int SkippedAccounts)> AttributeWithCompensationAsync(
@@ -199,20 +199,19 @@ public class ReportService
         // Tarjeta-as-asset: un "Pago de resumen" (par débito bancario + crédito de tarjeta con el mismo monto)
         // mueve plata entre cuentas en vez de registrar gasto/ingreso real, así que se excluye de los reportes por
         // categoría.
-        var txResult = await _uow.Transactions.FindAsync(t => t.Date >= from && t.Date < toExclusive);
         // Statement payments are removed before any line lookups, so neither side of the pair
         // reaches any category report.
-        var txList = txResult.Where(t => !IsCardStatementPayment(t)).ToList();
+        var txList = (await _uow.Transactions.FindAsync(t => t.Date >= from && t.Date < toExclusive))
+            .Where(t => !IsCardStatementPayment(t)).ToList();
         var transactions = txList.ToDictionary(t => t.Id, t => t.Date);
         var txPurchaseId = txList.ToDictionary(t => t.Id, t => t.PurchaseId);
         var txIds = transactions.Keys.ToHashSet();
 
         // Filter by EntryType at the query layer. Skip transfer lines (Transferencia category) so moving
         // money between accounts doesn't read as either income or an expense.
-        var lineResult = await _uow.TransactionLines.FindAsync(l =>
+        var lines = (await _uow.TransactionLines.FindAsync(l =>
             txIds.Contains(l.TransactionId) && l.EntryType == entryType &&
-            l.CategoryId != SeedIds.CategoryTransferencia);
-        var lines = lineResult.ToList();
+            l.CategoryId != SeedIds.CategoryTransferencia)).ToList();
         // A null filter means every account is included.
         if (allowedAccountIds is not null)
             lines = lines.Where(l => allowedAccountIds.Contains(l.AccountId)).ToList();
@@ -310,7 +309,7 @@ public class ReportService
 
         // Opening balances count as a delta in the month of their opening date. Balances opened
         // before the window feed the starting running total.
-        foreach (var ac in (await _uow.AccountCurrencies.FindAsync(ac => accountIds.Contains(ac.AccountId))))
+        foreach (var ac in await _uow.AccountCurrencies.FindAsync(ac => accountIds.Contains(ac.AccountId)))
         {
             var rate = await GetRate(ac.CurrencyId, ac.OpeningBalanceDate);
             if (rate is null) { skippedAccounts.Add(ac.AccountId); continue; }
@@ -320,12 +319,11 @@ public class ReportService
 
         // There is no lower date bound, because history before the window is needed for the
         // opening running balance.
-        var txResult = await _uow.Transactions.FindAsync(t => t.Date < windowEndExclusive);
-        var txList = txResult.ToList();
-        var transactions = txList.ToDictionary(t => t.Id, t => t.Date);
+        var transactions = (await _uow.Transactions.FindAsync(t => t.Date < windowEndExclusive))
+            .ToDictionary(t => t.Id, t => t.Date);
         var txIds = transactions.Keys.ToHashSet();
-        var lineResult = await _uow.TransactionLines.FindAsync(l => txIds.Contains(l.TransactionId));
-        foreach (var line in lineResult.Where(l => accountIds.Contains(l.AccountId)))
+        var lines = await _uow.TransactionLines.FindAsync(l => txIds.Contains(l.TransactionId));
+        foreach (var line in lines.Where(l => accountIds.Contains(l.AccountId)))
         {
             var date = transactions[line.TransactionId];
             var rate = await GetRate(line.CurrencyId, date);

@@ -260,7 +260,7 @@ public class TransactionService
         var missing = lines.FirstOrDefault(l => !enabledPairs.Contains((l.AccountId, l.CurrencyId)));
         if (missing is not null)
             throw new InvalidOperationException(
-                $"La cuenta no tiene habilitada la moneda de una de las lineas.");
+                "La cuenta no tiene habilitada la moneda de una de las lineas.");
 
         // An account may not hold both Debit and Credit in the same currency within one
         // transaction. Different currencies on the same account are allowed.
