@@ -361,9 +361,9 @@ public class BillingCycleService
     private async Task EnsureSourcesCanPayAsync(IReadOnlyList<PaymentSource> sources)
     {
         // Each account is checked once. A source account that cannot be found passes this check.
-        foreach (var source in sources.Select(s => s.AccountId).Distinct())
+        foreach (var accountId in sources.Select(s => s.AccountId).Distinct())
         {
-            var account = await _unitOfWork.Accounts.GetByIdAsync(source);
+            var account = await _unitOfWork.Accounts.GetByIdAsync(accountId);
             if (account is not null && account.TransfersOnlyWithParent)
                 throw new InvalidOperationException(
                     $"{account.Name} solo transfiere con su cuenta principal: no se puede pagar desde ahi.");
@@ -679,15 +679,15 @@ public class BillingCycleService
         var revertablePaid = list.Where(c => c.Status == BillingCycleStatus.Paid)
             .MaxBy(c => c.ClosingDate)?.Id;
 
-        var open = cycle.Status is BillingCycleStatus.Open;
+        var isOpen = cycle.Status is BillingCycleStatus.Open;
         // The Pay action is offered for Closed statements, and Close and Delete for Open ones.
-        var close = cycle.Status is BillingCycleStatus.Closed;
-        var pay = cycle.Status is BillingCycleStatus.Paid;
-        var undoClose = close && cycle.Id == revertableClosed && !hasPayments;
+        var isClosed = cycle.Status is BillingCycleStatus.Closed;
+        var isPaid = cycle.Status is BillingCycleStatus.Paid;
+        var undoClose = isClosed && cycle.Id == revertableClosed && !hasPayments;
         // && binds tighter than ||. UndoPay is allowed for the latest Paid statement, or for any
         // Closed statement that already has payments.
-        var undoPay = pay && cycle.Id == revertablePaid || (close && hasPayments);
-        return new CycleActions(open, open, close, undoClose, undoPay);
+        var undoPay = isPaid && cycle.Id == revertablePaid || (isClosed && hasPayments);
+        return new CycleActions(isOpen, isOpen, isClosed, undoClose, undoPay);
     }
 
     /// <summary>
@@ -821,8 +821,8 @@ public class BillingCycleService
         {
             // A Credit increases the balance and a Debit decreases it. Debt shows as a negative
             // value per currency, for example 0 base with a 500 debit gives -500.
-            var sign = l.EntryType == EntryType.Credit ? l.Amount : -l.Amount;
-            debt[l.CurrencyId] = debt.GetValueOrDefault(l.CurrencyId) + sign;
+            var signedAmount = l.EntryType == EntryType.Credit ? l.Amount : -l.Amount;
+            debt[l.CurrencyId] = debt.GetValueOrDefault(l.CurrencyId) + signedAmount;
         }
         return debt;
     }

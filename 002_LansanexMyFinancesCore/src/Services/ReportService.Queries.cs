@@ -203,9 +203,9 @@ public class ReportService
         // reaches any category report.
         var txList = (await _uow.Transactions.FindAsync(t => t.Date >= from && t.Date < toExclusive))
             .Where(t => !IsCardStatementPayment(t)).ToList();
-        var transactions = txList.ToDictionary(t => t.Id, t => t.Date);
+        var txDates = txList.ToDictionary(t => t.Id, t => t.Date);
         var txPurchaseId = txList.ToDictionary(t => t.Id, t => t.PurchaseId);
-        var txIds = transactions.Keys.ToHashSet();
+        var txIds = txDates.Keys.ToHashSet();
 
         // Filter by EntryType at the query layer. Skip transfer lines (Transferencia category) so moving
         // money between accounts doesn't read as either income or an expense.
@@ -237,16 +237,16 @@ public class ReportService
         {
             // This lookup always succeeds because lines were fetched only for ids in this
             // dictionary.
-            var date = transactions[line.TransactionId];
-            var budgetAmount = decimal.One;
+            var date = txDates[line.TransactionId];
+            var rateToTarget = decimal.One;
             if (line.CurrencyId != targetCurrencyId)
             {
                 var rate = await _rates.GetRateAsync(line.CurrencyId, targetCurrencyId, date)
                            ?? await _rates.GetRateAsync(line.CurrencyId, targetCurrencyId);
                 if (rate is null) { skippedAccounts.Add(line.AccountId); continue; }
-                budgetAmount = rate.Value;
+                rateToTarget = rate.Value;
             }
-            var amount = line.Amount * budgetAmount;
+            var amount = line.Amount * rateToTarget;
 
             // Uncategorized purchase line: split across the purchase items' categories in proportion
             // to each item's share of the purchase total.
@@ -319,13 +319,13 @@ public class ReportService
 
         // There is no lower date bound, because history before the window is needed for the
         // opening running balance.
-        var transactions = (await _uow.Transactions.FindAsync(t => t.Date < windowEndExclusive))
+        var txDates = (await _uow.Transactions.FindAsync(t => t.Date < windowEndExclusive))
             .ToDictionary(t => t.Id, t => t.Date);
-        var txIds = transactions.Keys.ToHashSet();
+        var txIds = txDates.Keys.ToHashSet();
         var lines = await _uow.TransactionLines.FindAsync(l => txIds.Contains(l.TransactionId));
         foreach (var line in lines.Where(l => accountIds.Contains(l.AccountId)))
         {
-            var date = transactions[line.TransactionId];
+            var date = txDates[line.TransactionId];
             var rate = await GetRate(line.CurrencyId, date);
             if (rate is null) { skippedAccounts.Add(line.AccountId); continue; }
             var key = (date.Year, date.Month);
