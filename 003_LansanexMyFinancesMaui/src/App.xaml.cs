@@ -1,22 +1,24 @@
+using Lansanex.MyFinances.Maui.Services;
+
 namespace Lansanex.MyFinances.Maui
 {
-    public partial class App : global::Microsoft.Maui.Controls.Application
+    public partial class App : Application
     {
         /// <summary>
         /// Foreground and background changes for the window are forwarded to this sync manager,
         /// which the app receives through its constructor.
         /// </summary>
-        private readonly global::Lansanex.MyFinances.Maui.Services.ISyncManager _syncManager;
+        private readonly ISyncManager _syncManager;
 
-        public App(global::Lansanex.MyFinances.Maui.Services.ISyncManager syncManager)
+        public App(ISyncManager syncManager)
         {
             InitializeComponent();
             _syncManager = syncManager;
         }
 
-        protected override global::Microsoft.Maui.Controls.Window CreateWindow(global::Microsoft.Maui.IActivationState? activationState)
+        protected override Window CreateWindow(IActivationState? activationState)
         {
-            var win = new global::Microsoft.Maui.Controls.Window(new global::Lansanex.MyFinances.Maui.MainPage())
+            var win = new Window(new MainPage())
             {
                 Title = "My Finances"
             };
