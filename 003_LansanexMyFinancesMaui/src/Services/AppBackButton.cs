@@ -36,7 +36,7 @@ public static class AppBackButton {
     /// </summary>
     public static void Log(string message) {
         if (!TraceEnabled) return;
-        System.Console.WriteLine("[MF-NAV] " + message);
+        Console.WriteLine("[MF-NAV] " + message);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Windows.Security.Cryptography;
 using Windows.Security.Cryptography.DataProtection;
 
 namespace Lansanex.MyFinances.Maui.Services;
@@ -26,11 +27,11 @@ public static class AppSecureStorage {
             if (!Load().TryGetValue(key, out encrypted!)) return null;
         }
         try {
-            var buffer = Windows.Security.Cryptography.CryptographicBuffer.DecodeFromBase64String(encrypted);
+            var buffer = CryptographicBuffer.DecodeFromBase64String(encrypted);
             // No descriptor is needed to unprotect; the blob itself records who may open it.
             var provider = new DataProtectionProvider(); // for unprotecting
             var plainBuffer = await provider.UnprotectAsync(buffer);
-            return Windows.Security.Cryptography.CryptographicBuffer.ConvertBinaryToString(Windows.Security.Cryptography.BinaryStringEncoding.Utf8, plainBuffer);
+            return CryptographicBuffer.ConvertBinaryToString(BinaryStringEncoding.Utf8, plainBuffer);
         } catch {
             // Any failure, whether bad base64 or a blob from another Windows user, reads as a
             // missing value.
@@ -41,9 +42,9 @@ public static class AppSecureStorage {
     public static async Task SetAsync(string key, string value) {
         // Encrypting runs before taking the lock, because a lock cannot be held across an await.
         var provider = new DataProtectionProvider("LOCAL=user");
-        var buffer = Windows.Security.Cryptography.CryptographicBuffer.ConvertStringToBinary(value, Windows.Security.Cryptography.BinaryStringEncoding.Utf8);
+        var buffer = CryptographicBuffer.ConvertStringToBinary(value, BinaryStringEncoding.Utf8);
         var encryptedBuffer = await provider.ProtectAsync(buffer);
-        var encrypted = Windows.Security.Cryptography.CryptographicBuffer.EncodeToBase64String(encryptedBuffer);
+        var encrypted = CryptographicBuffer.EncodeToBase64String(encryptedBuffer);
         lock (SyncLock) {
             // The file is reloaded inside the lock, so a write made by another call since the last
             // read is kept.

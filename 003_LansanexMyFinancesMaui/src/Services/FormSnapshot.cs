@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Lansanex.MyFinances.Maui.Services;
 
 /// <summary>
@@ -7,7 +9,7 @@ namespace Lansanex.MyFinances.Maui.Services;
 public static class FormSnapshot
 {
     public static string Of(params object?[] values) =>
-        string.Join("|", values.Select(v => v is System.IFormattable f
-            ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture)
+        string.Join("|", values.Select(v => v is IFormattable f
+            ? f.ToString(null, CultureInfo.InvariantCulture)
             : v?.ToString() ?? ""));
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
+using Lansanex.MyFinances.Core.Interfaces;
 using Lansanex.MyFinances.Infrastructure.Data;
 
 namespace Lansanex.MyFinances.Maui.Services;
@@ -122,7 +123,7 @@ public static class SqliteSchemaSync
             using (var scratch = new AppDbContext(
                        new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={scratchPath}").Options,
                        new NullTenantContext(),
-                       new Core.Interfaces.NullSyncTrigger()))
+                       new NullSyncTrigger()))
             {
                 // Creates the full current schema. Only the statements for tables that are missing
                 // are taken from it.

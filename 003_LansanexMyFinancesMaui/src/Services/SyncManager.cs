@@ -145,8 +145,8 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
         IAuthService auth,
         ApiClient api,
         IServiceScopeFactory scopes,
-        Services.Attachments.AttachmentUploadQueue attachmentUploads,
-        Services.Attachments.AttachmentFileCache attachmentFiles)
+        AttachmentUploadQueue attachmentUploads,
+        AttachmentFileCache attachmentFiles)
     {
         _connectivity = connectivity;
         _auth = auth;

@@ -21,8 +21,8 @@ public sealed class ThemeService
 
         // Without a current application there is no system theme to follow, so Auto then stays
         // light until Set is called.
-        if (Microsoft.Maui.Controls.Application.Current is not null)
-            Microsoft.Maui.Controls.Application.Current.RequestedThemeChanged += OnSystemThemeChanged;
+        if (Application.Current is not null)
+            Application.Current.RequestedThemeChanged += OnSystemThemeChanged;
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ public sealed class ThemeService
     /// </summary>
     public void Toggle() => Set(IsDark ? ThemePreference.Light : ThemePreference.Dark);
 
-    private void OnSystemThemeChanged(object? sender, Microsoft.Maui.Controls.AppThemeChangedEventArgs e)
+    private void OnSystemThemeChanged(object? sender, AppThemeChangedEventArgs e)
     {
         // Explicit Light or Dark ignores system changes, and Changed fires only when the effective
         // theme actually flips.
@@ -57,6 +57,6 @@ public sealed class ThemeService
     {
         ThemePreference.Light => false,
         ThemePreference.Dark => true,
-        _ => Microsoft.Maui.Controls.Application.Current?.RequestedTheme == Microsoft.Maui.ApplicationModel.AppTheme.Dark
+        _ => Application.Current?.RequestedTheme == AppTheme.Dark
     };
 }
