@@ -14,7 +14,6 @@ namespace Lansanex.MyFinances.Maui.Services;
 /// </summary>
 public sealed class AuthService : IAuthService, ITenantContext
 {
-    private const string EnvPrefix = "";
     private const string AccessTokenKey = "auth.accessToken";
     private const string RefreshTokenKey = "auth.refreshToken";
     private const string RefreshExpiresKey = "auth.refreshExpiresAt";
@@ -95,13 +94,13 @@ public sealed class AuthService : IAuthService, ITenantContext
             return new LoginResult(false, "Email o contraseña incorrectos.");
         }
 
-        var body2 = await response.Content.ReadFromJsonAsync<AuthResponse>(ct);
-        if (body2 is null)
+        var auth = await response.Content.ReadFromJsonAsync<AuthResponse>(ct);
+        if (auth is null)
         {
             return new LoginResult(false, "Respuesta inesperada del servidor.");
         }
 
-        await PersistAsync(body2);
+        await PersistAsync(auth);
         NotifyAuthChanged();
         return new LoginResult(true);
     }
@@ -177,15 +176,13 @@ public sealed class AuthService : IAuthService, ITenantContext
 
         if (string.IsNullOrEmpty(_accessTokenCache))
         {
-            var token = await Task.Run(() => AppSecureStorage.GetAsync(AccessTokenKey));
-            _accessTokenCache = token;
+            _accessTokenCache = await Task.Run(() => AppSecureStorage.GetAsync(AccessTokenKey));
             if (string.IsNullOrEmpty(_accessTokenCache)) return null;
             DecodeAndCacheClaims(_accessTokenCache);
             // The tenant name is not a token claim, so after a restart it comes from storage.
             if (_tenantName is null)
             {
-                token = await Task.Run(() => AppSecureStorage.GetAsync(TenantNameKey));
-                _tenantName = token;
+                _tenantName = await Task.Run(() => AppSecureStorage.GetAsync(TenantNameKey));
             }
         }
 
@@ -338,8 +335,7 @@ public sealed class AuthService : IAuthService, ITenantContext
             var response = await _api.GetAuthenticatedAsync("api/auth/my-invitations", accessToken, ct);
             if (!response.IsSuccessStatusCode) return Array.Empty<PendingInvitationDto>();
             var list = await response.Content.ReadFromJsonAsync<List<PendingInvitationDto>>(ct);
-            var result = list?.AsReadOnly();
-            return result ?? (IReadOnlyList<PendingInvitationDto>)Array.Empty<PendingInvitationDto>();
+            return list?.AsReadOnly() ?? (IReadOnlyList<PendingInvitationDto>)Array.Empty<PendingInvitationDto>();
         }
         catch { return Array.Empty<PendingInvitationDto>(); }
     }
