@@ -1,3 +1,4 @@
+using Lansanex.MyFinances.Core.Constants;
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Services;
 
@@ -37,7 +38,7 @@ public sealed class AttachmentCaptureService
         {
             throw new InvalidOperationException("Elegi al menos un archivo.");
         }
-        if (inputs.Count > 10)
+        if (inputs.Count > AttachmentRules.MaxFilesPerAttachment)
         {
             throw new InvalidOperationException(
                 "Un comprobante admite hasta 10 archivos.");
@@ -114,10 +115,10 @@ public sealed class AttachmentCaptureService
             // The thumbnail is made from the already shrunk image rather than the original, so it
             // decodes a smaller input.
             image = await imageProcessor.ProcessAsync(
-                input.Content, 2000, 85, ct);
+                input.Content, ImageProcessing.MaxSide, ImageProcessing.JpegQuality, ct);
             thumbnail = await imageProcessor.ProcessAsync(
-                image.Content, 256,
-                75, ct);
+                image.Content, ImageProcessing.ThumbnailSide,
+                ImageProcessing.ThumbnailQuality, ct);
         }
         catch (NotSupportedException ex)
         {
@@ -137,7 +138,7 @@ public sealed class AttachmentCaptureService
 
     private static void CheckSize(string fileName, long size)
     {
-        if (size > 10L * 1024 * 1024)
+        if (size > AttachmentRules.MaxFileBytes)
         {
             throw new InvalidOperationException(
                 $"\"{fileName}\" supera los 10 MB.");

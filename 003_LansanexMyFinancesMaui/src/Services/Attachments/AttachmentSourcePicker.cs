@@ -1,3 +1,4 @@
+using Lansanex.MyFinances.Core.Constants;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Media;
@@ -51,7 +52,7 @@ public sealed class AttachmentSourcePicker
         // The selection limit matches the 10-file cap of a receipt, so the gallery cannot hand
         // over more than PrepareAsync accepts.
         var photos = await MediaPicker.Default.PickPhotosAsync(
-            new MediaPickerOptions { SelectionLimit = 10 });
+            new MediaPickerOptions { SelectionLimit = AttachmentRules.MaxFilesPerAttachment });
         return await ReadAllAsync(photos);
     }
 
