@@ -22,9 +22,9 @@ public interface ISyncManager
 
     Task TriggerSyncAsync(CancellationToken ct = default);
     /// <summary>
-    /// Starts a sync without awaiting it, despite the Async suffix.
+    /// Starts a sync without awaiting it.
     /// </summary>
-    void ScheduleSyncAsync();
+    void ScheduleSync();
     /// <summary>
     /// Marks these record ids as changed locally so the next sync sends them.
     /// </summary>

@@ -373,7 +373,7 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
                 // The retry is skipped offline or logged out. The connectivity and auth handlers
                 // trigger a cycle when either comes back.
                 if (_connectivity.NetworkAccess == NetworkAccess.Internet && _auth.IsAuthenticated)
-                    ScheduleSyncAsync();
+                    ScheduleSync();
             }
         }
     }
@@ -393,7 +393,7 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
     }
 
     /// <summary>Programa un sync con debounce: cancela el pedido anterior y dispara a los 3 segundos.</summary>
-    public void ScheduleSyncAsync()
+    public void ScheduleSync()
     {
         // Cancelling the previous source stops its pending delay. Only the latest request in any
         // 3-second burst reaches TriggerSyncAsync.
@@ -864,7 +864,7 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
 
     /// <summary>
     /// Empuja los cambios locales pendientes y espera a que el ciclo termine. Pensado para justo antes de
-    /// cerrar la app: el disparador normal (<see cref="ScheduleSyncAsync"/>) tiene 3 segundos de
+    /// cerrar la app: el disparador normal (<see cref="ScheduleSync"/>) tiene 3 segundos de
     /// debounce, así que un cambio guardado poco antes de cerrar podria no haber subido todavía.
     /// </summary>
     public async Task<bool> FlushPendingChangesAsync(CancellationToken ct = default)

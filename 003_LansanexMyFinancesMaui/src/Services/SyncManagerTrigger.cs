@@ -11,6 +11,6 @@ public sealed class SyncManagerTrigger(ISyncManager syncManager) : ISyncTrigger
     public void NotifyChange(IReadOnlyCollection<Guid> changedIds)
     {
         syncManager.RecordLocalChanges(changedIds);
-        syncManager.ScheduleSyncAsync();
+        syncManager.ScheduleSync();
     }
 }
