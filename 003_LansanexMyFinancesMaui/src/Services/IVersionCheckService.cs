@@ -6,7 +6,7 @@ namespace Lansanex.MyFinances.Maui.Services;
 public interface IVersionCheckService
 {
     string CurrentVersion { get; }
-    string? LatestWindowsVersion { get; }
+    string? LatestVersion { get; }
     bool UpdateAvailable { get; }
 
     event EventHandler? Changed;

@@ -14,7 +14,7 @@ public sealed class VersionCheckService : IVersionCheckService
     }
 
     public string CurrentVersion { get; }
-    public string? LatestWindowsVersion { get; private set; }
+    public string? LatestVersion { get; private set; }
     public bool UpdateAvailable { get; private set; }
     public event EventHandler? Changed;
 
@@ -42,8 +42,8 @@ public sealed class VersionCheckService : IVersionCheckService
             // values untouched.
             var currentVer = ParseVersion(CurrentVersion);
             var latestVer = ParseVersion(latest);
-            // On Android this property holds the Android version despite its name.
-            LatestWindowsVersion = latest;
+            // On Android this property holds the Android version.
+            LatestVersion = latest;
             UpdateAvailable = latestVer > currentVer;
             Changed?.Invoke(this, EventArgs.Empty);
         }
