@@ -735,7 +735,7 @@ public sealed partial class SyncManager : ISyncManager, IDisposable
         {
             await db.SaveChangesAsync(ct);
             // An empty list means no insert was dropped, so no skipped note is written.
-            return new() { }; // Caso normal: se aplico todo
+            return new(); // Caso normal: se aplico todo
         }
         catch (DbUpdateException)
         {
