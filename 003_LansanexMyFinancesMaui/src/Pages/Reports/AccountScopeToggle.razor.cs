@@ -1,6 +1,8 @@
 using Lansanex.MyFinances.Core.Services;
 using Lansanex.MyFinances.Maui.Services;
+using Lansanex.MyFinances.Maui.Shared;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 
 namespace Lansanex.MyFinances.Maui.Pages.Reports;
 
@@ -13,15 +15,15 @@ public class AccountScopeToggle : ComponentBase
     [Inject]
     private ReportsPeriodState PeriodState { get; set; } = default!;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<Lansanex.MyFinances.Maui.Shared.SlideToggle>(0);
-        __builder.AddAttribute(1, "LeftText", "Mis cuentas");
-        __builder.AddAttribute(2, "RightText", "Todas");
-        __builder.AddAttribute(3, "AriaLabel", "Cambiar alcance de cuentas");
-        __builder.AddAttribute(4, "Right", PeriodState.AccountScope == ReportAccountScope.AllAccessible);
-        __builder.AddAttribute(5, "RightChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, OnScopeChanged));
-        __builder.CloseComponent();
+        builder.OpenComponent<SlideToggle>(0);
+        builder.AddComponentParameter(1, "LeftText", "Mis cuentas");
+        builder.AddComponentParameter(2, "RightText", "Todas");
+        builder.AddComponentParameter(3, "AriaLabel", "Cambiar alcance de cuentas");
+        builder.AddComponentParameter(4, "Right", PeriodState.AccountScope == ReportAccountScope.AllAccessible);
+        builder.AddComponentParameter(5, "RightChanged", EventCallback.Factory.Create<bool>(this, OnScopeChanged));
+        builder.CloseComponent();
     }
 
     private void OnScopeChanged(bool all)
