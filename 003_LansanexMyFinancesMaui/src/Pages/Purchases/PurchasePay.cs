@@ -713,7 +713,7 @@ public class PurchasePay : ComponentBase
             var instColor = institution?.Color ?? "#607D8B";
             var instIcon = institution != null
                 ? InstitutionHelper.ResolveIcon(institution)
-                : "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><rect height=\"7\" width=\"3\" x=\"4\" y=\"10\"/><rect height=\"7\" width=\"3\" x=\"10.5\" y=\"10\"/><rect height=\"3\" width=\"20\" x=\"2\" y=\"19\"/><rect height=\"7\" width=\"3\" x=\"17\" y=\"10\"/><polygon points=\"12,1 2,6 2,8 22,8 22,6\"/></g></g>";
+                : InstitutionHelper.DefaultIconPath;
             var instFg = InstitutionHelper.GetIconForeColor(instColor);
             if (multiGroup)
                 items.Add(new SelectOption<Guid?>(null, instName, 0, false, true, null, true, instIcon, instColor, instFg));

@@ -56,7 +56,7 @@ public class EditSpaceDialog : ComponentBase
         builder.AddMarkupContent(21, "\r\n                    ");
 
         builder.OpenComponent<MudIcon>(22);
-        builder.AddComponentParameter(23, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><circle cx=\"12\" cy=\"12\" r=\"3.2\"/><path d=\"M9 2L7.17 4H4c-1.1 0-2 .9-2 2v12c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2h-3.17L15 2H9zm3 15c-2.76 0-5-2.24-5-5s2.24-5 5-5 5 2.24 5 5-2.24 5-5 5z\"/>");
+        builder.AddComponentParameter(23, "Icon", Icons.Material.Filled.PhotoCamera);
         builder.AddComponentParameter(24, "Style", "position:absolute; bottom:-6px; right:-6px; font-size:14px; opacity:0.4;");
         builder.CloseComponent();
 
