@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.Devices;
 using MudBlazor;
+using System.Globalization;
 using Color = MudBlazor.Color;
 using Size = MudBlazor.Size;
 
@@ -772,7 +773,7 @@ public class PurchaseForm : ComponentBase
                           ?? _currencies.FirstOrDefault()?.Id;
             // Presets from the query string: date + payment account.
             if (DateTime.TryParseExact(PreselectedDate, "yyyy-MM-dd", null,
-                    System.Globalization.DateTimeStyles.None, out var presetDate))
+                    DateTimeStyles.None, out var presetDate))
             {
                 _date = presetDate;
                 _firstInstallmentDate = presetDate;

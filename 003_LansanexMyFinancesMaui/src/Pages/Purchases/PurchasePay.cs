@@ -53,7 +53,7 @@ public class PurchasePay : ComponentBase
     }
 
     [Inject] private IAuthService AuthService { get; set; } = default!;
-    [Inject] private Services.NavigationFlowService Flow { get; set; } = default!;
+    [Inject] private NavigationFlowService Flow { get; set; } = default!;
     [Inject] private NavigationManager Navigation { get; set; } = default!;
     [Inject] private ExchangeRateService ExchangeRateService { get; set; } = default!;
     [Inject] private TransactionService TransactionService { get; set; } = default!;
@@ -430,7 +430,7 @@ public class PurchasePay : ComponentBase
         builder.CloseComponent();
     }
 
-    protected override async System.Threading.Tasks.Task OnInitializedAsync()
+    protected override async Task OnInitializedAsync()
     {
         _purchase = await PurchaseService.GetByIdAsync(Id);
         // _loading is cleared so the "not found" alert is shown instead of the spinner.

@@ -37,7 +37,7 @@ public class MonthYearPickerDialog : ComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.OpenComponent<MudBlazor.MudDialog>(0);
+        builder.OpenComponent<MudDialog>(0);
         builder.AddAttribute(1, "DialogContent", (RenderFragment)(content =>
         {
             content.OpenElement(2, "div");

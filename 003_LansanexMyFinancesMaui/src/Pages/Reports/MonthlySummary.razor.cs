@@ -309,7 +309,7 @@ public class MonthlySummary : ComponentBase, IDisposable
     private static decimal? Delta(decimal current, decimal previous)
         => previous == 0 ? null : (current - previous) / Math.Abs(previous);
 
-    private string Money(decimal value) => _currencySymbol + " " + Services.CurrencyFormatting.ToCurrencyString(value, _currencyDecimalPlaces);
+    private string Money(decimal value) => _currencySymbol + " " + CurrencyFormatting.ToCurrencyString(value, _currencyDecimalPlaces);
     private static string SavingsRateLabel(decimal? rate) => rate.HasValue ? rate.Value.ToString("P1") : "—";
     /// <summary>
     /// Months are 1-based, so the index into the name table is shifted down by one.

@@ -1,5 +1,7 @@
 using Lansanex.MyFinances.Core.Entities;
+using Lansanex.MyFinances.Maui.Services;
 using Microsoft.AspNetCore.Components;
+using MudBlazor;
 
 namespace Lansanex.MyFinances.Maui.Pages.Settings;
 
@@ -46,7 +48,7 @@ public partial class CurrencyForm : ComponentBase
         _changes = Flow.TrackChanges(Snapshot);
     }
 
-    private string Snapshot() => Services.FormSnapshot.Of(
+    private string Snapshot() => FormSnapshot.Of(
         _code, _name, _symbol, _isCrypto, _decimalPlaces);
 
     /// <summary>Reactiva una moneda archivada (revierte el soft-delete) e
@@ -69,7 +71,7 @@ public partial class CurrencyForm : ComponentBase
         _isArchived = false;
         Snackbar.Add(
             $"\"{currency.Code}\" reactivada. Ya podes editarla.",
-            MudBlazor.Severity.Success);
+            Severity.Success);
         StateHasChanged();
     }
 
@@ -154,7 +156,7 @@ public partial class CurrencyForm : ComponentBase
             }
 
             await UnitOfWork.SaveChangesAsync();
-            Snackbar.Add(_isEdit ? "Moneda actualizada." : "Moneda creada.", MudBlazor.Severity.Success);
+            Snackbar.Add(_isEdit ? "Moneda actualizada." : "Moneda creada.", Severity.Success);
             // Change tracking is disposed before leaving, so the completed save is not reported as
             // unsaved changes.
             _changes?.Dispose();
