@@ -802,7 +802,6 @@ public class PurchasePay : ComponentBase
             }
             else
             {
-                var paymentMovementAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : (decimal?)null;
                 var tx = new Transaction
                 {
                     Date = _date!.Value,
@@ -819,7 +818,7 @@ public class PurchasePay : ComponentBase
                             Amount = _amount,
                             EntryType = EntryType.Debit,
                             CategoryId = null,
-                            SettledAmount = paymentMovementAmount
+                            SettledAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : null
                         }
                     ]
                 };
@@ -837,7 +836,6 @@ public class PurchasePay : ComponentBase
 
     private async Task UpdatePaymentAsync()
     {
-        var paymentMovementAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : (decimal?)null;
         var newLine = new TransactionLine
         {
             AccountId = _paymentAccountId!.Value,
@@ -845,7 +843,7 @@ public class PurchasePay : ComponentBase
             Amount = _amount,
             EntryType = EntryType.Debit,
             CategoryId = null,
-            SettledAmount = paymentMovementAmount
+            SettledAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : null
         };
         // This keeps the original description and notes, takes the payee from the purchase again,
         // and replaces all lines with the single new one.

@@ -442,16 +442,16 @@ public class CategoryList : ComponentBase
                     if (cat.IsSystem)
                     {
                         info.OpenComponent<MudChip<string>>(24);
-                        info.AddComponentParameter(25, "Size", (Size?)Size.Small);
-                        info.AddComponentParameter(26, "Color", (Color?)Color.Default);
+                        info.AddComponentParameter(25, "Size", Size.Small);
+                        info.AddComponentParameter(26, "Color", Color.Default);
                         info.AddAttribute(27, "ChildContent", (RenderFragment)(chip => chip.AddContent(28, "sistema")));
                         info.CloseComponent();
                     }
                     if (!cat.IsActive)
                     {
                         info.OpenComponent<MudChip<string>>(29);
-                        info.AddComponentParameter(30, "Size", (Size?)Size.Small);
-                        info.AddComponentParameter(31, "Color", (Color?)Color.Info);
+                        info.AddComponentParameter(30, "Size", Size.Small);
+                        info.AddComponentParameter(31, "Color", Color.Info);
                         info.AddAttribute(32, "ChildContent", (RenderFragment)(chip => chip.AddContent(33, "archivada")));
                         info.CloseComponent();
                     }
