@@ -358,12 +358,11 @@ public partial class PurchaseList : IDisposable
             };
         }
 
-        var esAr = new CultureInfo("es-AR");
         var today = DateTime.Today.ToString("dd/MM/yyyy");
         return _activePreset switch
         {
-            "monthCurrent" => "Mes actual (" + DateTime.Today.ToString("MMMM 'de' yyyy", esAr) + ")",
-            "monthPrev" => "Mes anterior (" + DateTime.Today.AddMonths(-1).ToString("MMMM 'de' yyyy", esAr) + ")",
+            "monthCurrent" => "Mes actual (" + DateTime.Today.ToString("MMMM 'de' yyyy", EsAr) + ")",
+            "monthPrev" => "Mes anterior (" + DateTime.Today.AddMonths(-1).ToString("MMMM 'de' yyyy", EsAr) + ")",
             "rolling1" => _includeFuture
                 ? "Últimos 30 días · incluyendo futuras"
                 : "Últimos 30 días · hasta hoy (" + today + ")",

@@ -340,9 +340,8 @@ public class PurchasePay : ComponentBase
                             form.AddAttribute(143, "Style", "flex-wrap:wrap;");
                             form.AddAttribute(144, "ChildContent", (RenderFragment)(quick =>
                             {
-                                foreach (var n in QuickInstallmentCounts)
+                                foreach (var count in QuickInstallmentCounts)
                                 {
-                                    var count = n;
                                     quick.OpenComponent<MudButton>(145);
                                     quick.AddAttribute(146, "Size", Size.Small);
                                     quick.AddAttribute(147, "Variant", _installmentCount == count ? Variant.Filled : Variant.Outlined);
@@ -452,14 +451,11 @@ public class PurchasePay : ComponentBase
         // The first installment defaults to the purchase date.
         _firstInstallmentDate = _purchase.Date;
 
-        var accounts = await UnitOfWork.Accounts.FindAsync(a => a.IsActive);
-        _accounts = accounts.ToList();
-        var currencies = await UnitOfWork.Currencies.GetAllAsync();
+        _accounts = (await UnitOfWork.Accounts.FindAsync(a => a.IsActive)).ToList();
         // Only active currencies are kept. If the purchase currency is inactive, symbols fall back
         // to "$" and decimals fall back to 2.
-        _currencies = currencies.Where(c => c.IsActive).OrderBy(c => c.Code).ToList();
-        var institutions = await UnitOfWork.Institutions.GetAllAsync();
-        _institutionsById = institutions.ToDictionary(i => i.Id);
+        _currencies = (await UnitOfWork.Currencies.GetAllAsync()).Where(c => c.IsActive).OrderBy(c => c.Code).ToList();
+        _institutionsById = (await UnitOfWork.Institutions.GetAllAsync()).ToDictionary(i => i.Id);
 
         var purchasePayments = (await UnitOfWork.Transactions.FindAsync(
             t => t.PurchaseId == Id && t.Id != PaymentId)).ToList();
@@ -537,8 +533,7 @@ public class PurchasePay : ComponentBase
         // opens as cash/debit.
         _paymentMethod = account?.Type == AccountType.CreditCard ? PaymentMethod.CreditCard : PaymentMethod.CashDebit;
         _paymentAccountId = line.AccountId;
-        var accountCurs = await UnitOfWork.AccountCurrencies.FindAsync(ac => ac.AccountId == line.AccountId);
-        _paymentAccountCurrencies = accountCurs.ToList();
+        _paymentAccountCurrencies = (await UnitOfWork.AccountCurrencies.FindAsync(ac => ac.AccountId == line.AccountId)).ToList();
         _paymentCurrencyId = line.CurrencyId;
         _amount = line.Amount;
         // SettledAmount is null for same-currency payments, and then the equivalent equals Amount.

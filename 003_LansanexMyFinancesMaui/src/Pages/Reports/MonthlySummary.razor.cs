@@ -240,8 +240,7 @@ public class MonthlySummary : ComponentBase, IDisposable
         _isCurrentMonth = _anchor >= currentMonthStart;
 
         var tenant = await UnitOfWork.Tenants.GetByIdAsync(AuthService.TenantId ?? Guid.Empty);
-        var currencies = await UnitOfWork.Currencies.GetAllAsync();
-        var defaultCurrency = currencies.ToList().FirstOrDefault(c => c.Id == tenant?.DefaultCurrencyId);
+        var defaultCurrency = (await UnitOfWork.Currencies.GetAllAsync()).FirstOrDefault(c => c.Id == tenant?.DefaultCurrencyId);
         _currencySymbol = defaultCurrency?.Symbol ?? "$";
         _currencyDecimalPlaces = defaultCurrency?.DecimalPlaces ?? 2;
 

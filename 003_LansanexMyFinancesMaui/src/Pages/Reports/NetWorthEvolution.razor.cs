@@ -183,7 +183,7 @@ public class NetWorthEvolution : ComponentBase, IDisposable
         var windowStart = windowEnd.AddMonths(-_windowMonths);
 
         var tenant = await UnitOfWork.Tenants.GetByIdAsync(AuthService.TenantId ?? Guid.Empty);
-        var defaultCurrency = (await UnitOfWork.Currencies.GetAllAsync()).ToList()
+        var defaultCurrency = (await UnitOfWork.Currencies.GetAllAsync())
             .FirstOrDefault(c => c.Id == tenant?.DefaultCurrencyId);
         _currencySymbol = defaultCurrency?.Symbol ?? "$";
         _currencyDecimalPlaces = defaultCurrency?.DecimalPlaces ?? 2;

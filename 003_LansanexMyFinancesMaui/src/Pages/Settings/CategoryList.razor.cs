@@ -60,8 +60,7 @@ public class CategoryList : ComponentBase
 
     private async Task LoadAsync()
     {
-        var all = await UnitOfWork.Categories.GetAllAsync();
-        _all = all.Where(c => !c.IsDeleted).ToList();
+        _all = (await UnitOfWork.Categories.GetAllAsync()).Where(c => !c.IsDeleted).ToList();
     }
 
     private IEnumerable<Category> EgresosOrdenados() =>
@@ -151,8 +150,7 @@ public class CategoryList : ComponentBase
             { x => x.InitialParentId, parent.Id },
             { x => x.AllCategories, _all }
         };
-        var parentName = parent.Name;
-        var dlg = await DialogService.ShowAsync<CategoryFormDialog>($"Subcategoria de {parentName}", p, CategoryDialogOptions);
+        var dlg = await DialogService.ShowAsync<CategoryFormDialog>($"Subcategoria de {parent.Name}", p, CategoryDialogOptions);
         var result = await dlg.Result;
         if (result is not null && !result.Canceled)
         {
