@@ -615,7 +615,7 @@ public class PurchaseForm : ComponentBase
                     // This is the per-installment amount shown, rounded to the purchase currency's
                     // decimal places. For example, 100.00 over 3 gives 33.33 each. Any remainder
                     // left by rounding does not appear in the preview.
-                    var instAmt = Math.Round(ItemsTotal / _installmentCount, PurchaseCurrencyDecimalPlaces, MidpointRounding.ToZero);
+                    var installmentAmount = Math.Round(ItemsTotal / _installmentCount, PurchaseCurrencyDecimalPlaces, MidpointRounding.ToZero);
                     b.OpenComponent<MudAlert>(37);
                     b.AddComponentParameter(38, "Severity", Severity.Info);
                     b.AddComponentParameter(39, "Dense", true);
@@ -625,7 +625,7 @@ public class PurchaseForm : ComponentBase
                         t.AddContent(42, _installmentCount);
                         t.AddContent(43, " cuotas de ");
                         t.OpenElement(44, "strong");
-                        t.AddContent(45, CurrencyFormatting.ToCurrencyString(instAmt, PurchaseCurrencyDecimalPlaces, false));
+                        t.AddContent(45, CurrencyFormatting.ToCurrencyString(installmentAmount, PurchaseCurrencyDecimalPlaces, false));
                         t.CloseElement();
                         t.AddContent(46, " (primera: ");
                         t.AddContent(47, _firstInstallmentDate?.ToString("dd/MM/yyyy") ?? "—");

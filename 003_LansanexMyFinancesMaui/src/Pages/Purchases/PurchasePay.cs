@@ -382,7 +382,7 @@ public class PurchasePay : ComponentBase
                                     // This is a preview only. Rounding each installment can make
                                     // the sum differ from the total, for example 100 / 3 = 33.33
                                     // and 3 × 33.33 = 99.99.
-                                    var instAmt = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces, MidpointRounding.ToZero);
+                                    var installmentAmount = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces, MidpointRounding.ToZero);
                                     form.OpenComponent<MudAlert>(165);
                                     form.AddAttribute(166, "Severity", Severity.Info);
                                     form.AddAttribute(167, "Dense", true);
@@ -392,7 +392,7 @@ public class PurchasePay : ComponentBase
                                         text.AddContent(170, _installmentCount);
                                         text.AddContent(171, " cuotas de ");
                                         text.OpenElement(172, "strong");
-                                        text.AddContent(173, CurrencyFormatting.ToCurrencyString(instAmt, PaymentCurrencyDecimalPlaces));
+                                        text.AddContent(173, CurrencyFormatting.ToCurrencyString(installmentAmount, PaymentCurrencyDecimalPlaces));
                                         text.CloseElement();
                                         text.AddContent(174, " (primera: ");
                                         text.AddContent(175, _firstInstallmentDate?.ToString("dd/MM/yyyy") ?? "—");
@@ -460,12 +460,12 @@ public class PurchasePay : ComponentBase
         var purchasePayments = (await UnitOfWork.Transactions.FindAsync(
             t => t.PurchaseId == Id && t.Id != PaymentId)).ToList();
         var existingIds = purchasePayments.Select(t => t.Id).ToHashSet();
-        var purchasePaymentSplits = (await UnitOfWork.TransactionLines.FindAsync(
+        var purchasePaymentLines = (await UnitOfWork.TransactionLines.FindAsync(
             l => existingIds.Contains(l.TransactionId) && l.EntryType == EntryType.Debit)).ToList();
         // Cross-currency payments store the purchase-currency equivalent in SettledAmount, and
         // same-currency ones leave it null, so this sum is always in purchase currency. Example: a
         // 100 line with no SettledAmount plus a 95000 line settled at 50 gives 150.
-        _alreadyPaid = purchasePaymentSplits.Sum(l => l.SettledAmount ?? l.Amount);
+        _alreadyPaid = purchasePaymentLines.Sum(l => l.SettledAmount ?? l.Amount);
         // Clamped at zero, so an overpaid purchase shows no pending balance. Example: total 1000
         // and paid 1200 gives 0.
         _remaining = Math.Max(0m, _purchase.TotalAmount - _alreadyPaid);

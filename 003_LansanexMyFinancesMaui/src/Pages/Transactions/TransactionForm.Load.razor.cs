@@ -18,12 +18,12 @@ namespace Lansanex.MyFinances.Maui.Pages.Transactions
 
             var activeAccounts = (await UnitOfWork.Accounts.FindAsync(a => a.IsActive)).ToList();
             var userId = AuthService.UserId ?? Guid.Empty;
-            HashSet<Guid>? permisos = userId != Guid.Empty
+            HashSet<Guid>? permittedAccountIds = userId != Guid.Empty
                 ? (await UnitOfWork.AccountPermissions.FindAsync(p => p.UserId == userId && p.Level >= AccountAccessLevel.Contributor))
                     .Select(p => p.AccountId).ToHashSet()
                 : null;
-            _accounts = permisos != null && permisos.Count > 0
-                ? activeAccounts.Where(a => permisos.Contains(a.Id)).ToList()
+            _accounts = permittedAccountIds != null && permittedAccountIds.Count > 0
+                ? activeAccounts.Where(a => permittedAccountIds.Contains(a.Id)).ToList()
                 : activeAccounts;
 
             _categories = (await UnitOfWork.Categories.GetAllAsync()).ToList();
