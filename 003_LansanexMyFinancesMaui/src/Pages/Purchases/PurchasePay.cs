@@ -53,7 +53,7 @@ public class PurchasePay : ComponentBase
     }
 
     [Inject] private IAuthService AuthService { get; set; } = default!;
-    [Inject] private Services.NavigationFlowService Flow { get; set; } = default!;
+    [Inject] private NavigationFlowService Flow { get; set; } = default!;
     [Inject] private NavigationManager Navigation { get; set; } = default!;
     [Inject] private ExchangeRateService ExchangeRateService { get; set; } = default!;
     [Inject] private TransactionService TransactionService { get; set; } = default!;
@@ -340,9 +340,8 @@ public class PurchasePay : ComponentBase
                             form.AddAttribute(143, "Style", "flex-wrap:wrap;");
                             form.AddAttribute(144, "ChildContent", (RenderFragment)(quick =>
                             {
-                                foreach (var n in QuickInstallmentCounts)
+                                foreach (var count in QuickInstallmentCounts)
                                 {
-                                    var count = n;
                                     quick.OpenComponent<MudButton>(145);
                                     quick.AddAttribute(146, "Size", Size.Small);
                                     quick.AddAttribute(147, "Variant", _installmentCount == count ? Variant.Filled : Variant.Outlined);
@@ -383,7 +382,7 @@ public class PurchasePay : ComponentBase
                                     // This is a preview only. Rounding each installment can make
                                     // the sum differ from the total, for example 100 / 3 = 33.33
                                     // and 3 × 33.33 = 99.99.
-                                    var instAmt = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces, MidpointRounding.ToZero);
+                                    var installmentAmount = Math.Round(_amount / _installmentCount, PaymentCurrencyDecimalPlaces, MidpointRounding.ToZero);
                                     form.OpenComponent<MudAlert>(165);
                                     form.AddAttribute(166, "Severity", Severity.Info);
                                     form.AddAttribute(167, "Dense", true);
@@ -393,7 +392,7 @@ public class PurchasePay : ComponentBase
                                         text.AddContent(170, _installmentCount);
                                         text.AddContent(171, " cuotas de ");
                                         text.OpenElement(172, "strong");
-                                        text.AddContent(173, CurrencyFormatting.ToCurrencyString(instAmt, PaymentCurrencyDecimalPlaces));
+                                        text.AddContent(173, CurrencyFormatting.ToCurrencyString(installmentAmount, PaymentCurrencyDecimalPlaces));
                                         text.CloseElement();
                                         text.AddContent(174, " (primera: ");
                                         text.AddContent(175, _firstInstallmentDate?.ToString("dd/MM/yyyy") ?? "—");
@@ -430,7 +429,7 @@ public class PurchasePay : ComponentBase
         builder.CloseComponent();
     }
 
-    protected override async System.Threading.Tasks.Task OnInitializedAsync()
+    protected override async Task OnInitializedAsync()
     {
         _purchase = await PurchaseService.GetByIdAsync(Id);
         // _loading is cleared so the "not found" alert is shown instead of the spinner.
@@ -452,24 +451,21 @@ public class PurchasePay : ComponentBase
         // The first installment defaults to the purchase date.
         _firstInstallmentDate = _purchase.Date;
 
-        var accounts = await UnitOfWork.Accounts.FindAsync(a => a.IsActive);
-        _accounts = accounts.ToList();
-        var currencies = await UnitOfWork.Currencies.GetAllAsync();
+        _accounts = (await UnitOfWork.Accounts.FindAsync(a => a.IsActive)).ToList();
         // Only active currencies are kept. If the purchase currency is inactive, symbols fall back
         // to "$" and decimals fall back to 2.
-        _currencies = currencies.Where(c => c.IsActive).OrderBy(c => c.Code).ToList();
-        var institutions = await UnitOfWork.Institutions.GetAllAsync();
-        _institutionsById = institutions.ToDictionary(i => i.Id);
+        _currencies = (await UnitOfWork.Currencies.GetAllAsync()).Where(c => c.IsActive).OrderBy(c => c.Code).ToList();
+        _institutionsById = (await UnitOfWork.Institutions.GetAllAsync()).ToDictionary(i => i.Id);
 
         var purchasePayments = (await UnitOfWork.Transactions.FindAsync(
             t => t.PurchaseId == Id && t.Id != PaymentId)).ToList();
         var existingIds = purchasePayments.Select(t => t.Id).ToHashSet();
-        var purchasePaymentSplits = (await UnitOfWork.TransactionLines.FindAsync(
+        var purchasePaymentLines = (await UnitOfWork.TransactionLines.FindAsync(
             l => existingIds.Contains(l.TransactionId) && l.EntryType == EntryType.Debit)).ToList();
         // Cross-currency payments store the purchase-currency equivalent in SettledAmount, and
         // same-currency ones leave it null, so this sum is always in purchase currency. Example: a
         // 100 line with no SettledAmount plus a 95000 line settled at 50 gives 150.
-        _alreadyPaid = purchasePaymentSplits.Sum(l => l.SettledAmount ?? l.Amount);
+        _alreadyPaid = purchasePaymentLines.Sum(l => l.SettledAmount ?? l.Amount);
         // Clamped at zero, so an overpaid purchase shows no pending balance. Example: total 1000
         // and paid 1200 gives 0.
         _remaining = Math.Max(0m, _purchase.TotalAmount - _alreadyPaid);
@@ -537,8 +533,7 @@ public class PurchasePay : ComponentBase
         // opens as cash/debit.
         _paymentMethod = account?.Type == AccountType.CreditCard ? PaymentMethod.CreditCard : PaymentMethod.CashDebit;
         _paymentAccountId = line.AccountId;
-        var accountCurs = await UnitOfWork.AccountCurrencies.FindAsync(ac => ac.AccountId == line.AccountId);
-        _paymentAccountCurrencies = accountCurs.ToList();
+        _paymentAccountCurrencies = (await UnitOfWork.AccountCurrencies.FindAsync(ac => ac.AccountId == line.AccountId)).ToList();
         _paymentCurrencyId = line.CurrencyId;
         _amount = line.Amount;
         // SettledAmount is null for same-currency payments, and then the equivalent equals Amount.
@@ -713,7 +708,7 @@ public class PurchasePay : ComponentBase
             var instColor = institution?.Color ?? "#607D8B";
             var instIcon = institution != null
                 ? InstitutionHelper.ResolveIcon(institution)
-                : "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><rect height=\"7\" width=\"3\" x=\"4\" y=\"10\"/><rect height=\"7\" width=\"3\" x=\"10.5\" y=\"10\"/><rect height=\"3\" width=\"20\" x=\"2\" y=\"19\"/><rect height=\"7\" width=\"3\" x=\"17\" y=\"10\"/><polygon points=\"12,1 2,6 2,8 22,8 22,6\"/></g></g>";
+                : InstitutionHelper.DefaultIconPath;
             var instFg = InstitutionHelper.GetIconForeColor(instColor);
             if (multiGroup)
                 items.Add(new SelectOption<Guid?>(null, instName, 0, false, true, null, true, instIcon, instColor, instFg));
@@ -802,7 +797,6 @@ public class PurchasePay : ComponentBase
             }
             else
             {
-                var paymentMovementAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : (decimal?)null;
                 var tx = new Transaction
                 {
                     Date = _date!.Value,
@@ -819,7 +813,7 @@ public class PurchasePay : ComponentBase
                             Amount = _amount,
                             EntryType = EntryType.Debit,
                             CategoryId = null,
-                            SettledAmount = paymentMovementAmount
+                            SettledAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : null
                         }
                     ]
                 };
@@ -837,7 +831,6 @@ public class PurchasePay : ComponentBase
 
     private async Task UpdatePaymentAsync()
     {
-        var paymentMovementAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : (decimal?)null;
         var newLine = new TransactionLine
         {
             AccountId = _paymentAccountId!.Value,
@@ -845,7 +838,7 @@ public class PurchasePay : ComponentBase
             Amount = _amount,
             EntryType = EntryType.Debit,
             CategoryId = null,
-            SettledAmount = paymentMovementAmount
+            SettledAmount = NeedsExchangeRate ? _purchaseCurrencyAmount : null
         };
         // This keeps the original description and notes, takes the payee from the purchase again,
         // and replaces all lines with the single new one.

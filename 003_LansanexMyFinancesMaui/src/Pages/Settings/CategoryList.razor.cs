@@ -60,8 +60,7 @@ public class CategoryList : ComponentBase
 
     private async Task LoadAsync()
     {
-        var all = await UnitOfWork.Categories.GetAllAsync();
-        _all = all.Where(c => !c.IsDeleted).ToList();
+        _all = (await UnitOfWork.Categories.GetAllAsync()).Where(c => !c.IsDeleted).ToList();
     }
 
     private IEnumerable<Category> EgresosOrdenados() =>
@@ -151,8 +150,7 @@ public class CategoryList : ComponentBase
             { x => x.InitialParentId, parent.Id },
             { x => x.AllCategories, _all }
         };
-        var parentName = parent.Name;
-        var dlg = await DialogService.ShowAsync<CategoryFormDialog>($"Subcategoria de {parentName}", p, CategoryDialogOptions);
+        var dlg = await DialogService.ShowAsync<CategoryFormDialog>($"Subcategoria de {parent.Name}", p, CategoryDialogOptions);
         var result = await dlg.Result;
         if (result is not null && !result.Canceled)
         {
@@ -442,16 +440,16 @@ public class CategoryList : ComponentBase
                     if (cat.IsSystem)
                     {
                         info.OpenComponent<MudChip<string>>(24);
-                        info.AddComponentParameter(25, "Size", (Size?)Size.Small);
-                        info.AddComponentParameter(26, "Color", (Color?)Color.Default);
+                        info.AddComponentParameter(25, "Size", Size.Small);
+                        info.AddComponentParameter(26, "Color", Color.Default);
                         info.AddAttribute(27, "ChildContent", (RenderFragment)(chip => chip.AddContent(28, "sistema")));
                         info.CloseComponent();
                     }
                     if (!cat.IsActive)
                     {
                         info.OpenComponent<MudChip<string>>(29);
-                        info.AddComponentParameter(30, "Size", (Size?)Size.Small);
-                        info.AddComponentParameter(31, "Color", (Color?)Color.Info);
+                        info.AddComponentParameter(30, "Size", Size.Small);
+                        info.AddComponentParameter(31, "Color", Color.Info);
                         info.AddAttribute(32, "ChildContent", (RenderFragment)(chip => chip.AddContent(33, "archivada")));
                         info.CloseComponent();
                     }
