@@ -1,7 +1,11 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Lansanex.MyFinances.Core.Contracts;
 using Lansanex.MyFinances.Maui.Services;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Pages.Auth;
 
@@ -36,308 +40,308 @@ public class NoSpacePage : ComponentBase
     /// loop body reuses the same numbers for every invitation. New nodes need numbers that do not
     /// collide with the existing ones.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Web.PageTitle>(0);
-        __builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-            __builder2.AddMarkupContent(2, "Sin espacio — My Finances");
-        }
-        ));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\n\n");
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "auth-page-center");
-        __builder.OpenComponent<MudBlazor.MudContainer>(6);
+        builder.OpenComponent<PageTitle>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(title =>
+        {
+            title.AddMarkupContent(2, "Sin espacio — My Finances");
+        }));
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, "\n\n");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "auth-page-center");
+        builder.OpenComponent<MudContainer>(6);
         // Limits the centred card to the small container width, so the option cards stay narrow on
         // wide windows.
-        __builder.AddComponentParameter(7, "MaxWidth", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.MaxWidth>(MudBlazor.MaxWidth.Small));
-        __builder.AddAttribute(8, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
-            __builder2.OpenComponent<MudBlazor.MudPaper>(9);
-            __builder2.AddComponentParameter(10, "Elevation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(2));
-            __builder2.AddComponentParameter(11, "Class", (object) "pa-8");
-            __builder2.AddAttribute(12, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-                __builder3.OpenComponent<MudBlazor.MudStack>(13);
-                __builder3.AddComponentParameter(14, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(4));
-                __builder3.AddAttribute(15, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
-                    __builder4.OpenElement(16, "div");
-                    __builder4.OpenComponent<MudBlazor.MudText>(17);
-                    __builder4.AddComponentParameter(18, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.h5));
-                    __builder4.AddAttribute(19, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                        __builder5.AddContent(20, "Todavia no tenes un espacio");
-                    }
-                    ));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(21, "\n                ");
-                    __builder4.OpenComponent<MudBlazor.MudText>(22);
-                    __builder4.AddComponentParameter(23, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.body2));
-                    __builder4.AddComponentParameter(24, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Secondary));
-                    __builder4.AddComponentParameter(25, "Class", (object) "mt-1");
-                    __builder4.AddAttribute(26, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                        __builder5.AddMarkupContent(27, "\n                    Crea uno nuevo o unite a uno existente para empezar.\n                ");
-                    }
-                    ));
-                    __builder4.CloseComponent();
-                    __builder4.CloseElement();
+        builder.AddComponentParameter(7, "MaxWidth", MaxWidth.Small);
+        builder.AddAttribute(8, "ChildContent", (RenderFragment)(container =>
+        {
+            container.OpenComponent<MudPaper>(9);
+            container.AddComponentParameter(10, "Elevation", 2);
+            container.AddComponentParameter(11, "Class", "pa-8");
+            container.AddAttribute(12, "ChildContent", (RenderFragment)(paper =>
+            {
+                paper.OpenComponent<MudStack>(13);
+                paper.AddComponentParameter(14, "Spacing", 4);
+                paper.AddAttribute(15, "ChildContent", (RenderFragment)(stack =>
+                {
+                    stack.OpenElement(16, "div");
+                    stack.OpenComponent<MudText>(17);
+                    stack.AddComponentParameter(18, "Typo", Typo.h5);
+                    stack.AddAttribute(19, "ChildContent", (RenderFragment)(text =>
+                    {
+                        text.AddContent(20, "Todavia no tenes un espacio");
+                    }));
+                    stack.CloseComponent();
+                    stack.AddMarkupContent(21, "\n                ");
+                    stack.OpenComponent<MudText>(22);
+                    stack.AddComponentParameter(23, "Typo", Typo.body2);
+                    stack.AddComponentParameter(24, "Color", Color.Secondary);
+                    stack.AddComponentParameter(25, "Class", "mt-1");
+                    stack.AddAttribute(26, "ChildContent", (RenderFragment)(text =>
+                    {
+                        text.AddMarkupContent(27, "\n                    Crea uno nuevo o unite a uno existente para empezar.\n                ");
+                    }));
+                    stack.CloseComponent();
+                    stack.CloseElement();
                     // One card is emitted per pending invitation, in list order. The cards carry
                     // no keys, so after a removal the diff matches the remaining rows by position.
                     foreach (PendingInvitationDto inv in _pendingInvitations)
                     {
-                        __builder4.OpenComponent<MudBlazor.MudPaper>(28);
-                        __builder4.AddComponentParameter(29, "Outlined", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                        __builder4.AddComponentParameter(30, "Class", (object) "pa-4");
+                        stack.OpenComponent<MudPaper>(28);
+                        stack.AddComponentParameter(29, "Outlined", true);
+                        stack.AddComponentParameter(30, "Class", "pa-4");
                         // The warning-coloured border and icon set invitation cards apart from the
                         // plain option cards below them.
-                        __builder4.AddComponentParameter(31, "Style", (object) "border-radius:12px; border-color: var(--mud-palette-warning);");
-                        __builder4.AddAttribute(32, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                            __builder5.OpenComponent<MudBlazor.MudStack>(33);
-                            __builder5.AddComponentParameter(34, "Row", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                            __builder5.AddComponentParameter(35, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(2));
-                            __builder5.AddComponentParameter(36, "AlignItems", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<MudBlazor.AlignItems>>(new System.Nullable<MudBlazor.AlignItems>(global::MudBlazor.AlignItems.Start)));
-                            __builder5.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
-                                __builder6.OpenComponent<MudBlazor.MudIcon>(38);
-                                __builder6.AddComponentParameter(39, "Icon", (object) "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2zm0 4l-8 5-8-5V6l8 5 8-5v2z\"/>");
-                                __builder6.AddComponentParameter(40, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Warning));
-                                __builder6.AddComponentParameter(41, "Style", (object) "margin-top:2px; flex-shrink:0;");
-                                __builder6.CloseComponent();
-                                __builder6.AddMarkupContent(42, "\n                        ");
-                                __builder6.OpenComponent<MudBlazor.MudStack>(43);
-                                __builder6.AddComponentParameter(44, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(1));
+                        stack.AddComponentParameter(31, "Style", "border-radius:12px; border-color: var(--mud-palette-warning);");
+                        stack.AddAttribute(32, "ChildContent", (RenderFragment)(card =>
+                        {
+                            card.OpenComponent<MudStack>(33);
+                            card.AddComponentParameter(34, "Row", true);
+                            card.AddComponentParameter(35, "Spacing", 2);
+                            card.AddComponentParameter(36, "AlignItems", AlignItems.Start);
+                            card.AddAttribute(37, "ChildContent", (RenderFragment)(row =>
+                            {
+                                row.OpenComponent<MudIcon>(38);
+                                row.AddComponentParameter(39, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2zm0 4l-8 5-8-5V6l8 5 8-5v2z\"/>");
+                                row.AddComponentParameter(40, "Color", Color.Warning);
+                                row.AddComponentParameter(41, "Style", "margin-top:2px; flex-shrink:0;");
+                                row.CloseComponent();
+                                row.AddMarkupContent(42, "\n                        ");
+                                row.OpenComponent<MudStack>(43);
+                                row.AddComponentParameter(44, "Spacing", 1);
                                 // A zero minimum width lets this flex child shrink, so long
                                 // inviter or space names wrap instead of pushing the button out of
                                 // the card.
-                                __builder6.AddComponentParameter(45, "Style", (object) "flex:1; min-width:0;");
-                                __builder6.AddAttribute(46, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
-                                    __builder7.OpenComponent<MudBlazor.MudText>(47);
-                                    __builder7.AddComponentParameter(48, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.subtitle2));
-                                    __builder7.AddComponentParameter(49, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Warning));
-                                    __builder7.AddAttribute(50, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                        __builder8.AddMarkupContent(51, "\n                                Invitacion pendiente\n                            ");
-                                    }
-                                    ));
-                                    __builder7.CloseComponent();
-                                    __builder7.AddMarkupContent(52, "\n                            ");
-                                    __builder7.OpenComponent<MudBlazor.MudText>(53);
-                                    __builder7.AddComponentParameter(54, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.body2));
-                                    __builder7.AddAttribute(55, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
+                                row.AddComponentParameter(45, "Style", "flex:1; min-width:0;");
+                                row.AddAttribute(46, "ChildContent", (RenderFragment)(info =>
+                                {
+                                    info.OpenComponent<MudText>(47);
+                                    info.AddComponentParameter(48, "Typo", Typo.subtitle2);
+                                    info.AddComponentParameter(49, "Color", Color.Warning);
+                                    info.AddAttribute(50, "ChildContent", (RenderFragment)(text =>
+                                    {
+                                        text.AddMarkupContent(51, "\n                                Invitacion pendiente\n                            ");
+                                    }));
+                                    info.CloseComponent();
+                                    info.AddMarkupContent(52, "\n                            ");
+                                    info.OpenComponent<MudText>(53);
+                                    info.AddComponentParameter(54, "Typo", Typo.body2);
+                                    info.AddAttribute(55, "ChildContent", (RenderFragment)(text =>
+                                    {
                                         // Both names are added as text content, so any markup
                                         // characters in them are shown literally instead of being
                                         // interpreted as HTML.
-                                        __builder8.AddContent(56, inv.InvitedByName);
-                                        __builder8.AddContent(57, " te invito a sumarte a \"");
-                                        __builder8.AddContent(58, inv.TenantName);
-                                        __builder8.AddMarkupContent(59, "\"\n                            ");
-                                    }
-                                    ));
-                                    __builder7.CloseComponent();
-                                    __builder7.AddMarkupContent(60, "\n                            ");
-                                    __builder7.OpenComponent<MudBlazor.MudButton>(61);
-                                    __builder7.AddComponentParameter(62, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                                    __builder7.AddComponentParameter(63, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Size>(MudBlazor.Size.Small));
-                                    __builder7.AddComponentParameter(64, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Primary));
-                                    __builder7.AddComponentParameter(65, "Class", (object) "mt-1");
+                                        text.AddContent(56, inv.InvitedByName);
+                                        text.AddContent(57, " te invito a sumarte a \"");
+                                        text.AddContent(58, inv.TenantName);
+                                        text.AddMarkupContent(59, "\"\n                            ");
+                                    }));
+                                    info.CloseComponent();
+                                    info.AddMarkupContent(60, "\n                            ");
+                                    info.OpenComponent<MudButton>(61);
+                                    info.AddComponentParameter(62, "Variant", Variant.Outlined);
+                                    info.AddComponentParameter(63, "Size", Size.Small);
+                                    info.AddComponentParameter(64, "Color", Color.Primary);
+                                    info.AddComponentParameter(65, "Class", "mt-1");
                                     // Each iteration captures its own loop variable, so every
                                     // button's callback is bound to the invitation of that row and
                                     // not to the last one in the list.
-                                    __builder7.AddComponentParameter(66, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => AcceptInvitationAsync(inv))));
+                                    info.AddComponentParameter(66, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AcceptInvitationAsync(inv)));
                                     // Only the row being accepted is disabled. Other rows stay
                                     // clickable, and their clicks are absorbed by the guard in the
                                     // accept method.
-                                    __builder7.AddComponentParameter(67, "Disabled", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_acceptingId == inv.Id));
-                                    __builder7.AddComponentParameter(68, "Style", (object) "align-self:flex-start;");
-                                    __builder7.AddAttribute(69, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
+                                    info.AddComponentParameter(67, "Disabled", _acceptingId == inv.Id);
+                                    info.AddComponentParameter(68, "Style", "align-self:flex-start;");
+                                    info.AddAttribute(69, "ChildContent", (RenderFragment)(content =>
+                                    {
                                         // While this row's request runs, the label is swapped for
                                         // a small indeterminate spinner. The same comparison as
                                         // the disabled flag keeps both in step.
                                         if (_acceptingId == inv.Id)
                                         {
-                                            __builder8.OpenComponent<MudBlazor.MudProgressCircular>(70);
-                                            __builder8.AddComponentParameter(71, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Size>(MudBlazor.Size.Small));
-                                            __builder8.AddComponentParameter(72, "Indeterminate", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                                            __builder8.CloseComponent();
+                                            content.OpenComponent<MudProgressCircular>(70);
+                                            content.AddComponentParameter(71, "Size", Size.Small);
+                                            content.AddComponentParameter(72, "Indeterminate", true);
+                                            content.CloseComponent();
                                         }
                                         else
                                         {
-                                            __builder8.AddMarkupContent(73, "<span>Aceptar</span>");
+                                            content.AddMarkupContent(73, "<span>Aceptar</span>");
                                         }
-                                    }
-                                    ));
-                                    __builder7.CloseComponent();
-                                }
-                                ));
-                                __builder6.CloseComponent();
-                            }
-                            ));
-                            __builder5.CloseComponent();
-                        }
-                        ));
-                        __builder4.CloseComponent();
+                                    }));
+                                    info.CloseComponent();
+                                }));
+                                row.CloseComponent();
+                            }));
+                            card.CloseComponent();
+                        }));
+                        stack.CloseComponent();
                     }
 
-                    __builder4.OpenComponent<MudBlazor.MudPaper>(74);
-                    __builder4.AddComponentParameter(75, "Outlined", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                    __builder4.AddComponentParameter(76, "Class", (object) "pa-4");
-                    __builder4.AddComponentParameter(77, "Style", (object) "border-radius:12px;");
-                    __builder4.AddAttribute(78, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                        __builder5.OpenComponent<MudBlazor.MudStack>(79);
-                        __builder5.AddComponentParameter(80, "Row", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                        __builder5.AddComponentParameter(81, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(3));
-                        __builder5.AddComponentParameter(82, "AlignItems", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<MudBlazor.AlignItems>>(new System.Nullable<MudBlazor.AlignItems>(global::MudBlazor.AlignItems.Start)));
-                        __builder5.AddAttribute(83, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
-                            __builder6.OpenComponent<MudBlazor.MudAvatar>(84);
-                            __builder6.AddComponentParameter(85, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Primary));
-                            __builder6.AddComponentParameter(86, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Filled));
+                    stack.OpenComponent<MudPaper>(74);
+                    stack.AddComponentParameter(75, "Outlined", true);
+                    stack.AddComponentParameter(76, "Class", "pa-4");
+                    stack.AddComponentParameter(77, "Style", "border-radius:12px;");
+                    stack.AddAttribute(78, "ChildContent", (RenderFragment)(card =>
+                    {
+                        card.OpenComponent<MudStack>(79);
+                        card.AddComponentParameter(80, "Row", true);
+                        card.AddComponentParameter(81, "Spacing", 3);
+                        card.AddComponentParameter(82, "AlignItems", AlignItems.Start);
+                        card.AddAttribute(83, "ChildContent", (RenderFragment)(row =>
+                        {
+                            row.OpenComponent<MudAvatar>(84);
+                            row.AddComponentParameter(85, "Color", Color.Primary);
+                            row.AddComponentParameter(86, "Variant", Variant.Filled);
                             // A fixed avatar size with flex-shrink disabled keeps the icon from
                             // being squeezed when the text beside it is long.
-                            __builder6.AddComponentParameter(87, "Style", (object) "width:36px;height:36px;flex-shrink:0;");
-                            __builder6.AddAttribute(88, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
-                                __builder7.OpenComponent<MudBlazor.MudIcon>(89);
-                                __builder7.AddComponentParameter(90, "Icon", (object) "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
-                                __builder7.CloseComponent();
-                            }
-                            ));
-                            __builder6.CloseComponent();
-                            __builder6.AddMarkupContent(91, "\n                    ");
-                            __builder6.OpenComponent<MudBlazor.MudStack>(92);
-                            __builder6.AddComponentParameter(93, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(1));
-                            __builder6.AddComponentParameter(94, "Style", (object) "flex:1;min-width:0;");
-                            __builder6.AddAttribute(95, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
-                                __builder7.OpenComponent<MudBlazor.MudText>(96);
-                                __builder7.AddComponentParameter(97, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.subtitle1));
-                                __builder7.AddAttribute(98, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddContent(99, "Crear un espacio nuevo");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.AddMarkupContent(100, "\n                        ");
-                                __builder7.OpenComponent<MudBlazor.MudText>(101);
-                                __builder7.AddComponentParameter(102, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.body2));
-                                __builder7.AddComponentParameter(103, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Secondary));
-                                __builder7.AddAttribute(104, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddMarkupContent(105, "\n                            Empezas de cero, con tus propias cuentas y categorias.\n                        ");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.AddMarkupContent(106, "\n                        ");
-                                __builder7.OpenElement(107, "div");
-                                __builder7.AddAttribute(108, "class", "mt-2");
-                                __builder7.OpenComponent<MudBlazor.MudButton>(109);
-                                __builder7.AddComponentParameter(110, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                                __builder7.AddComponentParameter(111, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Primary));
-                                __builder7.AddComponentParameter(112, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Size>(MudBlazor.Size.Small));
+                            row.AddComponentParameter(87, "Style", "width:36px;height:36px;flex-shrink:0;");
+                            row.AddAttribute(88, "ChildContent", (RenderFragment)(avatar =>
+                            {
+                                avatar.OpenComponent<MudIcon>(89);
+                                avatar.AddComponentParameter(90, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                                avatar.CloseComponent();
+                            }));
+                            row.CloseComponent();
+                            row.AddMarkupContent(91, "\n                    ");
+                            row.OpenComponent<MudStack>(92);
+                            row.AddComponentParameter(93, "Spacing", 1);
+                            row.AddComponentParameter(94, "Style", "flex:1;min-width:0;");
+                            row.AddAttribute(95, "ChildContent", (RenderFragment)(info =>
+                            {
+                                info.OpenComponent<MudText>(96);
+                                info.AddComponentParameter(97, "Typo", Typo.subtitle1);
+                                info.AddAttribute(98, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddContent(99, "Crear un espacio nuevo");
+                                }));
+                                info.CloseComponent();
+                                info.AddMarkupContent(100, "\n                        ");
+                                info.OpenComponent<MudText>(101);
+                                info.AddComponentParameter(102, "Typo", Typo.body2);
+                                info.AddComponentParameter(103, "Color", Color.Secondary);
+                                info.AddAttribute(104, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddMarkupContent(105, "\n                            Empezas de cero, con tus propias cuentas y categorias.\n                        ");
+                                }));
+                                info.CloseComponent();
+                                info.AddMarkupContent(106, "\n                        ");
+                                info.OpenElement(107, "div");
+                                info.AddAttribute(108, "class", "mt-2");
+                                info.OpenComponent<MudButton>(109);
+                                info.AddComponentParameter(110, "Variant", Variant.Outlined);
+                                info.AddComponentParameter(111, "Color", Color.Primary);
+                                info.AddComponentParameter(112, "Size", Size.Small);
                                 // Creating a space happens on its own route. This page only
                                 // navigates there and does not wait for any result.
-                                __builder7.AddComponentParameter(113, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Nav.NavigateTo("/create-space"))));
-                                __builder7.AddAttribute(114, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddMarkupContent(115, "\n                                Crear espacio\n                            ");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.CloseElement();
-                            }
-                            ));
-                            __builder6.CloseComponent();
-                        }
-                        ));
-                        __builder5.CloseComponent();
-                    }
-                    ));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(116, "\n\n            ");
-                    __builder4.OpenComponent<MudBlazor.MudPaper>(117);
-                    __builder4.AddComponentParameter(118, "Outlined", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                    __builder4.AddComponentParameter(119, "Class", (object) "pa-4");
-                    __builder4.AddComponentParameter(120, "Style", (object) "border-radius:12px;");
-                    __builder4.AddAttribute(121, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                        __builder5.OpenComponent<MudBlazor.MudStack>(122);
-                        __builder5.AddComponentParameter(123, "Row", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                        __builder5.AddComponentParameter(124, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(3));
-                        __builder5.AddComponentParameter(125, "AlignItems", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<MudBlazor.AlignItems>>(new System.Nullable<MudBlazor.AlignItems>(global::MudBlazor.AlignItems.Start)));
-                        __builder5.AddAttribute(126, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
-                            __builder6.OpenComponent<MudBlazor.MudAvatar>(127);
-                            __builder6.AddComponentParameter(128, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                            __builder6.AddComponentParameter(129, "Style", (object) "width:36px;height:36px;flex-shrink:0;");
-                            __builder6.AddAttribute(130, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
-                                __builder7.OpenComponent<MudBlazor.MudIcon>(131);
-                                __builder7.AddComponentParameter(132, "Icon", (object) "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><polygon points=\"22,9 22,7 20,7 20,9 18,9 18,11 20,11 20,13 22,13 22,11 24,11 24,9\"/><path d=\"M8,12c2.21,0,4-1.79,4-4s-1.79-4-4-4S4,5.79,4,8S5.79,12,8,12z\"/><path d=\"M8,13c-2.67,0-8,1.34-8,4v3h16v-3C16,14.34,10.67,13,8,13z\"/><path d=\"M12.51,4.05C13.43,5.11,14,6.49,14,8s-0.57,2.89-1.49,3.95C14.47,11.7,16,10.04,16,8S14.47,4.3,12.51,4.05z\"/><path d=\"M16.53,13.83C17.42,14.66,18,15.7,18,17v3h2v-3C20,15.55,18.41,14.49,16.53,13.83z\"/></g></g>");
-                                __builder7.CloseComponent();
-                            }
-                            ));
-                            __builder6.CloseComponent();
-                            __builder6.AddMarkupContent(133, "\n                    ");
-                            __builder6.OpenComponent<MudBlazor.MudStack>(134);
-                            __builder6.AddComponentParameter(135, "Spacing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(1));
-                            __builder6.AddComponentParameter(136, "Style", (object) "flex:1;min-width:0;");
-                            __builder6.AddAttribute(137, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder7) => {
-                                __builder7.OpenComponent<MudBlazor.MudText>(138);
-                                __builder7.AddComponentParameter(139, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.subtitle1));
-                                __builder7.AddAttribute(140, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddContent(141, "Unirme a un espacio existente");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.AddMarkupContent(142, "\n                        ");
-                                __builder7.OpenComponent<MudBlazor.MudText>(143);
-                                __builder7.AddComponentParameter(144, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.body2));
-                                __builder7.AddComponentParameter(145, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Secondary));
-                                __builder7.AddAttribute(146, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddMarkupContent(147, "\n                            Necesitas un codigo de invitacion del administrador.\n                        ");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.AddMarkupContent(148, "\n                        ");
-                                __builder7.OpenElement(149, "div");
-                                __builder7.AddAttribute(150, "class", "mt-2");
-                                __builder7.OpenComponent<MudBlazor.MudButton>(151);
-                                __builder7.AddComponentParameter(152, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Variant>(MudBlazor.Variant.Outlined));
-                                __builder7.AddComponentParameter(153, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Default));
-                                __builder7.AddComponentParameter(154, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Size>(MudBlazor.Size.Small));
+                                info.AddComponentParameter(113, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/create-space")));
+                                info.AddAttribute(114, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddMarkupContent(115, "\n                                Crear espacio\n                            ");
+                                }));
+                                info.CloseComponent();
+                                info.CloseElement();
+                            }));
+                            row.CloseComponent();
+                        }));
+                        card.CloseComponent();
+                    }));
+                    stack.CloseComponent();
+                    stack.AddMarkupContent(116, "\n\n            ");
+                    stack.OpenComponent<MudPaper>(117);
+                    stack.AddComponentParameter(118, "Outlined", true);
+                    stack.AddComponentParameter(119, "Class", "pa-4");
+                    stack.AddComponentParameter(120, "Style", "border-radius:12px;");
+                    stack.AddAttribute(121, "ChildContent", (RenderFragment)(card =>
+                    {
+                        card.OpenComponent<MudStack>(122);
+                        card.AddComponentParameter(123, "Row", true);
+                        card.AddComponentParameter(124, "Spacing", 3);
+                        card.AddComponentParameter(125, "AlignItems", AlignItems.Start);
+                        card.AddAttribute(126, "ChildContent", (RenderFragment)(row =>
+                        {
+                            row.OpenComponent<MudAvatar>(127);
+                            row.AddComponentParameter(128, "Variant", Variant.Outlined);
+                            row.AddComponentParameter(129, "Style", "width:36px;height:36px;flex-shrink:0;");
+                            row.AddAttribute(130, "ChildContent", (RenderFragment)(avatar =>
+                            {
+                                avatar.OpenComponent<MudIcon>(131);
+                                avatar.AddComponentParameter(132, "Icon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><polygon points=\"22,9 22,7 20,7 20,9 18,9 18,11 20,11 20,13 22,13 22,11 24,11 24,9\"/><path d=\"M8,12c2.21,0,4-1.79,4-4s-1.79-4-4-4S4,5.79,4,8S5.79,12,8,12z\"/><path d=\"M8,13c-2.67,0-8,1.34-8,4v3h16v-3C16,14.34,10.67,13,8,13z\"/><path d=\"M12.51,4.05C13.43,5.11,14,6.49,14,8s-0.57,2.89-1.49,3.95C14.47,11.7,16,10.04,16,8S14.47,4.3,12.51,4.05z\"/><path d=\"M16.53,13.83C17.42,14.66,18,15.7,18,17v3h2v-3C20,15.55,18.41,14.49,16.53,13.83z\"/></g></g>");
+                                avatar.CloseComponent();
+                            }));
+                            row.CloseComponent();
+                            row.AddMarkupContent(133, "\n                    ");
+                            row.OpenComponent<MudStack>(134);
+                            row.AddComponentParameter(135, "Spacing", 1);
+                            row.AddComponentParameter(136, "Style", "flex:1;min-width:0;");
+                            row.AddAttribute(137, "ChildContent", (RenderFragment)(info =>
+                            {
+                                info.OpenComponent<MudText>(138);
+                                info.AddComponentParameter(139, "Typo", Typo.subtitle1);
+                                info.AddAttribute(140, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddContent(141, "Unirme a un espacio existente");
+                                }));
+                                info.CloseComponent();
+                                info.AddMarkupContent(142, "\n                        ");
+                                info.OpenComponent<MudText>(143);
+                                info.AddComponentParameter(144, "Typo", Typo.body2);
+                                info.AddComponentParameter(145, "Color", Color.Secondary);
+                                info.AddAttribute(146, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddMarkupContent(147, "\n                            Necesitas un codigo de invitacion del administrador.\n                        ");
+                                }));
+                                info.CloseComponent();
+                                info.AddMarkupContent(148, "\n                        ");
+                                info.OpenElement(149, "div");
+                                info.AddAttribute(150, "class", "mt-2");
+                                info.OpenComponent<MudButton>(151);
+                                info.AddComponentParameter(152, "Variant", Variant.Outlined);
+                                info.AddComponentParameter(153, "Color", Color.Default);
+                                info.AddComponentParameter(154, "Size", Size.Small);
                                 // Joining with a code is handled on a separate route. Pending
                                 // invitations listed above are accepted here directly instead.
-                                __builder7.AddComponentParameter(155, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Nav.NavigateTo("/join-space"))));
-                                __builder7.AddAttribute(156, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder8) => {
-                                    __builder8.AddMarkupContent(157, "\n                                Unirme a un espacio\n                            ");
-                                }
-                                ));
-                                __builder7.CloseComponent();
-                                __builder7.CloseElement();
-                            }
-                            ));
-                            __builder6.CloseComponent();
-                        }
-                        ));
-                        __builder5.CloseComponent();
-                    }
-                    ));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(158, "\n\n            ");
-                    __builder4.OpenComponent<MudBlazor.MudText>(159);
-                    __builder4.AddComponentParameter(160, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Typo>(MudBlazor.Typo.body2));
-                    __builder4.AddComponentParameter(161, "Align", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Align>(MudBlazor.Align.Center));
-                    __builder4.AddAttribute(162, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
-                        __builder5.OpenComponent<MudBlazor.MudLink>(163);
-                        __builder5.AddComponentParameter(164, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<MudBlazor.Color>(MudBlazor.Color.Default));
+                                info.AddComponentParameter(155, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/join-space")));
+                                info.AddAttribute(156, "ChildContent", (RenderFragment)(text =>
+                                {
+                                    text.AddMarkupContent(157, "\n                                Unirme a un espacio\n                            ");
+                                }));
+                                info.CloseComponent();
+                                info.CloseElement();
+                            }));
+                            row.CloseComponent();
+                        }));
+                        card.CloseComponent();
+                    }));
+                    stack.CloseComponent();
+                    stack.AddMarkupContent(158, "\n\n            ");
+                    stack.OpenComponent<MudText>(159);
+                    stack.AddComponentParameter(160, "Typo", Typo.body2);
+                    stack.AddComponentParameter(161, "Align", Align.Center);
+                    stack.AddAttribute(162, "ChildContent", (RenderFragment)(text =>
+                    {
+                        text.OpenComponent<MudLink>(163);
+                        text.AddComponentParameter(164, "Color", Color.Default);
                         // The method group is wrapped in an event callback tied to this component,
                         // so the component re-renders after the async handler completes if it is
                         // still shown.
-                        __builder5.AddComponentParameter(165, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, LogoutAsync)));
-                        __builder5.AddAttribute(166, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
-                            __builder6.AddContent(167, "Cerrar sesion");
-                        }
-                        ));
-                        __builder5.CloseComponent();
-                    }
-                    ));
-                    __builder4.CloseComponent();
-                }
-                ));
-                __builder3.CloseComponent();
-            }
-            ));
-            __builder2.CloseComponent();
-        }
-        ));
-        __builder.CloseComponent();
-        __builder.CloseElement();
+                        text.AddComponentParameter(165, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LogoutAsync));
+                        text.AddAttribute(166, "ChildContent", (RenderFragment)(label =>
+                        {
+                            label.AddContent(167, "Cerrar sesion");
+                        }));
+                        text.CloseComponent();
+                    }));
+                    stack.CloseComponent();
+                }));
+                paper.CloseComponent();
+            }));
+            container.CloseComponent();
+        }));
+        builder.CloseComponent();
+        builder.CloseElement();
     }
 
     protected override async Task OnInitializedAsync()
