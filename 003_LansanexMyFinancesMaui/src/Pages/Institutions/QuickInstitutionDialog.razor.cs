@@ -1,7 +1,11 @@
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Pages.Institutions;
 
@@ -29,107 +33,107 @@ public class QuickInstitutionDialog : ComponentBase
     /// The render tree is written by hand. The sequence numbers are fixed per call site and must
     /// not change between renders, so insert new frames with unused numbers instead of renumbering.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<MudBlazor.MudDialog>(0);
-        __builder.AddAttribute(1, "DialogContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        builder.OpenComponent<MudDialog>(0);
+        builder.AddAttribute(1, "DialogContent", (RenderFragment)(content =>
         {
-            __builder2.OpenComponent<MudBlazor.MudStack>(2);
-            __builder2.AddComponentParameter(3, "Spacing", 3);
-            __builder2.AddAttribute(4, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+            content.OpenComponent<MudStack>(2);
+            content.AddComponentParameter(3, "Spacing", 3);
+            content.AddAttribute(4, "ChildContent", (RenderFragment)(stack =>
             {
-                __builder3.OpenComponent<Lansanex.MyFinances.Maui.Pages.Institutions.InstitutionFields>(5);
-                __builder3.AddComponentParameter(6, "Model", _model);
+                stack.OpenComponent<InstitutionFields>(5);
+                stack.AddComponentParameter(6, "Model", _model);
                 // Only the basic fields are shown here, because quick creation skips the extras.
-                __builder3.AddComponentParameter(7, "CollapseExtras", true);
-                __builder3.CloseComponent();
+                stack.AddComponentParameter(7, "CollapseExtras", true);
+                stack.CloseComponent();
                 if (!string.IsNullOrEmpty(_error))
                 {
-                    __builder3.OpenComponent<MudBlazor.MudAlert>(8);
-                    __builder3.AddComponentParameter(9, "Severity", MudBlazor.Severity.Warning);
-                    __builder3.AddComponentParameter(10, "Dense", true);
-                    __builder3.AddAttribute(11, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
+                    stack.OpenComponent<MudAlert>(8);
+                    stack.AddComponentParameter(9, "Severity", Severity.Warning);
+                    stack.AddComponentParameter(10, "Dense", true);
+                    stack.AddAttribute(11, "ChildContent", (RenderFragment)(alert =>
                     {
-                        __builder4.AddContent(12, _error);
+                        alert.AddContent(12, _error);
                     }));
-                    __builder3.CloseComponent();
+                    stack.CloseComponent();
                 }
                 // This alert takes the place of a plain save once SaveAsync finds an archived
                 // match. Its two buttons let the user choose between reviving the archived
                 // institution and creating a separate one.
                 if (_archivedMatch is not null)
                 {
-                    __builder3.OpenComponent<MudBlazor.MudAlert>(13);
-                    __builder3.AddComponentParameter(14, "Severity", MudBlazor.Severity.Warning);
-                    __builder3.AddComponentParameter(15, "Dense", true);
-                    __builder3.AddAttribute(16, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
+                    stack.OpenComponent<MudAlert>(13);
+                    stack.AddComponentParameter(14, "Severity", Severity.Warning);
+                    stack.AddComponentParameter(15, "Dense", true);
+                    stack.AddAttribute(16, "ChildContent", (RenderFragment)(alert =>
                     {
-                        __builder4.AddMarkupContent(17, "\n                    Ya existe ");
-                        __builder4.OpenElement(18, "strong");
-                        __builder4.AddContent(19, "\"");
-                        __builder4.AddContent(20, _archivedMatch.Name);
-                        __builder4.AddContent(21, "\"");
-                        __builder4.CloseElement();
-                        __builder4.AddMarkupContent(22, " archivada con un nombre similar.\n                    ");
-                        __builder4.OpenComponent<MudBlazor.MudStack>(23);
-                        __builder4.AddComponentParameter(24, "Row", true);
-                        __builder4.AddComponentParameter(25, "Spacing", 1);
-                        __builder4.AddComponentParameter(26, "Class", "mt-2");
-                        __builder4.AddAttribute(27, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                        alert.AddMarkupContent(17, "\n                    Ya existe ");
+                        alert.OpenElement(18, "strong");
+                        alert.AddContent(19, "\"");
+                        alert.AddContent(20, _archivedMatch.Name);
+                        alert.AddContent(21, "\"");
+                        alert.CloseElement();
+                        alert.AddMarkupContent(22, " archivada con un nombre similar.\n                    ");
+                        alert.OpenComponent<MudStack>(23);
+                        alert.AddComponentParameter(24, "Row", true);
+                        alert.AddComponentParameter(25, "Spacing", 1);
+                        alert.AddComponentParameter(26, "Class", "mt-2");
+                        alert.AddAttribute(27, "ChildContent", (RenderFragment)(buttons =>
                         {
-                            __builder5.OpenComponent<MudBlazor.MudButton>(28);
-                            __builder5.AddComponentParameter(29, "Size", MudBlazor.Size.Small);
-                            __builder5.AddComponentParameter(30, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(ReactivateArchivedAsync)));
-                            __builder5.AddAttribute(31, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
+                            buttons.OpenComponent<MudButton>(28);
+                            buttons.AddComponentParameter(29, "Size", Size.Small);
+                            buttons.AddComponentParameter(30, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ReactivateArchivedAsync));
+                            buttons.AddAttribute(31, "ChildContent", (RenderFragment)(label =>
                             {
-                                __builder6.AddContent(32, "Reactivar");
+                                label.AddContent(32, "Reactivar");
                             }));
-                            __builder5.CloseComponent();
-                            __builder5.AddMarkupContent(33, "\n                        ");
-                            __builder5.OpenComponent<MudBlazor.MudButton>(34);
-                            __builder5.AddComponentParameter(35, "Size", MudBlazor.Size.Small);
-                            __builder5.AddComponentParameter(36, "Color", MudBlazor.Color.Primary);
+                            buttons.CloseComponent();
+                            buttons.AddMarkupContent(33, "\n                        ");
+                            buttons.OpenComponent<MudButton>(34);
+                            buttons.AddComponentParameter(35, "Size", Size.Small);
+                            buttons.AddComponentParameter(36, "Color", Color.Primary);
                             // "Crear nueva" calls CreateAsync directly and skips the same-name
                             // lookup. Going through SaveAsync would find the archived match again
                             // and never create anything.
-                            __builder5.AddComponentParameter(37, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(CreateAsync)));
-                            __builder5.AddAttribute(38, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
+                            buttons.AddComponentParameter(37, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateAsync));
+                            buttons.AddAttribute(38, "ChildContent", (RenderFragment)(label =>
                             {
-                                __builder6.AddContent(39, "Crear nueva");
+                                label.AddContent(39, "Crear nueva");
                             }));
-                            __builder5.CloseComponent();
+                            buttons.CloseComponent();
                         }));
-                        __builder4.CloseComponent();
+                        alert.CloseComponent();
                     }));
-                    __builder3.CloseComponent();
+                    stack.CloseComponent();
                 }
             }));
-            __builder2.CloseComponent();
+            content.CloseComponent();
         }));
-        __builder.AddAttribute(40, "DialogActions", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        builder.AddAttribute(40, "DialogActions", (RenderFragment)(actions =>
         {
-            __builder2.OpenComponent<MudBlazor.MudButton>(41);
-            __builder2.AddComponentParameter(42, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(Cancel)));
-            __builder2.AddAttribute(43, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+            actions.OpenComponent<MudButton>(41);
+            actions.AddComponentParameter(42, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+            actions.AddAttribute(43, "ChildContent", (RenderFragment)(label =>
             {
-                __builder3.AddContent(44, "Cancelar");
+                label.AddContent(44, "Cancelar");
             }));
-            __builder2.CloseComponent();
-            __builder2.AddMarkupContent(45, "\n        ");
-            __builder2.OpenComponent<MudBlazor.MudButton>(46);
-            __builder2.AddComponentParameter(47, "Color", MudBlazor.Color.Primary);
-            __builder2.AddComponentParameter(48, "Variant", MudBlazor.Variant.Filled);
-            __builder2.AddComponentParameter(49, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Func<System.Threading.Tasks.Task>(SaveAsync)));
+            actions.CloseComponent();
+            actions.AddMarkupContent(45, "\n        ");
+            actions.OpenComponent<MudButton>(46);
+            actions.AddComponentParameter(47, "Color", Color.Primary);
+            actions.AddComponentParameter(48, "Variant", Variant.Filled);
+            actions.AddComponentParameter(49, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
             // Once an archived match is shown, the main button stays disabled, so the only ways
             // forward are the alert's buttons or Cancelar.
-            __builder2.AddComponentParameter(50, "Disabled", _archivedMatch is not null);
-            __builder2.AddAttribute(51, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+            actions.AddComponentParameter(50, "Disabled", _archivedMatch is not null);
+            actions.AddAttribute(51, "ChildContent", (RenderFragment)(label =>
             {
-                __builder3.AddContent(52, "Crear");
+                label.AddContent(52, "Crear");
             }));
-            __builder2.CloseComponent();
+            actions.CloseComponent();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
     [CascadingParameter]
     private IMudDialogInstance MudDialog { get; set; } = null!;
