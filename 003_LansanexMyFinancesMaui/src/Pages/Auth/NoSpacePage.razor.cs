@@ -104,7 +104,7 @@ public class NoSpacePage : ComponentBase
                             card.AddAttribute(37, "ChildContent", (RenderFragment)(row =>
                             {
                                 row.OpenComponent<MudIcon>(38);
-                                row.AddComponentParameter(39, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2zm0 4l-8 5-8-5V6l8 5 8-5v2z\"/>");
+                                row.AddComponentParameter(39, "Icon", Icons.Material.Filled.Email);
                                 row.AddComponentParameter(40, "Color", Color.Warning);
                                 row.AddComponentParameter(41, "Style", "margin-top:2px; flex-shrink:0;");
                                 row.CloseComponent();
@@ -201,7 +201,7 @@ public class NoSpacePage : ComponentBase
                             row.AddAttribute(88, "ChildContent", (RenderFragment)(avatar =>
                             {
                                 avatar.OpenComponent<MudIcon>(89);
-                                avatar.AddComponentParameter(90, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                                avatar.AddComponentParameter(90, "Icon", Icons.Material.Filled.Add);
                                 avatar.CloseComponent();
                             }));
                             row.CloseComponent();
@@ -268,7 +268,7 @@ public class NoSpacePage : ComponentBase
                             row.AddAttribute(130, "ChildContent", (RenderFragment)(avatar =>
                             {
                                 avatar.OpenComponent<MudIcon>(131);
-                                avatar.AddComponentParameter(132, "Icon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><polygon points=\"22,9 22,7 20,7 20,9 18,9 18,11 20,11 20,13 22,13 22,11 24,11 24,9\"/><path d=\"M8,12c2.21,0,4-1.79,4-4s-1.79-4-4-4S4,5.79,4,8S5.79,12,8,12z\"/><path d=\"M8,13c-2.67,0-8,1.34-8,4v3h16v-3C16,14.34,10.67,13,8,13z\"/><path d=\"M12.51,4.05C13.43,5.11,14,6.49,14,8s-0.57,2.89-1.49,3.95C14.47,11.7,16,10.04,16,8S14.47,4.3,12.51,4.05z\"/><path d=\"M16.53,13.83C17.42,14.66,18,15.7,18,17v3h2v-3C20,15.55,18.41,14.49,16.53,13.83z\"/></g></g>");
+                                avatar.AddComponentParameter(132, "Icon", Icons.Material.Filled.GroupAdd);
                                 avatar.CloseComponent();
                             }));
                             row.CloseComponent();

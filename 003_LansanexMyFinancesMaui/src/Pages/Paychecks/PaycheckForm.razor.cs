@@ -97,7 +97,7 @@ public class PaycheckForm : ComponentBase
                 header.OpenComponent<MudButton>(17);
                 header.AddComponentParameter(18, "Variant", Variant.Text);
                 header.AddComponentParameter(19, "Size", MudBlazor.Size.Small);
-                header.AddComponentParameter(20, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M16 1H4c-1.1 0-2 .9-2 2v14h2V3h12V1zm-1 4l6 6v10c0 1.1-.9 2-2 2H7.99C6.89 23 6 22.1 6 21l.01-14c0-1.1.89-2 1.99-2h7zm-1 7h5.5L14 6.5V12z\"/>");
+                header.AddComponentParameter(20, "StartIcon", Icons.Material.Filled.FileCopy);
                 header.AddComponentParameter(21, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CopyFromPreviousAsync));
                 header.AddAttribute(22, "ChildContent", (RenderFragment)(text => text.AddContent(23, "Copiar del anterior")));
                 header.CloseComponent();
@@ -155,7 +155,7 @@ public class PaycheckForm : ComponentBase
                             if (p.IsFavorite)
                             {
                                 item.OpenComponent<MudIcon>(59);
-                                item.AddComponentParameter(60, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 17.27 18.18 21l-1.64-7.03L22 9.24l-7.19-.61L12 2 9.19 8.63 2 9.24l5.46 4.73L5.82 21z\"/>");
+                                item.AddComponentParameter(60, "Icon", Icons.Material.Filled.Star);
                                 item.AddComponentParameter(61, "Size", MudBlazor.Size.Small);
                                 item.AddComponentParameter(62, "Style", "color:#D97706;font-size:14px;flex-shrink:0;");
                                 item.CloseComponent();
@@ -175,7 +175,7 @@ public class PaycheckForm : ComponentBase
                     payeeRow.AddAttribute(68, "ChildContent", (RenderFragment)(tip =>
                     {
                         tip.OpenComponent<MudIconButton>(69);
-                        tip.AddComponentParameter(70, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15 12c2.21 0 4-1.79 4-4s-1.79-4-4-4-4 1.79-4 4 1.79 4 4 4zm-9-2V7H4v3H1v2h3v3h2v-3h3v-2H6zm9 4c-2.67 0-8 1.34-8 4v2h16v-2c0-2.66-5.33-4-8-4z\"/>");
+                        tip.AddComponentParameter(70, "Icon", Icons.Material.Filled.PersonAdd);
                         tip.AddComponentParameter(71, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, QuickCreatePayeeAsync));
                         tip.AddComponentParameter(72, "aria-label", "Nuevo empleador");
                         tip.CloseComponent();
@@ -189,7 +189,7 @@ public class PaycheckForm : ComponentBase
                         payeeRow.AddAttribute(75, "ChildContent", (RenderFragment)(tip =>
                         {
                             tip.OpenComponent<MudIconButton>(76);
-                            tip.AddComponentParameter(77, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3 17.25V21h3.75L17.81 9.94l-3.75-3.75L3 17.25zM20.71 7.04c.39-.39.39-1.02 0-1.41l-2.34-2.34c-.39-.39-1.02-.39-1.41 0l-1.83 1.83 3.75 3.75 1.83-1.83z\"/>");
+                            tip.AddComponentParameter(77, "Icon", Icons.Material.Filled.Edit);
                             tip.AddComponentParameter(78, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, EditPayeeAsync));
                             tip.AddComponentParameter(79, "aria-label", "Editar empleador");
                             tip.CloseComponent();
@@ -290,7 +290,7 @@ public class PaycheckForm : ComponentBase
                                 line.CloseComponent();
 
                                 line.OpenComponent<MudIconButton>(144);
-                                line.AddComponentParameter(145, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                                line.AddComponentParameter(145, "Icon", Icons.Material.Filled.Delete);
                                 line.AddComponentParameter(146, "Size", MudBlazor.Size.Small);
                                 line.AddComponentParameter(147, "Color", MudBlazor.Color.Error);
                                 line.AddComponentParameter(148, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveItem(row)));
@@ -391,7 +391,7 @@ public class PaycheckForm : ComponentBase
                             line.CloseComponent();
 
                             line.OpenComponent<MudIconButton>(213);
-                            line.AddComponentParameter(214, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                            line.AddComponentParameter(214, "Icon", Icons.Material.Filled.Delete);
                             line.AddComponentParameter(215, "Size", MudBlazor.Size.Small);
                             line.AddComponentParameter(216, "Color", MudBlazor.Color.Error);
                             line.AddComponentParameter(217, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveItem(row)));
@@ -410,7 +410,7 @@ public class PaycheckForm : ComponentBase
                     actions.OpenComponent<MudButton>(223);
                     actions.AddComponentParameter(224, "Size", MudBlazor.Size.Small);
                     actions.AddComponentParameter(225, "Variant", Variant.Outlined);
-                    actions.AddComponentParameter(226, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                    actions.AddComponentParameter(226, "StartIcon", Icons.Material.Filled.Add);
                     actions.AddComponentParameter(227, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AddItem));
                     actions.AddAttribute(228, "ChildContent", (RenderFragment)(text => text.AddContent(229, "Agregar concepto")));
                     actions.CloseComponent();
@@ -435,7 +435,7 @@ public class PaycheckForm : ComponentBase
                         titleRow.OpenComponent<MudButton>(241);
                         titleRow.AddComponentParameter(242, "Size", MudBlazor.Size.Small);
                         titleRow.AddComponentParameter(243, "Variant", Variant.Text);
-                        titleRow.AddComponentParameter(244, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3.9 12c0-1.71 1.39-3.1 3.1-3.1h4V7H7c-2.76 0-5 2.24-5 5s2.24 5 5 5h4v-1.9H7c-1.71 0-3.1-1.39-3.1-3.1zM8 13h8v-2H8v2zm9-6h-4v1.9h4c1.71 0 3.1 1.39 3.1 3.1s-1.39 3.1-3.1 3.1h-4V17h4c2.76 0 5-2.24 5-5s-2.24-5-5-5z\"/>");
+                        titleRow.AddComponentParameter(244, "StartIcon", Icons.Material.Filled.Link);
                         titleRow.AddComponentParameter(245, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LinkDepositAsync));
                         titleRow.AddAttribute(246, "ChildContent", (RenderFragment)(text => text.AddContent(247, "El depósito ya está registrado")));
                         titleRow.CloseComponent();
@@ -467,7 +467,7 @@ public class PaycheckForm : ComponentBase
                     form.OpenComponent<MudAlert>(258);
                     form.AddComponentParameter(259, "Severity", Severity.Info);
                     form.AddComponentParameter(260, "Dense", true);
-                    form.AddComponentParameter(261, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3.9 12c0-1.71 1.39-3.1 3.1-3.1h4V7H7c-2.76 0-5 2.24-5 5s2.24 5 5 5h4v-1.9H7c-1.71 0-3.1-1.39-3.1-3.1zM8 13h8v-2H8v2zm9-6h-4v1.9h4c1.71 0 3.1 1.39 3.1 3.1s-1.39 3.1-3.1 3.1h-4V17h4c2.76 0 5-2.24 5-5s-2.24-5-5-5z\"/>");
+                    form.AddComponentParameter(261, "Icon", Icons.Material.Filled.Link);
                     form.AddAttribute(262, "ChildContent", (RenderFragment)(alert =>
                     {
                         alert.AddMarkupContent(263, "Vinculado al depósito ");
@@ -568,7 +568,7 @@ public class PaycheckForm : ComponentBase
                                 if (_allocations.Count > 1)
                                 {
                                     line.OpenComponent<MudIconButton>(317);
-                                    line.AddComponentParameter(318, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>");
+                                    line.AddComponentParameter(318, "Icon", Icons.Material.Filled.Delete);
                                     line.AddComponentParameter(319, "Size", MudBlazor.Size.Small);
                                     line.AddComponentParameter(320, "Color", MudBlazor.Color.Error);
                                     line.AddComponentParameter(321, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveAllocation(alloc)));
@@ -601,7 +601,7 @@ public class PaycheckForm : ComponentBase
                         actions.OpenComponent<MudButton>(334);
                         actions.AddComponentParameter(335, "Size", MudBlazor.Size.Small);
                         actions.AddComponentParameter(336, "Variant", Variant.Outlined);
-                        actions.AddComponentParameter(337, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+                        actions.AddComponentParameter(337, "StartIcon", Icons.Material.Filled.Add);
                         actions.AddComponentParameter(338, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AddAllocation));
                         actions.AddAttribute(339, "ChildContent", (RenderFragment)(text => text.AddContent(340, "Agregar otro destino")));
                         actions.CloseComponent();
@@ -829,7 +829,7 @@ public class PaycheckForm : ComponentBase
             var instBg = institution?.Color ?? "#607D8B";
             var instIcon = institution is not null
                 ? InstitutionHelper.ResolveIcon(institution)
-                : "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><rect height=\"7\" width=\"3\" x=\"4\" y=\"10\"/><rect height=\"7\" width=\"3\" x=\"10.5\" y=\"10\"/><rect height=\"3\" width=\"20\" x=\"2\" y=\"19\"/><rect height=\"7\" width=\"3\" x=\"17\" y=\"10\"/><polygon points=\"12,1 2,6 2,8 22,8 22,6\"/></g></g>";
+                : Icons.Material.Filled.AccountBalance;
             var instFg = InstitutionHelper.GetIconForeColor(instBg);
 
             if (showHeaders)

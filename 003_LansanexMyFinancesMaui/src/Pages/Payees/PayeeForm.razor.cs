@@ -18,9 +18,6 @@ namespace Lansanex.MyFinances.Maui.Pages.Payees;
 [Route("/payees/{Id:guid}/edit")]
 public class PayeeForm : ComponentBase
 {
-    private const string ArchivedIcon = "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M20.54 5.23l-1.39-1.68C18.88 3.21 18.47 3 18 3H6c-.47 0-.88.21-1.16.55L3.46 5.23C3.17 5.57 3 6.02 3 6.5V19c0 1.1.9 2 2 2h14c1.1 0 2-.9 2-2V6.5c0-.48-.17-.93-.46-1.27zm-8.89 11.92L6.5 12H10v-2h4v2h3.5l-5.15 5.15c-.19.19-.51.19-.7 0zM5.12 5l.81-1h12l.94 1H5.12z\"/>";
-    private const string UnarchiveIcon = "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M20.55 5.22l-1.39-1.68C18.88 3.21 18.47 3 18 3H6c-.47 0-.88.21-1.15.55L3.46 5.22C3.17 5.57 3 6.01 3 6.5V19c0 1.1.89 2 2 2h14c1.1 0 2-.9 2-2V6.5c0-.49-.17-.93-.45-1.28zm-8.2 4.63L17.5 15H14v2h-4v-2H6.5l5.15-5.15c.19-.19.51-.19.7 0zM5.12 5l.82-1h12l.93 1H5.12z\"/>";
-
     private bool _loading = true;
     private string _error = string.Empty;
     private PayeeEditModel _model = new();
@@ -78,7 +75,7 @@ public class PayeeForm : ComponentBase
                 {
                     stack.OpenComponent<MudAlert>(21);
                     stack.AddComponentParameter(22, "Severity", Severity.Info);
-                    stack.AddComponentParameter(23, "Icon", ArchivedIcon);
+                    stack.AddComponentParameter(23, "Icon", Icons.Material.Rounded.Archive);
                     stack.AddAttribute(24, "ChildContent", (RenderFragment)(alert =>
                     {
                         alert.AddMarkupContent(25, " Este contacto esta archivado. Reactivalo para editar. ");
@@ -92,7 +89,7 @@ public class PayeeForm : ComponentBase
                             buttons.AddComponentParameter(32, "Size", Size.Small);
                             buttons.AddComponentParameter(33, "Color", Color.Primary);
                             buttons.AddComponentParameter(34, "Variant", Variant.Filled);
-                            buttons.AddComponentParameter(35, "StartIcon", UnarchiveIcon);
+                            buttons.AddComponentParameter(35, "StartIcon", Icons.Material.Rounded.Unarchive);
                             buttons.AddComponentParameter(36, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ReactivateAndEditAsync));
                             buttons.AddAttribute(37, "ChildContent", (RenderFragment)(text => text.AddMarkupContent(38, " Reactivar ")));
                             buttons.CloseComponent();
