@@ -94,7 +94,7 @@ public class CreateSpacePage : ComponentBase
         form.AddComponentParameter(56, "Immediate", true);
         form.AddComponentParameter(57, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnKeyDown));
         form.AddComponentParameter(58, "Value", _name);
-        form.AddComponentParameter(59, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _name = value));
+        form.AddComponentParameter(59, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _name = value));
         form.CloseComponent();
 
         if (!string.IsNullOrEmpty(_error))

@@ -120,7 +120,7 @@ public class DeletedSpacesPage : ComponentBase
         builder.OpenComponent<MudStack>(0);
         builder.AddComponentParameter(1, "Row", true);
         builder.AddComponentParameter(2, "Spacing", 3);
-        builder.AddComponentParameter(3, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(3, "AlignItems", AlignItems.Center);
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(row =>
         {
             row.OpenComponent<MudAvatar>(5);

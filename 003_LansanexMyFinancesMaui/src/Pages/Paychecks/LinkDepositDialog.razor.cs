@@ -34,7 +34,7 @@ public class LinkDepositDialog : ComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        builder.OpenComponent<MudBlazor.MudDialog>(0);
+        builder.OpenComponent<MudDialog>(0);
         builder.AddComponentParameter(1, "DialogContent", (RenderFragment)RenderContent);
         builder.AddComponentParameter(2, "DialogActions", (RenderFragment)RenderActions);
         builder.CloseComponent();
@@ -108,8 +108,8 @@ public class LinkDepositDialog : ComponentBase
     {
         builder.OpenComponent<MudStack>(0);
         builder.AddComponentParameter(1, "Row", true);
-        builder.AddComponentParameter(2, "Justify", (Justify?)Justify.SpaceBetween);
-        builder.AddComponentParameter(3, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(2, "Justify", Justify.SpaceBetween);
+        builder.AddComponentParameter(3, "AlignItems", AlignItems.Center);
         builder.AddComponentParameter(4, "ChildContent", (RenderFragment)(row =>
         {
             row.OpenComponent<MudStack>(0);
