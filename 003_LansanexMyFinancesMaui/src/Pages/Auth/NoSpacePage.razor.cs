@@ -353,10 +353,9 @@ public class NoSpacePage : ComponentBase
         // and sign-out options are shown.
         try
         {
-            var invData = await AuthService.GetMyInvitationsAsync();
             // The result is copied into a mutable list because failed acceptances remove entries from
             // it later. An empty result renders no invitation cards at all.
-            _pendingInvitations = invData.ToList();
+            _pendingInvitations = (await AuthService.GetMyInvitationsAsync()).ToList();
         }
         catch { }
     }

@@ -1181,8 +1181,7 @@ public class PaycheckForm : ComponentBase
 
         _linkedTransaction = await UnitOfWork.Transactions.GetByIdAsync(transactionId);
 
-        var lines = await UnitOfWork.TransactionLines.FindAsync(l => l.TransactionId == transactionId && !l.IsDeleted);
-        _linkedLines = lines.ToList();
+        _linkedLines = (await UnitOfWork.TransactionLines.FindAsync(l => l.TransactionId == transactionId && !l.IsDeleted)).ToList();
 
         _allocations = _linkedLines.Select(l => new PaycheckAllocationRow
         {
@@ -1216,11 +1215,7 @@ public class PaycheckForm : ComponentBase
     /// </summary>
     private string LinkedSummary => string.Join(" + ", _linkedLines
         .GroupBy(l => l.CurrencyId)
-        .Select(g =>
-        {
-            var dp = DecimalPlacesFor(g.Key);
-            return $"{CurrencySymbolFor(g.Key)} {CurrencyFormatting.ToCurrencyString(g.Sum(l => l.Amount), dp)}";
-        }));
+        .Select(g => $"{CurrencySymbolFor(g.Key)} {CurrencyFormatting.ToCurrencyString(g.Sum(l => l.Amount), DecimalPlacesFor(g.Key))}"));
 
     private sealed class PaycheckItemRow
     {
