@@ -141,8 +141,8 @@ public class JoinSpacePage : ComponentBase
         try
         {
             // Acepta tanto el codigo pelado como un link completo pegado.
-            var raw = ExtractCode(_code.Trim());
-            var result = await AuthService.AcceptInvitationAsync(raw);
+            var code = ExtractCode(_code.Trim());
+            var result = await AuthService.AcceptInvitationAsync(code);
             // replace: true keeps this page out of back navigation once the user has joined.
             if (result.Success)
                 Nav.NavigateTo("/", replace: true);

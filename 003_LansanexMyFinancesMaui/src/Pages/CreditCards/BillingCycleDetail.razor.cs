@@ -121,17 +121,17 @@ public partial class BillingCycleDetail : ComponentBase
         var userId = AuthService.UserId ?? Guid.Empty;
         if (userId != Guid.Empty)
         {
-            var permsBulk = (await UnitOfWork.AccountPermissions.FindAsync(p => p.UserId == userId))
+            var permissionsByAccount = (await UnitOfWork.AccountPermissions.FindAsync(p => p.UserId == userId))
                 .ToDictionary(p => p.AccountId);
 
-            if (permsBulk.Count > 0 && !permsBulk.ContainsKey(AccountId))
+            if (permissionsByAccount.Count > 0 && !permissionsByAccount.ContainsKey(AccountId))
             {
                 _cycle = null;
                 _loading = false;
                 return;
             }
 
-            if (permsBulk.TryGetValue(AccountId, out var perm))
+            if (permissionsByAccount.TryGetValue(AccountId, out var perm))
             {
                 _canSeeBalance = perm.CanSeeBalance;
                 _canEdit = perm.Level >= AccountAccessLevel.Editor;

@@ -1010,8 +1010,8 @@ public class PaycheckForm : ComponentBase
 
         // The net is summed only over non-zero items. Blank rows add nothing, so this equals Neto
         // on screen; for example, 1500 + 200 - 300 gives 1400.
-        var netoGross = items.Sum(i => i.Amount);
-        if (netoGross <= 0)
+        var net = items.Sum(i => i.Amount);
+        if (net <= 0)
         {
             _error = "El neto (suma de todos los conceptos) debe ser mayor a cero.";
             return;
@@ -1041,7 +1041,7 @@ public class PaycheckForm : ComponentBase
 
         // Un solo destino y en la moneda del recibo: se asigna el neto, no dejar la validación trabada.
         if (_linkedTransaction is null && _allocations.Count == 1 && _allocations[0].CurrencyId == _currencyId)
-            _allocations[0].Amount = netoGross;
+            _allocations[0].Amount = net;
 
         // A linked deposit line with a zero or negative amount also stops the save here, because
         // this check runs after the rows were rebuilt from the deposit.
