@@ -1,5 +1,6 @@
 using Lansanex.MyFinances.Core.Entities;
 using Lansanex.MyFinances.Core.Interfaces;
+using Lansanex.MyFinances.Maui.Services;
 
 namespace Lansanex.MyFinances.Maui.Pages.Institutions;
 
@@ -26,7 +27,7 @@ public sealed class InstitutionEditModel
 
     /// <summary>Huella de los datos (detección de cambios sin guardar).</summary>
     public string Snapshot()
-        => Services.FormSnapshot.Of(Name, Type, Color);
+        => FormSnapshot.Of(Name, Type, Color);
 
     /// <summary>Error de validación, o null si está OK.</summary>
     public string? Validate()
@@ -42,14 +43,14 @@ public sealed class InstitutionEditModel
     {
         // Both sides go through the same normalizer, so names that differ only in ways it ignores
         // count as the same.
-        var normalized = Services.NameNormalizer.Normalize(Name);
+        var normalized = NameNormalizer.Normalize(Name);
         // Only deleted institutions are filtered in the query. Name matching runs in memory over
         // every remaining row.
         var institutions = await uow.Institutions
             .FindAsync(i => !i.IsDeleted);
         return institutions
             .Where(i => i.Id != excludeId
-                && Services.NameNormalizer.Normalize(i.Name) == normalized)
+                && NameNormalizer.Normalize(i.Name) == normalized)
             .OrderByDescending(i => i.IsActive)
             .FirstOrDefault();
     }
