@@ -14,9 +14,6 @@ namespace Lansanex.MyFinances.Maui.Shared;
 /// </summary>
 public class DashboardAlerts : ComponentBase
 {
-    private const string ChevronRightIcon =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M10 6L8.59 7.41 13.17 12l-4.58 4.59L10 18l6-6z\"/>";
-
     [Inject] private NavigationManager Navigation { get; set; } = null!;
 
     [Parameter] public IReadOnlyList<DashboardAlert> Alerts { get; set; } = Array.Empty<DashboardAlert>();
@@ -80,7 +77,7 @@ public class DashboardAlerts : ComponentBase
             builder.AddMarkupContent(19, "\n                ");
 
             builder.OpenComponent<MudIcon>(20);
-            builder.AddComponentParameter(21, "Icon", ChevronRightIcon);
+            builder.AddComponentParameter(21, "Icon", Icons.Material.Filled.ChevronRight);
             builder.AddComponentParameter(22, "Size", Size.Small);
             builder.AddComponentParameter(23, "Color", Color.Secondary);
             builder.CloseComponent();

@@ -148,7 +148,7 @@ public class SpaceSwitcherDialog : ComponentBase
                 else if (active)
                 {
                     stack.OpenComponent<MudIcon>(97);
-                    stack.AddComponentParameter(98, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 15-5-5 1.41-1.41L10 14.17l7.59-7.59L19 8l-9 9z\"/>");
+                    stack.AddComponentParameter(98, "Icon", Icons.Material.Filled.CheckCircle);
                     stack.AddComponentParameter(99, "Color", Color.Primary);
                     stack.AddComponentParameter(100, "Size", Size.Small);
                     stack.CloseComponent();
@@ -156,7 +156,7 @@ public class SpaceSwitcherDialog : ComponentBase
                 else
                 {
                     stack.OpenComponent<MudIcon>(101);
-                    stack.AddComponentParameter(102, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M10 6L8.59 7.41 13.17 12l-4.58 4.59L10 18l6-6z\"/>");
+                    stack.AddComponentParameter(102, "Icon", Icons.Material.Filled.ChevronRight);
                     stack.AddComponentParameter(103, "Color", Color.Secondary);
                     stack.AddComponentParameter(104, "Size", Size.Small);
                     stack.CloseComponent();
@@ -170,7 +170,7 @@ public class SpaceSwitcherDialog : ComponentBase
             stack.OpenComponent<MudButton>(107);
             stack.AddComponentParameter(108, "Variant", Variant.Text);
             stack.AddComponentParameter(109, "FullWidth", true);
-            stack.AddComponentParameter(110, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+            stack.AddComponentParameter(110, "StartIcon", Icons.Material.Filled.Add);
             stack.AddComponentParameter(111, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => GoTo("/create-space")));
             stack.AddComponentParameter(112, "Style", "justify-content:flex-start;");
@@ -180,7 +180,7 @@ public class SpaceSwitcherDialog : ComponentBase
             stack.OpenComponent<MudButton>(116);
             stack.AddComponentParameter(117, "Variant", Variant.Text);
             stack.AddComponentParameter(118, "FullWidth", true);
-            stack.AddComponentParameter(119, "StartIcon", "<g><rect fill=\"none\" height=\"24\" width=\"24\"/><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><polygon points=\"22,9 22,7 20,7 20,9 18,9 18,11 20,11 20,13 22,13 22,11 24,11 24,9\"/><path d=\"M8,12c2.21,0,4-1.79,4-4s-1.79-4-4-4S4,5.79,4,8S5.79,12,8,12z\"/><path d=\"M8,13c-2.67,0-8,1.34-8,4v3h16v-3C16,14.34,10.67,13,8,13z\"/><path d=\"M12.51,4.05C13.43,5.11,14,6.49,14,8s-0.57,2.89-1.49,3.95C14.47,11.7,16,10.04,16,8S14.47,4.3,12.51,4.05z\"/><path d=\"M16.53,13.83C17.42,14.66,18,15.7,18,17v3h2v-3C20,15.55,18.41,14.49,16.53,13.83z\"/></g></g>");
+            stack.AddComponentParameter(119, "StartIcon", Icons.Material.Filled.GroupAdd);
             stack.AddComponentParameter(120, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => GoTo("/join-space")));
             stack.AddComponentParameter(121, "Style", "justify-content:flex-start;");
@@ -195,7 +195,7 @@ public class SpaceSwitcherDialog : ComponentBase
             stack.AddComponentParameter(129, "FullWidth", true);
             stack.AddComponentParameter(130, "Size", Size.Small);
             stack.AddComponentParameter(131, "Color", Color.Secondary);
-            stack.AddComponentParameter(132, "StartIcon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15 16h4v2h-4zm0-8h7v2h-7zm0 4h6v2h-6zM3 18c0 1.1.9 2 2 2h6c1.1 0 2-.9 2-2V8H3v10zM14 5h-3l-1-1H6L5 5H2v2h12z\"/>");
+            stack.AddComponentParameter(132, "StartIcon", Icons.Material.Filled.DeleteSweep);
             stack.AddComponentParameter(133, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => GoTo("/deleted-spaces")));
             stack.AddComponentParameter(134, "Style", "justify-content:flex-start;");
@@ -218,7 +218,7 @@ public class SpaceSwitcherDialog : ComponentBase
             stack.AddAttribute(39, "ChildContent", (RenderFragment)(row =>
             {
                 row.OpenComponent<MudIcon>(40);
-                row.AddComponentParameter(41, "Icon", "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2zm0 4l-8 5-8-5V6l8 5 8-5v2z\"/>");
+                row.AddComponentParameter(41, "Icon", Icons.Material.Filled.Email);
                 row.AddComponentParameter(42, "Color", Color.Warning);
                 row.AddComponentParameter(43, "Size", Size.Small);
                 row.CloseComponent();

@@ -130,8 +130,7 @@ public class PurchaseAttachments : ComponentBase
                 builder.AddAttribute(67, "class", "att-drop");
                 builder.AddAttribute(68, "title", "Soltá archivos acá o hacé clic para elegirlos");
                 builder.OpenComponent<MudIcon>(69);
-                builder.AddComponentParameter(70, "Icon",
-                    "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M9 16h6v-6h4l-7-7-7 7h4zm-4 2h14v2H5z\"/>");
+                builder.AddComponentParameter(70, "Icon", Icons.Material.Filled.FileUpload);
                 builder.AddComponentParameter(71, "Size", Size.Small);
                 builder.CloseComponent();
                 builder.AddMarkupContent(73, "<span>Soltá acá</span>");
@@ -183,8 +182,7 @@ public class PurchaseAttachments : ComponentBase
             activator.OpenComponent<MudButton>(18);
             activator.AddComponentParameter(19, "Size", Size.Small);
             activator.AddComponentParameter(20, "Variant", Variant.Outlined);
-            activator.AddComponentParameter(21, "StartIcon",
-                "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z\"/>");
+            activator.AddComponentParameter(21, "StartIcon", Icons.Material.Filled.Add);
             activator.AddComponentParameter(22, "Disabled", _busy);
             activator.AddComponentParameter(23, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, args => context.ToggleAsync(args)));
@@ -202,8 +200,7 @@ public class PurchaseAttachments : ComponentBase
         if (AttachmentSourcePicker.CanUseCamera)
         {
             builder.OpenComponent<MudMenuItem>(27);
-            builder.AddComponentParameter(28, "Icon",
-                "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><circle cx=\"12\" cy=\"12\" r=\"3.2\"/><path d=\"M9 2L7.17 4H4c-1.1 0-2 .9-2 2v12c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2h-3.17L15 2H9zm3 15c-2.76 0-5-2.24-5-5s2.24-5 5-5 5 2.24 5 5-2.24 5-5 5z\"/>");
+            builder.AddComponentParameter(28, "Icon", Icons.Material.Filled.PhotoCamera);
             builder.AddComponentParameter(29, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CaptureAsync));
             builder.AddComponentParameter(30, "ChildContent", (RenderFragment)(text => text.AddContent(31, "Sacar foto")));
             builder.CloseComponent();
@@ -212,8 +209,7 @@ public class PurchaseAttachments : ComponentBase
         if (AttachmentSourcePicker.HasGallery)
         {
             builder.OpenComponent<MudMenuItem>(32);
-            builder.AddComponentParameter(33, "Icon",
-                "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M22 16V4c0-1.1-.9-2-2-2H8c-1.1 0-2 .9-2 2v12c0 1.1.9 2 2 2h12c1.1 0 2-.9 2-2zm-11-4l2.03 2.71L16 11l4 5H8l3-4zM2 6v14c0 1.1.9 2 2 2h14v-2H4V6H2z\"/>");
+            builder.AddComponentParameter(33, "Icon", Icons.Material.Filled.PhotoLibrary);
             builder.AddComponentParameter(34, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => AddFromAsync(Picker.PickPhotosAsync)));
             builder.AddComponentParameter(35, "ChildContent", (RenderFragment)(text => text.AddMarkupContent(36, "Elegir de la galería")));
@@ -221,16 +217,14 @@ public class PurchaseAttachments : ComponentBase
         }
 
         builder.OpenComponent<MudMenuItem>(37);
-        builder.AddComponentParameter(38, "Icon",
-            "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M14 2H6c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6zm2 16H8v-2h8v2zm0-4H8v-2h8v2zm-3-5V3.5L18.5 9H13z\"/>");
+        builder.AddComponentParameter(38, "Icon", Icons.Material.Filled.Description);
         builder.AddComponentParameter(39, "OnClick",
             EventCallback.Factory.Create<MouseEventArgs>(this, () => AddFromAsync(Picker.PickFilesAsync)));
         builder.AddComponentParameter(40, "ChildContent", (RenderFragment)(text => text.AddContent(41, "Elegir archivo")));
         builder.CloseComponent();
 
         builder.OpenComponent<MudMenuItem>(43);
-        builder.AddComponentParameter(44, "Icon",
-            "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M19 3H4.99c-1.11 0-1.98.89-1.98 2L3 19c0 1.1.88 2 1.99 2H19c1.1 0 2-.9 2-2V5c0-1.11-.9-2-2-2zm0 12h-4c0 1.66-1.35 3-3 3s-3-1.34-3-3H4.99V5H19v10z\"/>");
+        builder.AddComponentParameter(44, "Icon", Icons.Material.Filled.Inbox);
         builder.AddComponentParameter(45, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, AddFromInboxAsync));
         builder.AddComponentParameter(46, "ChildContent", (RenderFragment)(text => text.AddContent(47, "Desde la bandeja")));
         builder.CloseComponent();
