@@ -1,5 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace Lansanex.MyFinances.Maui.Shared;
 
@@ -27,19 +29,19 @@ public class SlideToggle : ComponentBase
     [Parameter]
     public EventCallback<bool> RightChanged { get; set; }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "button");
+        builder.OpenElement(0, "button");
         // Without this, a button inside a form would submit it on every click.
-        __builder.AddAttribute(1, "type", "button");
-        __builder.AddAttribute(2, "aria-label", AriaLabel);
-        __builder.AddAttribute(3, "style", $"position:relative; width:{TrackWidth}px; height:{Height}px; border-radius:999px;\n               border:1.5px solid var(--mud-palette-lines-default);\n               background:var(--mud-palette-surface); padding:0; cursor:pointer;\n               flex-shrink:0;");
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(4, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(ToggleAsync)));
-        __builder.OpenElement(5, "span");
-        __builder.AddAttribute(6, "style", HighlightStyle);
-        __builder.AddContent(7, Right ? RightText : LeftText);
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.AddAttribute(1, "type", "button");
+        builder.AddAttribute(2, "aria-label", AriaLabel);
+        builder.AddAttribute(3, "style", $"position:relative; width:{TrackWidth}px; height:{Height}px; border-radius:999px;\n               border:1.5px solid var(--mud-palette-lines-default);\n               background:var(--mud-palette-surface); padding:0; cursor:pointer;\n               flex-shrink:0;");
+        builder.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleAsync));
+        builder.OpenElement(5, "span");
+        builder.AddAttribute(6, "style", HighlightStyle);
+        builder.AddContent(7, Right ? RightText : LeftText);
+        builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>

@@ -26,34 +26,33 @@ public class TagPills : ComponentBase
     [Parameter]
     public IReadOnlyList<string> Tags { get; set; } = Array.Empty<string>();
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // With no tags nothing is rendered, not even the empty container.
         if (Tags.Count > 0)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "tag-pills");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "tag-pills");
             foreach (var tag in Tags)
             {
-                var captured = tag;
-                __builder.OpenElement(2, "button");
+                builder.OpenElement(2, "button");
                 // The button type keeps the pill from submitting an enclosing form.
-                __builder.AddAttribute(3, "type", "button");
-                __builder.AddAttribute(4, "class", "tag-pill");
-                __builder.AddAttribute(5, "title", "Filtrar por este tag");
+                builder.AddAttribute(3, "type", "button");
+                builder.AddAttribute(4, "class", "tag-pill");
+                builder.AddAttribute(5, "title", "Filtrar por este tag");
                 // The tag is emitted exactly as displayed, for the page to use as its filter.
-                __builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnSelect.InvokeAsync(captured)));
+                builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnSelect.InvokeAsync(tag)));
                 // Stopping propagation keeps a tap on the pill from also reaching click handlers
                 // of the row around it.
-                __builder.AddEventStopPropagationAttribute(7, "onclick", true);
-                __builder.OpenComponent<global::MudBlazor.MudIcon>(8);
-                __builder.AddComponentParameter(9, "Icon", TagIcon);
-                __builder.AddComponentParameter(10, "Style", "font-size:14px;");
-                __builder.CloseComponent();
-                __builder.AddContent(11, tag);
-                __builder.CloseElement();
+                builder.AddEventStopPropagationAttribute(7, "onclick", true);
+                builder.OpenComponent<MudIcon>(8);
+                builder.AddComponentParameter(9, "Icon", TagIcon);
+                builder.AddComponentParameter(10, "Style", "font-size:14px;");
+                builder.CloseComponent();
+                builder.AddContent(11, tag);
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
     }
 }
