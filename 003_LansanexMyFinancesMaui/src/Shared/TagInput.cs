@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Shared;
 
@@ -27,58 +29,57 @@ public class TagInput : ComponentBase
 
     private readonly List<string> _tags = new();
     private IReadOnlyList<string> _known = Array.Empty<string>();
-    private global::MudBlazor.MudAutocomplete<string>? _input;
+    private MudAutocomplete<string>? _input;
     private string? _pending;
     private bool _editing;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "style", "display:flex;flex-wrap:wrap;align-items:center;gap:4px;");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "style", "display:flex;flex-wrap:wrap;align-items:center;gap:4px;");
         foreach (var tag in _tags)
         {
-            var captured = tag;
-            __builder.OpenComponent<global::MudBlazor.MudChip<string>>(2);
-            __builder.AddComponentParameter(3, "Size", (global::MudBlazor.Size?)global::MudBlazor.Size.Small);
-            __builder.AddComponentParameter(4, "Color", (global::MudBlazor.Color?)global::MudBlazor.Color.Primary);
-            __builder.AddComponentParameter(5, "Variant", (global::MudBlazor.Variant?)global::MudBlazor.Variant.Outlined);
-            __builder.AddComponentParameter(6, "Icon", TagIcon);
-            __builder.AddComponentParameter(7, "OnClose", EventCallback.Factory.Create<global::MudBlazor.MudChip<string>>(this, () => RemoveAsync(captured)));
-            __builder.AddAttribute(8, "ChildContent", (RenderFragment)(content => content.AddContent(9, captured)));
-            __builder.CloseComponent();
+            builder.OpenComponent<MudChip<string>>(2);
+            builder.AddComponentParameter(3, "Size", Size.Small);
+            builder.AddComponentParameter(4, "Color", Color.Primary);
+            builder.AddComponentParameter(5, "Variant", Variant.Outlined);
+            builder.AddComponentParameter(6, "Icon", TagIcon);
+            builder.AddComponentParameter(7, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, () => RemoveAsync(tag)));
+            builder.AddAttribute(8, "ChildContent", (RenderFragment)(text => text.AddContent(9, tag)));
+            builder.CloseComponent();
         }
         if (!_editing)
         {
-            __builder.OpenComponent<global::MudBlazor.MudChip<string>>(10);
-            __builder.AddComponentParameter(11, "Size", (global::MudBlazor.Size?)global::MudBlazor.Size.Small);
-            __builder.AddComponentParameter(12, "Variant", (global::MudBlazor.Variant?)global::MudBlazor.Variant.Outlined);
-            __builder.AddComponentParameter(13, "Icon", global::MudBlazor.Icons.Material.Filled.Add);
-            __builder.AddComponentParameter(14, "Style", "border-style:dashed;");
-            __builder.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, StartEditing));
-            __builder.AddAttribute(16, "ChildContent", (RenderFragment)(content => content.AddContent(17, "Tag")));
-            __builder.CloseComponent();
+            builder.OpenComponent<MudChip<string>>(10);
+            builder.AddComponentParameter(11, "Size", Size.Small);
+            builder.AddComponentParameter(12, "Variant", Variant.Outlined);
+            builder.AddComponentParameter(13, "Icon", Icons.Material.Filled.Add);
+            builder.AddComponentParameter(14, "Style", "border-style:dashed;");
+            builder.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, StartEditing));
+            builder.AddAttribute(16, "ChildContent", (RenderFragment)(text => text.AddContent(17, "Tag")));
+            builder.CloseComponent();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
         // The autocomplete sits outside the flex row and replaces the add chip while editing.
         // AutoFocus puts the cursor in it as soon as the chip is clicked.
         if (_editing)
         {
-            __builder.OpenComponent<global::MudBlazor.MudAutocomplete<string>>(18);
-            __builder.AddComponentParameter(19, "Label", "Nuevo tag");
-            __builder.AddComponentParameter(20, "Value", _pending);
-            __builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, AddAsync));
-            __builder.AddComponentParameter(22, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>(Search));
-            __builder.AddComponentParameter(23, "CoerceValue", true);
-            __builder.AddComponentParameter(24, "ResetValueOnEmptyText", true);
-            __builder.AddComponentParameter(25, "AutoFocus", true);
-            __builder.AddComponentParameter(26, "Margin", global::MudBlazor.Margin.Dense);
-            __builder.AddComponentParameter(27, "Adornment", global::MudBlazor.Adornment.End);
-            __builder.AddComponentParameter(28, "AdornmentIcon", global::MudBlazor.Icons.Material.Filled.Close);
-            __builder.AddComponentParameter(29, "AdornmentAriaLabel", "Cerrar");
-            __builder.AddComponentParameter(30, "OnAdornmentClick", EventCallback.Factory.Create<MouseEventArgs>(this, StopEditing));
-            __builder.AddComponentParameter(31, "HelperText", "Enter para agregar. Ej.: DEVOLVER, Vacaciones");
-            __builder.AddComponentReferenceCapture(32, reference => _input = (global::MudBlazor.MudAutocomplete<string>)reference);
-            __builder.CloseComponent();
+            builder.OpenComponent<MudAutocomplete<string>>(18);
+            builder.AddComponentParameter(19, "Label", "Nuevo tag");
+            builder.AddComponentParameter(20, "Value", _pending);
+            builder.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<string>(this, AddAsync));
+            builder.AddComponentParameter(22, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>(Search));
+            builder.AddComponentParameter(23, "CoerceValue", true);
+            builder.AddComponentParameter(24, "ResetValueOnEmptyText", true);
+            builder.AddComponentParameter(25, "AutoFocus", true);
+            builder.AddComponentParameter(26, "Margin", Margin.Dense);
+            builder.AddComponentParameter(27, "Adornment", Adornment.End);
+            builder.AddComponentParameter(28, "AdornmentIcon", Icons.Material.Filled.Close);
+            builder.AddComponentParameter(29, "AdornmentAriaLabel", "Cerrar");
+            builder.AddComponentParameter(30, "OnAdornmentClick", EventCallback.Factory.Create<MouseEventArgs>(this, StopEditing));
+            builder.AddComponentParameter(31, "HelperText", "Enter para agregar. Ej.: DEVOLVER, Vacaciones");
+            builder.AddComponentReferenceCapture(32, reference => _input = (MudAutocomplete<string>)reference);
+            builder.CloseComponent();
         }
     }
 
