@@ -5,7 +5,10 @@ using Lansanex.MyFinances.Maui.Services.Attachments;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using Color = MudBlazor.Color;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Shared.Attachments;
 
@@ -25,7 +28,7 @@ public class AttachmentAddMenu : ComponentBase
     /// <summary>Texto del botón cuando no se usa <see cref="Fab"/>.</summary>
     [Parameter] public string Label { get; set; } = "Agregar";
     /// <summary>Variante del botón cuando no se usa <see cref="Fab"/>.</summary>
-    [Parameter] public MudBlazor.Variant ButtonVariant { get; set; } = MudBlazor.Variant.Outlined;
+    [Parameter] public Variant ButtonVariant { get; set; } = Variant.Outlined;
 
     /// <summary>Prepara el/los archivos elegidos.</summary>
     [Parameter, EditorRequired] public Func<IReadOnlyList<AttachmentInput>, Task<PreparedAttachment>> Prepare { get; set; } = null!;
@@ -210,9 +213,9 @@ public class AttachmentAddMenu : ComponentBase
         {
             builder.OpenComponent<MudMenuItem>(0);
             builder.AddComponentParameter(1, nameof(MudMenuItem.Icon), Icons.Material.Filled.PhotoCamera);
-            builder.AddComponentParameter(2, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(
+            builder.AddComponentParameter(2, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<MouseEventArgs>(
                 this, CaptureAsync));
-            builder.AddAttribute(3, nameof(MudMenuItem.ChildContent), (RenderFragment)(b => b.AddContent(0, "Sacar foto")));
+            builder.AddAttribute(3, nameof(MudMenuItem.ChildContent), (RenderFragment)(text => text.AddContent(0, "Sacar foto")));
             builder.CloseComponent();
         }
 
@@ -220,17 +223,17 @@ public class AttachmentAddMenu : ComponentBase
         {
             builder.OpenComponent<MudMenuItem>(4);
             builder.AddComponentParameter(5, nameof(MudMenuItem.Icon), Icons.Material.Filled.PhotoLibrary);
-            builder.AddComponentParameter(6, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(
+            builder.AddComponentParameter(6, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<MouseEventArgs>(
                 this, () => AddFromAsync(() => Picker.PickPhotosAsync())));
-            builder.AddAttribute(7, nameof(MudMenuItem.ChildContent), (RenderFragment)(b => b.AddMarkupContent(0, "Elegir de la galería")));
+            builder.AddAttribute(7, nameof(MudMenuItem.ChildContent), (RenderFragment)(text => text.AddMarkupContent(0, "Elegir de la galería")));
             builder.CloseComponent();
         }
 
         builder.OpenComponent<MudMenuItem>(8);
         builder.AddComponentParameter(9, nameof(MudMenuItem.Icon), Icons.Material.Filled.Description);
-        builder.AddComponentParameter(10, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(
+        builder.AddComponentParameter(10, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<MouseEventArgs>(
             this, () => AddFromAsync(() => Picker.PickFilesAsync())));
-        builder.AddAttribute(11, nameof(MudMenuItem.ChildContent), (RenderFragment)(b => b.AddContent(0, "Elegir archivo")));
+        builder.AddAttribute(11, nameof(MudMenuItem.ChildContent), (RenderFragment)(text => text.AddContent(0, "Elegir archivo")));
         builder.CloseComponent();
 
         // The tray option appears only when the parent handles it; this component does not read
@@ -239,64 +242,55 @@ public class AttachmentAddMenu : ComponentBase
         {
             builder.OpenComponent<MudMenuItem>(12);
             builder.AddComponentParameter(13, nameof(MudMenuItem.Icon), Icons.Material.Filled.Inbox);
-            builder.AddComponentParameter(14, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(
+            builder.AddComponentParameter(14, nameof(MudMenuItem.OnClick), EventCallback.Factory.Create<MouseEventArgs>(
                 this, () => OnPickFromInbox.InvokeAsync()));
-            builder.AddAttribute(15, nameof(MudMenuItem.ChildContent), (RenderFragment)(b => b.AddContent(0, "Desde la bandeja")));
+            builder.AddAttribute(15, nameof(MudMenuItem.ChildContent), (RenderFragment)(text => text.AddContent(0, "Desde la bandeja")));
             builder.CloseComponent();
         }
     };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (Fab)
         {
             // The spacer keeps page content from ending under the fixed floating button.
-            __builder.AddMarkupContent(0, "<div class=\"fab-spacer\" aria-hidden=\"true\"></div>\n    ");
-            __builder.OpenElement(1, "div");
-            __builder.AddAttribute(2, "style", "position:fixed; bottom:24px; right:24px; z-index:1000;");
-            __builder.OpenComponent<MudMenu>(3);
-            __builder.AddComponentParameter(4, "AnchorOrigin", (Origin?)Origin.TopRight);
-            __builder.AddComponentParameter(5, "TransformOrigin", Origin.BottomRight);
-            __builder.AddComponentParameter(6, "Disabled", _busy);
-            __builder.AddAttribute(7, "ActivatorContent", (RenderFragment<MenuContext>)((context) => (__builder2) => {
-                __builder2.OpenComponent<MudFab>(8);
-                __builder2.AddComponentParameter(9, "Color", global::MudBlazor.Color.Primary);
-                __builder2.AddComponentParameter(10, "StartIcon", Icons.Material.Filled.Add);
-                __builder2.AddComponentParameter(11, "Disabled", _busy);
-                __builder2.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, context.ToggleAsync));
-                __builder2.CloseComponent();
-            }
-            ));
-            __builder.AddAttribute(13, "ChildContent", (RenderFragment)((__builder2) => {
-                __builder2.AddContent(14, MenuItems);
-            }
-            ));
-            __builder.CloseComponent();
-            __builder.CloseElement();
+            builder.AddMarkupContent(0, "<div class=\"fab-spacer\" aria-hidden=\"true\"></div>\n    ");
+            builder.OpenElement(1, "div");
+            builder.AddAttribute(2, "style", "position:fixed; bottom:24px; right:24px; z-index:1000;");
+            builder.OpenComponent<MudMenu>(3);
+            builder.AddComponentParameter(4, "AnchorOrigin", Origin.TopRight);
+            builder.AddComponentParameter(5, "TransformOrigin", Origin.BottomRight);
+            builder.AddComponentParameter(6, "Disabled", _busy);
+            builder.AddAttribute(7, "ActivatorContent", (RenderFragment<MenuContext>)(context => activator =>
+            {
+                activator.OpenComponent<MudFab>(8);
+                activator.AddComponentParameter(9, "Color", Color.Primary);
+                activator.AddComponentParameter(10, "StartIcon", Icons.Material.Filled.Add);
+                activator.AddComponentParameter(11, "Disabled", _busy);
+                activator.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, context.ToggleAsync));
+                activator.CloseComponent();
+            }));
+            builder.AddAttribute(13, "ChildContent", (RenderFragment)(menu => menu.AddContent(14, MenuItems)));
+            builder.CloseComponent();
+            builder.CloseElement();
             return;
         }
-        __builder.OpenComponent<MudMenu>(15);
-        __builder.AddComponentParameter(16, "AnchorOrigin", (Origin?)Origin.BottomRight);
-        __builder.AddComponentParameter(17, "TransformOrigin", Origin.TopRight);
-        __builder.AddComponentParameter(18, "Disabled", _busy);
-        __builder.AddAttribute(19, "ActivatorContent", (RenderFragment<MenuContext>)((context) => (__builder2) => {
-            __builder2.OpenComponent<MudButton>(20);
-            __builder2.AddComponentParameter(21, "Size", global::MudBlazor.Size.Small);
-            __builder2.AddComponentParameter(22, "Variant", ButtonVariant);
-            __builder2.AddComponentParameter(23, "StartIcon", Icons.Material.Filled.Add);
-            __builder2.AddComponentParameter(24, "Disabled", _busy);
-            __builder2.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, context.ToggleAsync));
-            __builder2.AddAttribute(26, "ChildContent", (RenderFragment)((__builder3) => {
-                __builder3.AddContent(27, Label);
-            }
-            ));
-            __builder2.CloseComponent();
-        }
-        ));
-        __builder.AddAttribute(28, "ChildContent", (RenderFragment)((__builder2) => {
-            __builder2.AddContent(29, MenuItems);
-        }
-        ));
-        __builder.CloseComponent();
+        builder.OpenComponent<MudMenu>(15);
+        builder.AddComponentParameter(16, "AnchorOrigin", Origin.BottomRight);
+        builder.AddComponentParameter(17, "TransformOrigin", Origin.TopRight);
+        builder.AddComponentParameter(18, "Disabled", _busy);
+        builder.AddAttribute(19, "ActivatorContent", (RenderFragment<MenuContext>)(context => activator =>
+        {
+            activator.OpenComponent<MudButton>(20);
+            activator.AddComponentParameter(21, "Size", Size.Small);
+            activator.AddComponentParameter(22, "Variant", ButtonVariant);
+            activator.AddComponentParameter(23, "StartIcon", Icons.Material.Filled.Add);
+            activator.AddComponentParameter(24, "Disabled", _busy);
+            activator.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, context.ToggleAsync));
+            activator.AddAttribute(26, "ChildContent", (RenderFragment)(label => label.AddContent(27, Label)));
+            activator.CloseComponent();
+        }));
+        builder.AddAttribute(28, "ChildContent", (RenderFragment)(menu => menu.AddContent(29, MenuItems)));
+        builder.CloseComponent();
     }
 }

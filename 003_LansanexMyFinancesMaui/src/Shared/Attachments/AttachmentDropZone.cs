@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Maui.Devices;
 using MudBlazor;
+using Size = MudBlazor.Size;
 
 namespace Lansanex.MyFinances.Maui.Shared.Attachments;
 
@@ -59,32 +60,32 @@ public class AttachmentDropZone : ComponentBase
         await OnFiles.InvokeAsync(inputs);
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Elsewhere nothing renders; the drop area exists only on Windows.
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
-            __builder.OpenElement(0, "label");
-            __builder.AddAttribute(1, "class", "att-drop " + Class);
-            __builder.AddAttribute(2, "title", "Soltá archivos acá o hacé clic para elegirlos");
-            __builder.OpenComponent<MudBlazor.MudIcon>(3);
-            __builder.AddComponentParameter(4, "Icon", Icons.Material.Filled.FileUpload);
-            __builder.AddComponentParameter(5, "Size", MudBlazor.Size.Small);
-            __builder.CloseComponent();
-            __builder.AddMarkupContent(6, "\n        ");
-            __builder.OpenElement(7, "span");
-            __builder.AddContent(8, Text);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(9, "\n        ");
-            __builder.OpenComponent<Microsoft.AspNetCore.Components.Forms.InputFile>(10);
-            __builder.AddComponentParameter(11, "OnChange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, OnChangeAsync));
-            __builder.AddComponentParameter(12, "multiple", true);
+            builder.OpenElement(0, "label");
+            builder.AddAttribute(1, "class", "att-drop " + Class);
+            builder.AddAttribute(2, "title", "Soltá archivos acá o hacé clic para elegirlos");
+            builder.OpenComponent<MudIcon>(3);
+            builder.AddComponentParameter(4, "Icon", Icons.Material.Filled.FileUpload);
+            builder.AddComponentParameter(5, "Size", Size.Small);
+            builder.CloseComponent();
+            builder.AddMarkupContent(6, "\n        ");
+            builder.OpenElement(7, "span");
+            builder.AddContent(8, Text);
+            builder.CloseElement();
+            builder.AddMarkupContent(9, "\n        ");
+            builder.OpenComponent<InputFile>(10);
+            builder.AddComponentParameter(11, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnChangeAsync));
+            builder.AddComponentParameter(12, "multiple", true);
             // The accept list only filters the browser's file dialog; dropped files are not
             // checked against it here.
-            __builder.AddComponentParameter(13, "accept", "image/jpeg,image/png,image/heic,application/pdf");
-            __builder.AddComponentParameter(14, "disabled", Disabled);
-            __builder.CloseComponent();
-            __builder.CloseElement();
+            builder.AddComponentParameter(13, "accept", "image/jpeg,image/png,image/heic,application/pdf");
+            builder.AddComponentParameter(14, "disabled", Disabled);
+            builder.CloseComponent();
+            builder.CloseElement();
         }
     }
 }
