@@ -99,13 +99,12 @@ public class SpaceSwitcherDialog : ComponentBase
 
             foreach (var t in _tenants)
             {
-                var tRef = t;
                 // A row counts as active when its tenant matches the current TenantId; the active
                 // row gets a highlighted background and a check icon.
                 var active = t.TenantId == AuthService.TenantId;
                 stack.OpenElement(71, "div");
                 stack.AddAttribute(72, "onclick",
-                    EventCallback.Factory.Create<MouseEventArgs>(this, () => OnTenantClickAsync(tRef)));
+                    EventCallback.Factory.Create<MouseEventArgs>(this, () => OnTenantClickAsync(t)));
                 stack.AddAttribute(73, "style",
                     "display:flex; align-items:center; gap:12px; padding:10px 12px; border-radius:10px; cursor:"
                     + (active ? "default" : "pointer")
@@ -214,7 +213,7 @@ public class SpaceSwitcherDialog : ComponentBase
             stack.OpenComponent<MudStack>(35);
             stack.AddComponentParameter(36, "Row", true);
             stack.AddComponentParameter(37, "Spacing", 1);
-            stack.AddComponentParameter(38, "AlignItems", (AlignItems?)AlignItems.Center);
+            stack.AddComponentParameter(38, "AlignItems", AlignItems.Center);
             stack.AddAttribute(39, "ChildContent", (RenderFragment)(row =>
             {
                 row.OpenComponent<MudIcon>(40);

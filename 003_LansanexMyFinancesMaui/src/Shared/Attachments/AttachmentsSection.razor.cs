@@ -55,8 +55,8 @@ public class AttachmentsSection : ComponentBase
 
         builder.OpenComponent<MudStack>(2);
         builder.AddComponentParameter(3, "Row", true);
-        builder.AddComponentParameter(4, "AlignItems", (AlignItems?)AlignItems.Center);
-        builder.AddComponentParameter(5, "Justify", (Justify?)Justify.SpaceBetween);
+        builder.AddComponentParameter(4, "AlignItems", AlignItems.Center);
+        builder.AddComponentParameter(5, "Justify", Justify.SpaceBetween);
         // Sequence numbers inside this fragment must stay fixed per call site; reusing a number
         // for a different frame breaks render diffing.
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(header =>
@@ -76,7 +76,7 @@ public class AttachmentsSection : ComponentBase
                 (Func<IReadOnlyList<AttachmentInput>, Task<PreparedAttachment>>)_editor.PrepareAsync);
             header.AddComponentParameter(15, "Add", (Func<PreparedAttachment, Task>)AddAsync);
             header.AddComponentParameter(16, "OnPickFromInbox", EventCallback.Factory.Create(this, AddFromInboxAsync));
-            header.AddComponentParameter(17, "CurrentOwnerKind", (AttachmentOwnerKind?)OwnerKind);
+            header.AddComponentParameter(17, "CurrentOwnerKind", OwnerKind);
             header.AddComponentParameter(18, "CurrentOwnerId", OwnerId);
             header.AddComponentParameter(19, "AllowViewDuplicate", !Deferred);
             header.AddComponentParameter(20, "BusyChanged", EventCallback.Factory.Create<bool>(this, (bool busy) => _busy = busy));
@@ -118,7 +118,7 @@ public class AttachmentsSection : ComponentBase
                     builder.OpenComponent<AttachmentThumbnail>(35);
                     builder.AddComponentParameter(36, "ContentType", entry.ContentType);
                     builder.AddComponentParameter(37, "Thumbnail", entry.Thumbnail);
-                    builder.AddComponentParameter(38, "State", (AttachmentFileState?)entry.State);
+                    builder.AddComponentParameter(38, "State", entry.State);
                     builder.AddComponentParameter(39, "Selected", _viewerOpen && _viewerIndex == index);
                     builder.CloseComponent();
                     builder.CloseElement();

@@ -78,8 +78,8 @@ public class PurchaseAttachments : ComponentBase
 
         builder.OpenComponent<MudStack>(2);
         builder.AddComponentParameter(3, "Row", true);
-        builder.AddComponentParameter(4, "AlignItems", (AlignItems?)AlignItems.Center);
-        builder.AddComponentParameter(5, "Justify", (Justify?)Justify.SpaceBetween);
+        builder.AddComponentParameter(4, "AlignItems", AlignItems.Center);
+        builder.AddComponentParameter(5, "Justify", Justify.SpaceBetween);
         builder.AddComponentParameter(6, "ChildContent", (RenderFragment)BuildHeader);
         builder.CloseComponent();
 
@@ -114,7 +114,7 @@ public class PurchaseAttachments : ComponentBase
                     builder.OpenComponent<AttachmentThumbnail>(61);
                     builder.AddComponentParameter(62, "ContentType", entry.ContentType);
                     builder.AddComponentParameter(63, "Thumbnail", entry.Thumbnail);
-                    builder.AddComponentParameter(64, "State", (AttachmentFileState?)entry.State);
+                    builder.AddComponentParameter(64, "State", entry.State);
                     // Highlights the thumbnail shown in the viewer. Clicking it again closes the
                     // viewer through Open.
                     builder.AddComponentParameter(65, "Selected", _viewerOpen && _viewerIndex == index);
@@ -174,7 +174,7 @@ public class PurchaseAttachments : ComponentBase
         builder.CloseComponent();
 
         builder.OpenComponent<MudMenu>(13);
-        builder.AddComponentParameter(14, "AnchorOrigin", (Origin?)Origin.BottomRight);
+        builder.AddComponentParameter(14, "AnchorOrigin", Origin.BottomRight);
         builder.AddComponentParameter(15, "TransformOrigin", Origin.TopRight);
         builder.AddComponentParameter(16, "Disabled", _busy);
         builder.AddComponentParameter(17, "ActivatorContent", (RenderFragment<MenuContext>)(context => activator =>
