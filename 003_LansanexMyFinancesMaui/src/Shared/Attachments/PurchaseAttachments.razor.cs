@@ -1,3 +1,4 @@
+using Lansanex.MyFinances.Core.Constants;
 using Lansanex.MyFinances.Core.Services;
 using Lansanex.MyFinances.Maui.Services.Attachments;
 using Microsoft.AspNetCore.Components;
@@ -322,7 +323,7 @@ public class PurchaseAttachments : ComponentBase
         try
         {
             // A single receipt takes at most 10 photos, the same limit as a drop.
-            while (inputs.Count < 10)
+            while (inputs.Count < AttachmentRules.MaxFilesPerAttachment)
             {
                 AttachmentInput? photo = await Picker.CapturePhotoAsync();
                 if (photo is null)
@@ -332,7 +333,7 @@ public class PurchaseAttachments : ComponentBase
                 inputs.Add(photo);
                 // Stops as soon as the limit is reached, so the user is never offered "take
                 // another" when no more can be added.
-                if (inputs.Count == 10)
+                if (inputs.Count == AttachmentRules.MaxFilesPerAttachment)
                 {
                     break;
                 }
@@ -426,16 +427,16 @@ public class PurchaseAttachments : ComponentBase
         {
             // A drop of more than 10 files is rejected as a whole rather than trimmed to 10. The
             // message is an InvalidOperationException, so ShowError shows it without a prefix.
-            if (e.FileCount > 10)
+            if (e.FileCount > AttachmentRules.MaxFilesPerAttachment)
             {
                 throw new InvalidOperationException(
-                    $"Un comprobante admite hasta {10} archivos.");
+                    $"Un comprobante admite hasta {AttachmentRules.MaxFilesPerAttachment} archivos.");
             }
-            foreach (IBrowserFile file in e.GetMultipleFiles(10))
+            foreach (IBrowserFile file in e.GetMultipleFiles(AttachmentRules.MaxFilesPerAttachment))
             {
                 // Each dropped file is limited to 40 × 1024 × 1024 = 41,943,040 bytes. A larger
                 // file makes the read throw, and the whole drop is reported as one error.
-                await using Stream stream = file.OpenReadStream(40L * 1024 * 1024);
+                await using Stream stream = file.OpenReadStream(AttachmentSourcePicker.MaxInputBytes);
                 inputs.Add(await AttachmentSourcePicker.ReadStreamAsync(file.Name, stream));
             }
         }
