@@ -184,8 +184,8 @@ public partial class SearchableSelect<TValue> : ComponentBase, IAsyncDisposable
         var result = new List<SelectOption<TValue>>();
         // This holds, per depth, whether the last visible node at that depth is expanded. An item
         // is shown only when every shallower level is expanded.
-        var NodeExpanded = new Dictionary<int, bool>();
-        bool SectionCollapsed = false;
+        var nodeExpanded = new Dictionary<int, bool>();
+        bool sectionCollapsed = false;
 
         foreach (var item in Items)
         {
@@ -193,29 +193,29 @@ public partial class SearchableSelect<TValue> : ComponentBase, IAsyncDisposable
             {
                 // Collapse state is keyed by label, so separators with the same label collapse
                 // together.
-                SectionCollapsed = _collapsedSeparators.Contains(item.Label);
+                sectionCollapsed = _collapsedSeparators.Contains(item.Label);
                 result.Add(item);
                 continue;
             }
 
-            if (SectionCollapsed)
+            if (sectionCollapsed)
                 continue;
 
-            bool AncestorsAllExpanded = true;
+            bool ancestorsAllExpanded = true;
             for (int d = 0; d < item.Depth; d++)
             {
-                if (!NodeExpanded.GetValueOrDefault(d))
+                if (!nodeExpanded.GetValueOrDefault(d))
                 {
-                    AncestorsAllExpanded = false;
+                    ancestorsAllExpanded = false;
                     break;
                 }
             }
 
-            if (!AncestorsAllExpanded)
+            if (!ancestorsAllExpanded)
                 continue;
 
             result.Add(item);
-            NodeExpanded[item.Depth] = item.HasChildren && _expandedItems.Contains(item.Value);
+            nodeExpanded[item.Depth] = item.HasChildren && _expandedItems.Contains(item.Value);
         }
 
         return result;
