@@ -55,7 +55,7 @@ public class PurchaseAttachments : ComponentBase
 
     // Windows tiene explorador de archivos y arrastrar y soltar; los dispositivos tienen cámara y galería
     private static bool IsWindows
-        => Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI;
+        => DeviceInfo.Platform == DevicePlatform.WinUI;
 
     public string? Signature => _editor.Signature;
 
